@@ -1,0 +1,44 @@
+-- The database AMS, its user, and the plainest tables, views, functions and procedures that the SQL
+-- in src/ names. Loading it again keeps what is there.
+CREATE DATABASE IF NOT EXISTS AMS CHARACTER SET utf8mb4;
+CREATE USER IF NOT EXISTS 'amsuser'@'localhost' IDENTIFIED BY '';
+CREATE USER IF NOT EXISTS 'amsuser'@'127.0.0.1' IDENTIFIED BY '';
+GRANT ALL PRIVILEGES ON AMS.* TO 'amsuser'@'localhost';
+GRANT ALL PRIVILEGES ON AMS.* TO 'amsuser'@'127.0.0.1';
+FLUSH PRIVILEGES;
+USE AMS;
+
+-- Logon and access count (A.EJ.ad)
+CREATE TABLE IF NOT EXISTS mssuser (
+    mssId INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    mssUser VARCHAR(50) NOT NULL,
+    mssPasswd VARCHAR(100) NOT NULL DEFAULT '',
+    mssActive CHAR(1) NOT NULL DEFAULT 'Y',
+    iReturn INT NOT NULL DEFAULT 0,
+    sReturn VARCHAR(100) NOT NULL DEFAULT '',
+    UNIQUE KEY (mssUser)
+);
+CREATE TABLE IF NOT EXISTS webpath (
+    wpId INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    wApName VARCHAR(20) NOT NULL DEFAULT 'AM',
+    wpCat VARCHAR(30) NOT NULL DEFAULT '',
+    wpName VARCHAR(100) NOT NULL DEFAULT '',
+    wpCode VARCHAR(30) NOT NULL DEFAULT '',
+    wpUnit VARCHAR(30) NOT NULL DEFAULT '',
+    wpUnitImg VARCHAR(200) NOT NULL DEFAULT '',
+    wpUnitThumbImg VARCHAR(200) NOT NULL DEFAULT '',
+    wpImgId INT UNSIGNED NOT NULL DEFAULT 0,
+    imgPath VARCHAR(200) NOT NULL DEFAULT '',
+    isDataProvider CHAR(1) NOT NULL DEFAULT 'N',
+    active CHAR(1) NOT NULL DEFAULT 'Y',
+    accessCount INT UNSIGNED NOT NULL DEFAULT 0
+);
+INSERT INTO webpath (wApName, wpCat, wpName)
+    SELECT 'AM', 'Application', 'AM' FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM webpath WHERE wApName = 'AM');
+
+-- Counters of XSqlController's xcommand (<table>_lock)
+CREATE TABLE IF NOT EXISTS tbstaff_lock (
+    cnt INT NOT NULL,
+    prslen INT NOT NULL,
+    keyid INT NOT NULL
+);

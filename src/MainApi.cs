@@ -1,0 +1,47 @@
+using System;
+using System.Text;
+using System.Threading.Tasks;
+using System.Web;
+using MySql.Data.MySqlClient;
+using TLibs;
+
+namespace AmsServer
+{
+    /// <summary>
+    /// The database link, the named locks and the credentials check of the XSql routes.
+    /// </summary>
+    public static class MainApi
+    {
+        public static TLock Locks => TApp.Locks;
+
+        public static TConnection GetDb() => new TConnection();
+
+        /// <summary>
+        /// Passes when the request's Basic credentials name an active user of the logon table, and
+        /// counts the access; throws otherwise.
+        /// </summary>
+        public static Task CheckToken()
+        {
+            string header = HttpContext.Current?.Request.Headers["Authorization"];
+            if (header == null || !header.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase))
+                throw new UnauthorizedAccessException("No credentials");
+            string[] userPass = Encoding.UTF8.GetString(Convert.FromBase64String(header.Substring(6).Trim())).Split(new[] { ':' }, 2);
+            if (userPass.Length != 2 || !ValidCredentials(userPass[0], userPass[1]))
+                throw new UnauthorizedAccessException("Invalid credentials");
+            return Task.FromResult(0);
+        }
+
+        internal static bool ValidCredentials(string user, string password)
+        {
+            var db = GetDb();
+            var found = db.ExecScalar(A.EJ.ad[1](),
+                new MySqlParameter("SQL_SYSUSER", user),
+                new MySqlParameter("SQL_SYSPASSWD", password),
+                new MySqlParameter("SQL_SYSACTIVE", "Y"));
+            if (found == null)
+                return false;
+            db.ExecSql(A.EJ.ad[2]());
+            return true;
+        }
+    }
+}

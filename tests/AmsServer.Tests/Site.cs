@@ -1,0 +1,50 @@
+using System;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using MySql.Data.MySqlClient;
+
+namespace AmsServer.Tests
+{
+    /// <summary>The started site (AMS_URL) and its database, shared by every test.</summary>
+    public static class Site
+    {
+        public const string User = "tester", Password = "secret";
+        static readonly HttpClient http = new HttpClient { BaseAddress = new Uri(Environment.GetEnvironmentVariable("AMS_URL") ?? "http://127.0.0.1:8080/"), Timeout = TimeSpan.FromMinutes(2) };
+
+        static Site()
+        {
+            Sql("INSERT IGNORE INTO mssuser (mssUser, mssPasswd, mssActive) VALUES (@u, @p, 'Y')", ("u", User), ("p", Password));
+        }
+
+        public static string ConnectionString = "Server=127.0.0.1;Database=AMS;Uid=amsuser;Pwd=;SslMode=None";
+
+        /// <summary>Runs a statement and answers the first column of its first row.</summary>
+        public static object Sql(string sql, params (string, object)[] pars)
+        {
+            using (var c = new MySqlConnection(ConnectionString))
+            {
+                c.Open();
+                var cmd = new MySqlCommand(sql, c);
+                foreach (var (n, v) in pars)
+                    cmd.Parameters.AddWithValue(n, v);
+                return cmd.ExecuteScalar();
+            }
+        }
+
+        public static string Send(HttpMethod method, string path, string body = null, bool auth = false, string contentType = "application/json")
+        {
+            var req = new HttpRequestMessage(method, path);
+            if (body != null)
+                req.Content = new StringContent(body, Encoding.UTF8, contentType);
+            if (auth)
+                req.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(User + ":" + Password)));
+            var resp = http.SendAsync(req).Result;
+            return ((int)resp.StatusCode >= 400 ? (int)resp.StatusCode + " " : "") + resp.Content.ReadAsStringAsync().Result;
+        }
+
+        public static string Post(string path, string body = "", bool auth = false) => Send(HttpMethod.Post, path, body, auth);
+
+        public static string B64(string s) => Convert.ToBase64String(Encoding.UTF8.GetBytes(s));
+    }
+}
