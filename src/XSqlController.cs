@@ -142,9 +142,9 @@ namespace AmsServer
                     for (int j = 0; j < fieldCount; j++)
                     {
                         response.Append(string.Format("{0}¦", Header.Rows[j][0]));
-                        var v = Header.Rows[j][1];
+                        var v = sr.GetDataTypeName(j);
                         string fnme = v.ToString();
-                        fnme = fnme.Substring(fnme.Length - 4);
+                        fnme = fnme.ToLower();
                         DirectValue[j] = true;
                         TextValue[j] = true;
                         switch (fnme)
@@ -166,11 +166,10 @@ namespace AmsServer
                             case "decimal":
                                 response.Append("5,");
                                 Widths[j] = (int)Header.Rows[j][2];
-                                Decimals[j] = (char)(int)Header.Rows[j][5];
+                                Decimals[j] = (char)(int)Header.Rows[j][4];
                                 continue;
                             case "varchar":
                                 response.Append("@,");
-                                TextValue[j] = false;
                                 continue;
                             case "int":
                                 int width = (int)Header.Rows[j][2];
