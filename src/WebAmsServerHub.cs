@@ -296,7 +296,7 @@ namespace AmsServer {
         void TakenTime(uint id, long dt, Direction dir) {
             int lastIn = 0;
             int lastOut = 0;
-            Direction status = Direction.MinStatus;
+            Direction status = Direction.Auto;
             MySqlParameter pId = new MySqlParameter("?id", MySqlDbType.UInt32) { Value = id };
             MySqlParameter pTimeHappen = new MySqlParameter("?timehappen", MySqlDbType.Int32) { Value = 0 };
             MySqlParameter pDirection = new MySqlParameter("?direction", MySqlDbType.UByte) { Value = 0 };
@@ -307,7 +307,7 @@ namespace AmsServer {
                     pId)) {
                     if (r.Read()) {
                         status = (Direction)r.GetByte(0);
-                        if (status == Direction.In) {
+                        if (status == Direction.TimeIn) {
                             lastIn = r.GetInt32(1);
                         } else {
                             lastOut = r.GetInt32(1);
@@ -321,16 +321,16 @@ namespace AmsServer {
 
             DateTime happen = new DateTime(dt);
             int time = happen.ToIntegerTime();
-            if (dir == Direction.Either) {
+            if (dir == Direction.Auto) {
                 if (happen.Date.Day == lastIn.FromIntegerTime().Day) {
-                    dir = status == Direction.In ? Direction.Out : Direction.In;
+                    dir = status == Direction.TimeIn ? Direction.TimeOut : Direction.TimeIn;
                 } else {
-                    dir = Direction.In;
+                    dir = Direction.TimeIn;
                 }
             }
 
             try {
-                if (dir == Direction.In) {
+                if (dir == Direction.TimeIn) {
                     bool farFromIn = time >= lastIn + AmsServerConstants.TwoSecondTolerance;
                     bool farFromOut = time >= lastOut + AmsServerConstants.TwoSecondTolerance;
                     if (farFromIn && farFromOut) {
@@ -345,7 +345,7 @@ namespace AmsServer {
                     } else {
                         Clients.Caller.SendingData(GetNextNo(), "ReadAttLog\t" + (byte)3 + "\t" + AmsServerConstants.TwoSecondTolerance);
                     }
-                } else if (dir == Direction.Out) {
+                } else if (dir == Direction.TimeOut) {
                     bool farFromIn = time >= lastIn + AmsServerConstants.HalfSecondTolerance;
                     bool farFromOut = time >= lastOut + AmsServerConstants.HalfSecondTolerance;
                     if (farFromIn && farFromOut) {

@@ -42,3 +42,58 @@ CREATE TABLE IF NOT EXISTS tbstaff_lock (
     prslen INT NOT NULL,
     keyid INT NOT NULL
 );
+
+-- issue 3: the SignalR hub (WebAmsServerHub)
+CREATE TABLE IF NOT EXISTS tbstaff (
+    Id INT UNSIGNED NOT NULL PRIMARY KEY,
+    Code VARCHAR(30) NOT NULL DEFAULT '',
+    Name VARCHAR(100) NOT NULL DEFAULT '',
+    FingerAdmin TINYINT UNSIGNED NOT NULL DEFAULT 0,
+    Photo LONGBLOB NULL,
+    RandNo SMALLINT UNSIGNED NOT NULL DEFAULT 0,
+    Locked TINYINT UNSIGNED NOT NULL DEFAULT 0,
+    KEY (Code)
+);
+CREATE TABLE IF NOT EXISTS tbattlog (
+    Id INT UNSIGNED NOT NULL,
+    TimeHappen INT NOT NULL,
+    Direction TINYINT UNSIGNED NOT NULL,
+    KEY (Id, TimeHappen)
+);
+CREATE TABLE IF NOT EXISTS tbcard (
+    Id INT UNSIGNED NOT NULL,
+    Card BIGINT UNSIGNED NOT NULL,
+    PRIMARY KEY (Id, Card),
+    KEY (Card)
+);
+CREATE TABLE IF NOT EXISTS tbfingertemplates (
+    Id INT UNSIGNED NOT NULL,
+    Sub INT UNSIGNED NOT NULL,
+    Template BLOB NOT NULL,
+    PRIMARY KEY (Id, Sub)
+);
+CREATE TABLE IF NOT EXISTS tbsetting (
+    Notice TEXT NOT NULL
+);
+INSERT INTO tbsetting (Notice) SELECT '' FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM tbsetting);
+-- The numbers that WebAmsServerHub.Command hands out (IncGetNo): per Id, who took which number.
+CREATE TABLE IF NOT EXISTS tbnextno (
+    Id INT NOT NULL,
+    User INT NOT NULL,
+    NextNo INT NOT NULL,
+    PRIMARY KEY (Id, User, NextNo)
+);
+DROP FUNCTION IF EXISTS complete_trim;
+DROP FUNCTION IF EXISTS BLOB_length;
+DELIMITER //
+-- The text without leading or trailing spaces, tabs, line breaks and NUL characters.
+CREATE FUNCTION complete_trim(s TEXT) RETURNS TEXT DETERMINISTIC
+BEGIN
+    RETURN REGEXP_REPLACE(s, '^[ \\t\\r\\n\\0]+|[ \\t\\r\\n\\0]+$', '');
+END//
+-- The length in bytes, 0 for NULL.
+CREATE FUNCTION BLOB_length(b LONGBLOB) RETURNS INT UNSIGNED DETERMINISTIC
+BEGIN
+    RETURN IFNULL(LENGTH(b), 0);
+END//
+DELIMITER ;
