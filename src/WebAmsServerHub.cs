@@ -148,9 +148,9 @@ namespace AmsServer {
                             Code = r.GetString(1).TrimEnd('\0'),
                             Name = r.GetString(2).TrimEnd('\0'),
                             FingerAdmin = r.GetByte(3),
-                            Photo = r.GetUInt32(4),
+                            Photo = r.GetUInt32(6),
                             RandNo = r.GetUInt16(5),
-                            Filename = r.GetValue(6).AsString()
+                            Filename = r.GetValue(4).AsString()
                         });
 
                         if (++count >= AmsServerConstants.SizeOfStaffAtOnce) {
