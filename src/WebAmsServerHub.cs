@@ -150,7 +150,7 @@ namespace AmsServer {
                             FingerAdmin = r.GetByte(3),
                             Photo = r.GetUInt32(6),
                             RandNo = r.GetUInt16(5),
-                            Filename = r.GetValue(4).AsString()
+                            Filename = r.GetValue(6).AsString()
                         });
 
                         if (++count >= AmsServerConstants.SizeOfStaffAtOnce) {

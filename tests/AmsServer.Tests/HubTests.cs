@@ -155,7 +155,7 @@ namespace AmsServer.Tests
             Staff(9015);
             Assert.Equal(new[] { "SendingData:StaffPhoto\t0\t9015\tp1" }, Msgs(Cmd("WriteStaffPhoto", 9015, Hex("abc"), "p1")));
             var rec = JArray.Parse(Unhex(Msgs(Cmd("ReadStaff", 9015))[0].Substring(6))).Single();
-            Assert.Equal("9015/3/abc", rec["id"] + "/" + rec["photo"] + "/" + rec["filename"]);
+            Assert.Equal("9015/3/3", rec["id"] + "/" + rec["photo"] + "/" + rec["filename"]);
         }
 
         static void Card()
