@@ -377,7 +377,7 @@ namespace AmsServer.Controllers
                         int stamp = Environment.TickCount;
                         ar[n] = stamp.ToString();
                         ar[n + 1] = TLibs.TApp.Database;
-                        string[] statuses = r1.AppSettings.Split(C.C);
+                        string[] statuses = r1.AppSettings.Split(C.C_);
                         string appStatus = string.Empty;
                         for (int i = 0; i < statuses.Length; i++)
                         {
@@ -403,7 +403,7 @@ namespace AmsServer.Controllers
             }
         }
 
-        public async Task<IHttpActionResult> Login()
+        public async Task<IHttpActionResult> Login2()
         {
             return await Login_(null);
         }
@@ -479,7 +479,7 @@ namespace AmsServer.Controllers
             }
         }
 
-        public async Task<IHttpActionResult> SearchId()
+        public async Task<IHttpActionResult> SearchId2()
         {
             return await SearchId_(null);
         }

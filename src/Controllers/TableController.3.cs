@@ -23,11 +23,11 @@ namespace AmsServer.Controllers
         /// 功能涵盖: 模糊查询、下一页查询 和 WildCards查询
         /// </summary>
         /// <returns></returns>
-        public async Task<IHttpActionResult> SearchNext()
+        public async Task<IHttpActionResult> SearchNext3()
         {
             try
             {
-                RequestSearchNext Request = await TWebUtil.RequestJson<RequestSearchNext>(this.Request);
+                RequestSearchNext3 Request = await TWebUtil.RequestJson<RequestSearchNext3>(this.Request);
                 string sql = Request.Sql.Replace('*', '%');
                 string cond = Request.Operator.IsNE("") ? "" : "and";
 
@@ -111,9 +111,9 @@ namespace AmsServer.Controllers
 
         #region class Requests
         /// <summary>
-        /// Class RequestSearchNext 按通配符进行数据库搜索,返回指定数量的查询结果
+        /// Class RequestSearchNext3 按通配符进行数据库搜索,返回指定数量的查询结果
         /// </summary>
-        public class RequestSearchNext
+        public class RequestSearchNext3
         {
             public uint Length;
             public string Code;
@@ -133,11 +133,11 @@ namespace AmsServer.Controllers
         /// 模糊查询:根据编码或姓名进行模糊查询,返回每个匹配记录的其中的几个关键字段的内容
         /// </summary>
         /// <returns></returns>
-        public async Task<IHttpActionResult> SearchLike()
+        public async Task<IHttpActionResult> SearchLike3()
         {
             try
             {
-                RequestSearchLike Request = await TWebUtil.RequestJson<RequestSearchLike>(this.Request);
+                RequestSearchLike3 Request = await TWebUtil.RequestJson<RequestSearchLike3>(this.Request);
 
                 string sql = Request.Sql.Replace('*', '%');
 
@@ -204,9 +204,9 @@ namespace AmsServer.Controllers
         #endregion [V.1.0.0.2; 2019-05-07 修改 ^]
         #region class Requests
         /// <summary>
-        /// Class RequestSearchLike 模糊查询:根据编码或姓名进行模糊查询,返回每个匹配记录的其中的几个关键字段的内容
+        /// Class RequestSearchLike3 模糊查询:根据编码或姓名进行模糊查询,返回每个匹配记录的其中的几个关键字段的内容
         /// </summary>
-        public class RequestSearchLike
+        public class RequestSearchLike3
         {
             public uint Length;
             public string ActForm;
@@ -228,7 +228,7 @@ namespace AmsServer.Controllers
         /// 修改密码
         /// </summary>
         /// <returns></returns>
-        public async Task<IHttpActionResult> ChangePassword()
+        public async Task<IHttpActionResult> ChangePassword3()
         {
             try
             {
@@ -252,7 +252,7 @@ namespace AmsServer.Controllers
         }
 
 
-        public async Task<IHttpActionResult> NewRecord()
+        public async Task<IHttpActionResult> NewRecord3()
         {
             try
             {
@@ -330,7 +330,7 @@ namespace AmsServer.Controllers
         ///        {"Pars":[{参数},{参数},{参数},……]}
         /// </summary>
         /// <returns></returns>
-        public async Task<IHttpActionResult> UpdateRecord()
+        public async Task<IHttpActionResult> UpdateRecord3()
         {
             try
             {

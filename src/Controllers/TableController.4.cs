@@ -15,7 +15,7 @@ namespace AmsServer.Controllers
     {
       try
       {
-        RequestUpdateField para = await TWebUtil.RequestJson<RequestUpdateField>(Request);
+        RequestUpdateField4 para = await TWebUtil.RequestJson<RequestUpdateField4>(Request);
         int field_type = para.Par.Type;
         Conn.ExecSql($"UPDATE {para.TableName} SET {para.Par.Name}=?x WHERE Id={para.Id}",
           TConnection.Par("?x", TWebUtil.SqlDataTypes[field_type], TWebUtil.ParamValue[field_type](para.Par.Value)));
@@ -27,7 +27,7 @@ namespace AmsServer.Controllers
       }
     }
 
-    public class RequestUpdateField
+    public class RequestUpdateField4
     {
       public string TableName { get; set; }
       public long Id { get; set; }
@@ -38,7 +38,7 @@ namespace AmsServer.Controllers
     {
       try
       {
-        RequestUpdateFields para = await TWebUtil.RequestJson<RequestUpdateFields>(Request);
+        RequestUpdateFields4 para = await TWebUtil.RequestJson<RequestUpdateFields4>(Request);
         TConnection.PickPars(para.Pars, 0, para.Pars.Length, 0, out MySqlParameter[] pars, out StringBuilder updates);
         Conn.ExecSql($"UPDATE {para.TableName} SET {updates} WHERE Id={para.Id}", pars);
         return Ok();
@@ -49,7 +49,7 @@ namespace AmsServer.Controllers
       }
     }
 
-    public class RequestUpdateFields
+    public class RequestUpdateFields4
     {
       public string TableName { get; set; }
       public long Id { get; set; }
@@ -60,7 +60,7 @@ namespace AmsServer.Controllers
     {
       try
       {
-        RequestDeleteRecord para = await TWebUtil.RequestJson<RequestDeleteRecord>(Request);
+        RequestDeleteRecord4 para = await TWebUtil.RequestJson<RequestDeleteRecord4>(Request);
 
         if (para.TranTables.Length > 0)
         {
@@ -93,7 +93,7 @@ namespace AmsServer.Controllers
       }
     }
 
-    public class RequestDeleteRecord
+    public class RequestDeleteRecord4
     {
       public string TableName { get; set; }
       public long Id { get; set; }
@@ -113,7 +113,7 @@ namespace AmsServer.Controllers
     {
       try
       {
-        RequestNewTranId para = await TWebUtil.RequestJson<RequestNewTranId>(Request);
+        RequestNewTranId4 para = await TWebUtil.RequestJson<RequestNewTranId4>(Request);
         MySqlParameter station = TConnection.Par("@StationId", MySqlDbType.UInt32, para.StationId), user = TConnection.Par("@User", MySqlDbType.String, para.User), trans = TConnection.Par("@TranNo", MySqlDbType.UInt32, para.TranNo);
 
         uint lock_id = LocalLock.UpgradeableReadLock("TranNo-" + para.TranType.ToString().PadLeft(3, '0') + para.StationId.ToString().PadLeft(5, '0'), lk =>
@@ -141,7 +141,7 @@ namespace AmsServer.Controllers
       }
     }
 
-    public class RequestNewTranId
+    public class RequestNewTranId4
     {
       public int StationId { get; set; }
       public short TranType { get; set; }
@@ -156,7 +156,7 @@ namespace AmsServer.Controllers
     {
       try
       {
-        RequestNewTranNo para = await TWebUtil.RequestJson<RequestNewTranNo>(Request);
+        RequestNewTranNo4 para = await TWebUtil.RequestJson<RequestNewTranNo4>(Request);
         MySqlParameter ttype = TConnection.Par("@TranType", MySqlDbType.Int16, para.TranType), station = TConnection.Par("@StationId", MySqlDbType.UInt32, para.StationId), user = TConnection.Par("@User", MySqlDbType.String, para.User), tran_no_par = TConnection.Par("@TranNo", MySqlDbType.UInt32, 1);
         uint lock_id = LocalLock.UpgradeableReadLock("TranNo-" + para.TranType.ToString().PadLeft(3, '0') + para.StationId.ToString().PadLeft(5, '0'), lk =>
         {
@@ -193,7 +193,7 @@ namespace AmsServer.Controllers
       }
     }
 
-    public class RequestNewTranNo
+    public class RequestNewTranNo4
     {
       public int StationId { get; set; }
       public short TranType { get; set; }
@@ -207,7 +207,7 @@ namespace AmsServer.Controllers
     {
       try
       {
-        RequestTranExist para = await TWebUtil.RequestJson<RequestTranExist>(Request);
+        RequestTranExist4 para = await TWebUtil.RequestJson<RequestTranExist4>(Request);
         MySqlParameter p_station = TConnection.Par("@StationId", MySqlDbType.UInt32, para.StationId), p_tran_no = TConnection.Par("@TranNo", MySqlDbType.UInt32, para.TranNo);
         string station_cond = para.StationField.Length == 0 ? string.Empty : " AND " + para.StationField + "=@StationId";
 
@@ -222,7 +222,7 @@ namespace AmsServer.Controllers
       }
     }
 
-    public class RequestTranExist
+    public class RequestTranExist4
     {
       public int StationId { get; set; }
       public short TranType { get; set; }

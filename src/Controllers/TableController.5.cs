@@ -76,7 +76,7 @@ namespace AmsServer.Controllers {
       }
     }
 
-    public class RequestQueryProgress {
+    public class RequestQueryProgress5 {
       public string[] Pars { get; set; }
       public ulong ProgressId { get; set; }
       public string Sql { get; set; }
@@ -85,7 +85,7 @@ namespace AmsServer.Controllers {
     // PUT api/<controller>/5
     public async Task<IHttpActionResult> PutProgress() {
       try {
-        var req = await TWebApi.TWebUtil.RequestJson<RequestQueryProgress>(Request);
+        var req = await TWebApi.TWebUtil.RequestJson<RequestQueryProgress5>(Request);
         var sql = req.Sql.FillFormat();
         var pars = req.Pars.ToSqlPars();
         AmsServerPage.SetProgress(req.ProgressId, 0, 0);
@@ -187,7 +187,7 @@ namespace AmsServer.Controllers {
       }
     }
 
-    public class RequestIdFromField {
+    public class RequestIdFromField5 {
       public string Field { get; set; }
       public string TableName { get; set; }
       public string Value { get; set; }
@@ -196,7 +196,7 @@ namespace AmsServer.Controllers {
     // PUT api/<controller>/5
     public async Task<IHttpActionResult> PutIdFromField() {
       try {
-        var req = await TWebApi.TWebUtil.RequestJson<RequestIdFromField>(Request);
+        var req = await TWebApi.TWebUtil.RequestJson<RequestIdFromField5>(Request);
         var result = TConnection.SqlScalar($"SELECT `Id` FROM `{req.TableName?.Replace("`", "``")}` WHERE `{req.Field?.Replace("`", "``")}` = @Value LIMIT 1", new MySqlParameter("Value", MySqlDbType.String) { Value = req.Value });
         if (result != null) return TWebApi.TWebUtil.OkJson(Convert.ToUInt32(result));
         else return TWebApi.TWebUtil.OkJson(0u);

@@ -16,18 +16,18 @@ namespace AmsServer.Controllers
 {
   public partial class TableController : ApiController
   {
-    public class RequestFieldFromId
+    public class RequestFieldFromId6
     {
       public string TableName { get; set; }
       public string Field { get; set; }
       public long Id { get; set; }
     }
 
-    public async Task<IHttpActionResult> FieldFromId()
+    public async Task<IHttpActionResult> FieldFromId6()
     {
       try
       {
-        RequestFieldFromId reqData = await TWebUtil.RequestJson<RequestFieldFromId>(Request);
+        RequestFieldFromId6 reqData = await TWebUtil.RequestJson<RequestFieldFromId6>(Request);
         string sql = "SELECT " + reqData.Field + " FROM `" + reqData.TableName.Replace("`", "``") + "` WHERE `Id` = @Id";
         object result = TWebUtil.DBSelect(Cn, sql, new MySqlParameter("@Id", MySqlDbType.Int64) { Value = reqData.Id });
         return TWebUtil.OkJson<string>(result == null ? string.Empty : result.ToString());
@@ -38,18 +38,18 @@ namespace AmsServer.Controllers
       }
     }
 
-    public class RequestFieldsFromId
+    public class RequestFieldsFromId6
     {
       public string TableName { get; set; }
       public string Fields { get; set; }
       public long Id { get; set; }
     }
 
-    public async Task<IHttpActionResult> FieldsFromId()
+    public async Task<IHttpActionResult> FieldsFromId6()
     {
       try
       {
-        RequestFieldsFromId reqData = await TWebUtil.RequestJson<RequestFieldsFromId>(Request);
+        RequestFieldsFromId6 reqData = await TWebUtil.RequestJson<RequestFieldsFromId6>(Request);
         MySqlParameter sqlPar = new MySqlParameter("@Id", MySqlDbType.Int64) { Value = reqData.Id };
         string sql = "SELECT " + reqData.Fields + " FROM `" + reqData.TableName.Replace("`", "``") + "` WHERE `Id` = @Id";
         string[] result;
@@ -78,7 +78,7 @@ namespace AmsServer.Controllers
       }
     }
 
-    public class RequestIdCheckExist
+    public class RequestIdCheckExist6
     {
       public string Table { get; set; }
       public string Cond { get; set; }
@@ -88,7 +88,7 @@ namespace AmsServer.Controllers
     {
       try
       {
-        RequestIdCheckExist reqData = await TWebUtil.RequestJson<RequestIdCheckExist>(Request);
+        RequestIdCheckExist6 reqData = await TWebUtil.RequestJson<RequestIdCheckExist6>(Request);
         object result = TWebUtil.DBSelect(Cn, "SELECT Id FROM " + reqData.Table + " WHERE " + reqData.Cond + " LIMIT 1");
         return TWebUtil.OkJson<int>(result == null ? 0 : 1);
       }
@@ -98,7 +98,7 @@ namespace AmsServer.Controllers
       }
     }
 
-    public class RequestIdName
+    public class RequestIdName6
     {
       public string TableName { get; set; }
       public string Name { get; set; }
@@ -109,7 +109,7 @@ namespace AmsServer.Controllers
     {
       try
       {
-        RequestIdName reqData = await TWebUtil.RequestJson<RequestIdName>(Request);
+        RequestIdName6 reqData = await TWebUtil.RequestJson<RequestIdName6>(Request);
 
         MySqlParameter sqlPar = new MySqlParameter("@Name", MySqlDbType.VarChar) { Value = reqData.Name };
         object ret = TWebUtil.DBSelect(Cn, "SELECT Id FROM " + reqData.TableName + " WHERE Name=@Name", sqlPar);
@@ -119,7 +119,7 @@ namespace AmsServer.Controllers
         int cnt = 0;
         if (reqData.AutoCode)
         {
-          string code = File.Code(Cn, reqData.TableName, File.Branch(reqData.Name));
+          string code = Procs.File.Code(Cn, reqData.TableName, Procs.File.Branch(reqData.Name));
           TWebUtil.ExecWithId(Cn, "INSERT INTO " + reqData.TableName + " (Code,Name) VALUES(@Code,@Name)", ref id, ref cnt,
             new MySqlParameter("@Code", MySqlDbType.VarChar) { Value = code }, sqlPar);
         }
@@ -136,7 +136,7 @@ namespace AmsServer.Controllers
       }
     }
 
-    public class RequestNonQuery
+    public class RequestNonQuery6
     {
       public string Sql { get; set; }
       public int ExecPar { get; set; } = 0;
@@ -149,11 +149,11 @@ namespace AmsServer.Controllers
       public string ActInfo { get; set; } = null;
     }
 
-    public async Task<IHttpActionResult> NonQuery()
+    public async Task<IHttpActionResult> NonQuery6()
     {
       try
       {
-        RequestNonQuery reqData = await TWebUtil.RequestJson<RequestNonQuery>(Request);
+        RequestNonQuery6 reqData = await TWebUtil.RequestJson<RequestNonQuery6>(Request);
         string sql = reqData.Sql.Replace(" (TType)", TWebUtil.SqlTranType).Replace("^NOW^", TWebUtil.SqlNow);
         int pCount = (reqData.ExecPar == 0 ? reqData.Pars.Length : reqData.ExecPar);
         MySqlParameter[] sqlPars = Array.Empty<MySqlParameter>();
@@ -198,7 +198,7 @@ namespace AmsServer.Controllers
       }
     }
 
-    public async Task<IHttpActionResult> UploadFile()
+    public async Task<IHttpActionResult> UploadFile6()
     {
       int logCode = 0;
       MultipartFormDataStreamProvider provider = new MultipartFormDataStreamProvider(System.IO.Path.GetTempPath());
@@ -241,7 +241,7 @@ namespace AmsServer.Controllers
       }
     }
 
-    public class RequestRetrieveFile
+    public class RequestRetrieveFile6
     {
       public string FileName { get; set; }
     }
@@ -250,7 +250,7 @@ namespace AmsServer.Controllers
     {
       try
       {
-        RequestRetrieveFile reqData = await TWebUtil.RequestJson<RequestRetrieveFile>(Request);
+        RequestRetrieveFile6 reqData = await TWebUtil.RequestJson<RequestRetrieveFile6>(Request);
         return File(_1, _2, _5, reqData.FileName, _4.ToInt());
       }
       catch (Exception ex)

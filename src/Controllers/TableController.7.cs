@@ -8,6 +8,7 @@ using TFileUtil;
 using TTendUtil;
 using TServerUtil;
 using TServerHelper;
+using MySqlHelper = TServerHelper.MySqlHelper;
 using TWebApi;
 using TLibs;
 using SimpleTableRepo;
@@ -20,12 +21,12 @@ namespace AmsServer.Controllers
 {
 	public partial class TableController : ApiController
 	{
-		class IdCheckedRec
+		class IdCheckedRec7
 		{
 			public uint Id { get; set; }
 			public int Checked { get; set; }
 		}
-		class RequestRetrieveFile : TWebApi.TWebUtil.RequestMsg
+		class RequestRetrieveFile7 : TWebApi.TWebUtil.RequestMsg
 		{
 			public string SaveFolder { get; set; }
 			public string Database { get; set; }
@@ -42,7 +43,7 @@ namespace AmsServer.Controllers
 			public string RenameFileFromFolder { get; set; }
 			public string RenameFileToFolder { get; set; }
 		}
-		class RequestMarkValue: TWebApi.TWebUtil.RequestMsg
+		class RequestMarkValue7: TWebApi.TWebUtil.RequestMsg
 		{
 			public string TableName { get; set; }
 			public string Field { get; set; }
@@ -51,33 +52,33 @@ namespace AmsServer.Controllers
 			public int Value { get; set; }
 			public uint[] IdArr { get; set; }
 		}
-		class RequestMarkTime: TWebApi.TWebUtil.RequestMsg
+		class RequestMarkTime7: TWebApi.TWebUtil.RequestMsg
 		{
 			public string TableName { get; set; }
 			public string Field { get; set; }
 			public string User { get; set; }
 			public string UserField { get; set; }
-			public IdCheckedRec[] Items { get; set; }
+			public IdCheckedRec7[] Items { get; set; }
 		}
-		class RequestCountSubAccts: TWebApi.TWebUtil.RequestMsg
+		class RequestCountSubAccts7: TWebApi.TWebUtil.RequestMsg
 		{
 			public int Parent { get; set; }
 			public string TableName { get; set; }
 		}
-		class RequestSaveSignatories: TWebApi.TWebUtil.RequestMsg
+		class RequestSaveSignatories7: TWebApi.TWebUtil.RequestMsg
 		{
 			public string UserId { get; set; }
 			public string UserType { get; set; }
 			public string ActForm { get; set; }
 			public string [][] Data { get; set; }
 		}
-		class RequestGetSignatories: TWebApi.TWebUtil.RequestMsg
+		class RequestGetSignatories7: TWebApi.TWebUtil.RequestMsg
 		{
 			public string UserId { get; set; }
 			public string UserType { get; set; }
 			public string ActForm { get; set; }
 		}
-		class NoNamePosition
+		class NoNamePosition7
 		{
 			public uint No { get; set; }
 			public string Name1 { get; set; }
@@ -92,7 +93,7 @@ namespace AmsServer.Controllers
 		{
 			try
 			{
-				RequestRetrieveFile Req = await TWebApi.TWebUtil.RequestJson<RequestRetrieveFile>(Request);
+				RequestRetrieveFile7 Req = await TWebApi.TWebUtil.RequestJson<RequestRetrieveFile7>(Request);
 				String FilePath = TFileManager.StorageFilePath(Connection, Req.SaveFolder, Req.Database, Req.ImageTable, Req.ImageId, Req.FileName);
 				return Ok(Jil.JSON.Serialize(FilePath, Options.ISO8601));
 			}
@@ -105,7 +106,7 @@ namespace AmsServer.Controllers
 		{
 			try
 			{
-				RequestRetrieveFile Req = await TWebApi.TWebUtil.RequestJson<RequestRetrieveFile>(Request);
+				RequestRetrieveFile7 Req = await TWebApi.TWebUtil.RequestJson<RequestRetrieveFile7>(Request);
 				String FilePath = TFileManager.StorageFilePath(Connection, Req.SaveFolder, Req.Database, Req.ImageTable, Req.ImageId, Req.FileName);
 				if (FilePath.Length == 0)
 				{
@@ -136,11 +137,11 @@ namespace AmsServer.Controllers
 				return GetStdResp(e);
 			}
 		}
-		public async Task<IHttpActionResult> MarkValue()
+		public async Task<IHttpActionResult> MarkValue7()
 		{
 			try
 			{
-				RequestMarkValue Req = await TWebApi.TWebUtil.RequestJson<RequestMarkValue>(Request);
+				RequestMarkValue7 Req = await TWebApi.TWebUtil.RequestJson<RequestMarkValue7>(Request);
 
 				MySqlParameter[] Params = new MySqlParameter[] {
 					MySqlHelper.CreateParameter("Id", MySqlDbType.Int32, 0),
@@ -166,7 +167,7 @@ namespace AmsServer.Controllers
 		{
 			try
 			{
-				RequestMarkTime Req = await TWebApi.TWebUtil.RequestJson<RequestMarkTime>(Request);
+				RequestMarkTime7 Req = await TWebApi.TWebUtil.RequestJson<RequestMarkTime7>(Request);
 				int tm = (int)ClientAppUtil.DateTimeToUnixTime(ServerAppUtil.LocalDateTimeNow());
 				MySqlParameter[] Params = new MySqlParameter[] {
 					MySqlHelper.CreateParameter("Id", MySqlDbType.Int32, 0),
@@ -176,7 +177,7 @@ namespace AmsServer.Controllers
 				string Sql = StringUtil.Concat(
 					"Update `", QuoteName(Req.TableName), "` Set `", QuoteName(Req.Field), "` = @Value, `",
 					QuoteName(Req.UserField), "` = @User Where Id = @Id");
-				foreach (IdCheckedRec Rec in Req.Items)
+				foreach (IdCheckedRec7 Rec in Req.Items)
 				{
 					Params[0].Value = Rec.Id;
 					Params[1].Value = (Rec.Checked == 1 ? tm : 0);
@@ -189,11 +190,11 @@ namespace AmsServer.Controllers
 				return GetStdResp(e);
 			}
 		}
-		public async Task<IHttpActionResult> CountSubAccts()
+		public async Task<IHttpActionResult> CountSubAccts7()
 		{
 			try
 			{
-				RequestCountSubAccts Req = await TWebApi.TWebUtil.RequestJson<RequestCountSubAccts>(Request);
+				RequestCountSubAccts7 Req = await TWebApi.TWebUtil.RequestJson<RequestCountSubAccts7>(Request);
 				if (Req.Parent == 0)
 				{
 					return Ok(Jil.JSON.Serialize(0, Options.ISO8601));
@@ -211,11 +212,11 @@ namespace AmsServer.Controllers
 				return GetStdResp(e);
 			}
 		}
-		public async Task<IHttpActionResult> SaveSignatories()
+		public async Task<IHttpActionResult> SaveSignatories7()
 		{
 			try
 			{
-				RequestSaveSignatories Req = await TWebApi.TWebUtil.RequestJson<RequestSaveSignatories>(Request);
+				RequestSaveSignatories7 Req = await TWebApi.TWebUtil.RequestJson<RequestSaveSignatories7>(Request);
 				MySqlParameter ParamUserId = MySqlHelper.CreateParameter("UserId", MySqlDbType.String, Req.UserId);
 				MySqlParameter ParamUserType = MySqlHelper.CreateParameter("UserType", MySqlDbType.String, Req.UserType);
 				MySqlParameter ParamActForm = MySqlHelper.CreateParameter("ActForm", MySqlDbType.String, Req.ActForm);
@@ -245,12 +246,12 @@ namespace AmsServer.Controllers
 				return GetStdResp(e);
 			}
 		}
-		public async Task<IHttpActionResult> GetSignatories()
+		public async Task<IHttpActionResult> GetSignatories7()
 		{
 			try
 			{
-				List<NoNamePosition> Outp = new List<NoNamePosition>();
-				RequestGetSignatories Req = await TWebApi.TWebUtil.RequestJson<RequestGetSignatories>(Request);
+				List<NoNamePosition7> Outp = new List<NoNamePosition7>();
+				RequestGetSignatories7 Req = await TWebApi.TWebUtil.RequestJson<RequestGetSignatories7>(Request);
 				MySqlParameter ParamUserId = MySqlHelper.CreateParameter("UserId", MySqlDbType.String, Req.UserId);
 				MySqlParameter ParamUserType = MySqlHelper.CreateParameter("UserType", MySqlDbType.String, Req.UserType);
 				MySqlParameter ParamActForm = MySqlHelper.CreateParameter("ActForm", MySqlDbType.String, Req.ActForm);
@@ -259,7 +260,7 @@ namespace AmsServer.Controllers
 				MySqlDataReader MyReader = MySqlHelper.ExecuteReader((MySqlConnection)Conn, sSql, ParamUserId, ParamUserType, ParamActForm);
 				while (MyReader.Read())
 				{
-					Outp.Add(new NoNamePosition { No = Convert.ToUInt32(MyReader["No"]), Name1 = MyReader["Name1"].ToString(), Name2 = MyReader["Name2"].ToString(), Position = MyReader["Position"].ToString() });
+					Outp.Add(new NoNamePosition7 { No = Convert.ToUInt32(MyReader["No"]), Name1 = MyReader["Name1"].ToString(), Name2 = MyReader["Name2"].ToString(), Position = MyReader["Position"].ToString() });
 				}
 				MyReader.Close();
 				return Ok(Jil.JSON.Serialize(Outp, Options.ISO8601));

@@ -28,7 +28,7 @@ namespace AmsServer.Controllers
             public ushort Width;
         }
 
-        public async Task<IHttpActionResult> GetSignatories()
+        public async Task<IHttpActionResult> GetSignatories8()
         {
             try
             {

@@ -1,7 +1,9 @@
-// Stand-in for the image and membership parts of the maker's TWebApi library (not to be had).
-// Declared for A.EJ's image handlers; their behaviour comes with the jobs that call them (ProcTable.UploadFuncs).
-using System;
+// Stand-in for the image and membership parts of the maker's TWebApi library (not to be had), which A.EJ's image
+// handlers (ProcTable.UploadFuncs) call with an uploaded file.
 using System.Collections.Specialized;
+using System.IO;
+using MySql.Data.MySqlClient;
+using TFileUtil;
 using TLibs;
 
 namespace TWebApi
@@ -15,17 +17,32 @@ namespace TWebApi
                 public uint ImageId;
             }
 
-            public static Request GetRequest(TConnection connection, string source, NameValueCollection query) =>
-                throw new NotImplementedException("WImage.GetRequest");
+            /// <summary>
+            /// Takes in an uploaded image: a new row of the form's ImageTable (its FileName) gives the id, and the file
+            /// moves to that id's place in the storage (form fields SaveFolder and Database).
+            /// </summary>
+            public static Request GetRequest(TConnection connection, string source, NameValueCollection query)
+            {
+                connection.ExecSql("INSERT INTO " + query["ImageTable"] + " (FileName) VALUES (@FileName)", out long id, out _,
+                    new MySqlParameter("@FileName", query["FileName"]));
+                string path = TFileManager.FilePath(query["SaveFolder"], query["Database"], query["ImageTable"], (uint)id, query["FileName"]);
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.Move(source, path);
+                return new Request { ImageId = (uint)id };
+            }
 
-            public static string GetImage(ref uint imageId) => throw new NotImplementedException("WImage.GetImage");
+            public static string GetImage(ref uint imageId) => imageId.ToString();
 
-            public static string Decrypt(string source) => throw new NotImplementedException("WImage.Decrypt");
+            /// <summary>The text that an uploaded source file holds in base64.</summary>
+            public static string Decrypt(string source) => File.ReadAllText(source).FromBase64();
         }
 
         public static class WMembership
         {
-            public static int ChkSession(string session) => throw new NotImplementedException("WMembership.ChkSession");
+            /// <summary>The id of the active user that a session names, or LogicalBase.FailLogon.</summary>
+            public static int ChkSession(string session) =>
+                (int?)(uint?)new TConnection().ExecScalar("SELECT mssId FROM mssuser WHERE mssUser=@User AND mssActive='Y'",
+                    new MySqlParameter("@User", session)) ?? LogicalBase.FailLogon;
         }
     }
 }

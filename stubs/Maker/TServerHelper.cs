@@ -1,0 +1,29 @@
+// Stand-in for the maker's TServerHelper library (not to be had): MySqlHelper over a TConnection.
+using System.Data;
+using MySql.Data.MySqlClient;
+using TLibs;
+
+namespace TServerHelper
+{
+    public static class MySqlHelper
+    {
+        public static MySqlParameter CreateParameter(string name, MySqlDbType type, object value) => DbUtil.CreateParam(name, type, value);
+
+        /// <summary>Runs a statement; true when it touched a row.</summary>
+        public static bool Execute(TConnection connection, string sql, params MySqlParameter[] pars)
+        {
+            connection.ExecSql(sql, out _, out int rows, pars);
+            return rows > 0;
+        }
+
+        public static object ExecuteScalar(TConnection connection, string sql, params MySqlParameter[] pars) => connection.ExecScalar(sql, pars);
+
+        /// <summary>A reader that closes the connection when it closes.</summary>
+        public static MySqlDataReader ExecuteReader(MySqlConnection connection, string sql, params MySqlParameter[] pars)
+        {
+            var command = new MySqlCommand(sql, connection);
+            command.Parameters.AddRange(pars);
+            return command.ExecuteReader(CommandBehavior.CloseConnection);
+        }
+    }
+}
