@@ -42,3 +42,16 @@ CREATE TABLE IF NOT EXISTS tbstaff_lock (
     prslen INT NOT NULL,
     keyid INT NOT NULL
 );
+
+-- issue 5: TableController.2.cs and .3.cs
+-- The operations log that TWebUtil.UploadOplog/Log/LogErrUpdate/GetParentLogInfo and TConnection.Log/WriteLogin keep
+CREATE TABLE IF NOT EXISTS oplog (
+    Id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    UserId VARCHAR(20) NOT NULL DEFAULT '',
+    UserType TINYINT UNSIGNED NOT NULL DEFAULT 0,
+    ActForm VARCHAR(50) NOT NULL DEFAULT '',
+    ActType TINYINT UNSIGNED NOT NULL DEFAULT 0,
+    Info TEXT,
+    Result TEXT,
+    LogTime DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
+);
