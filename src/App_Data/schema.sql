@@ -55,3 +55,13 @@ CREATE TABLE IF NOT EXISTS oplog (
     Result TEXT,
     LogTime DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
 );
+
+-- issue 6: TableController.4.cs and .5.cs
+-- The last transaction number per type and station (ApplyTranNoAsync)
+CREATE TABLE IF NOT EXISTS TranIdMan (
+    TranType SMALLINT NOT NULL,
+    StationId INT UNSIGNED NOT NULL DEFAULT 0,
+    TranNo INT UNSIGNED NOT NULL DEFAULT 0,
+    User VARCHAR(50) NOT NULL DEFAULT '',
+    PRIMARY KEY (TranType, StationId)
+);
