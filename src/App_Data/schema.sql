@@ -65,3 +65,37 @@ CREATE TABLE IF NOT EXISTS TranIdMan (
     User VARCHAR(50) NOT NULL DEFAULT '',
     PRIMARY KEY (TranType, StationId)
 );
+
+-- issue 7: TableController.6.cs, .7.cs and .8.cs
+-- The signatories of a user's form (SaveSignatories7/GetSignatories7), and the lines that GetSignatories8 prints
+CREATE TABLE IF NOT EXISTS signatories (
+    UserId INT UNSIGNED NOT NULL,
+    UserType TINYINT UNSIGNED NOT NULL,
+    ActForm TINYINT UNSIGNED NOT NULL,
+    No TINYINT UNSIGNED NOT NULL,
+    Name1 VARCHAR(100) NOT NULL DEFAULT '',
+    Name2 VARCHAR(100) NOT NULL DEFAULT '',
+    Position VARCHAR(100) NOT NULL DEFAULT '',
+    ReviewOrAudit INT NOT NULL DEFAULT 0,
+    PRIMARY KEY (UserId, UserType, ActForm, No)
+);
+CREATE OR REPLACE VIEW no_name_position_view AS
+    SELECT No, TRIM(CONCAT(Name1, ' ', Name2)) AS Name, Position,
+        IF(ReviewOrAudit = 0, 'Reviewed by', 'Audited by') AS Heading,
+        CAST(GREATEST(CHAR_LENGTH(TRIM(CONCAT(Name1, ' ', Name2))), CHAR_LENGTH(Position)) AS UNSIGNED) AS Width,
+        UserId AS user_id, UserType AS user_type, ActForm AS act_form
+    FROM signatories ORDER BY No;
+DROP PROCEDURE IF EXISTS Sp_Business_SignatoryDel;
+DROP PROCEDURE IF EXISTS Sp_Business_SignatoryUpd;
+DELIMITER //
+CREATE PROCEDURE Sp_Business_SignatoryDel(IN pUserId INT UNSIGNED, IN pUserType TINYINT UNSIGNED, IN pActForm TINYINT UNSIGNED)
+BEGIN
+    DELETE FROM signatories WHERE UserId = pUserId AND UserType = pUserType AND ActForm = pActForm;
+END //
+CREATE PROCEDURE Sp_Business_SignatoryUpd(IN pUserId INT UNSIGNED, IN pUserType TINYINT UNSIGNED, IN pActForm TINYINT UNSIGNED,
+    IN pNo TINYINT UNSIGNED, IN pName1 VARCHAR(100), IN pName2 VARCHAR(100), IN pPosition VARCHAR(100), IN pReviewOrAudit INT)
+BEGIN
+    REPLACE INTO signatories (UserId, UserType, ActForm, No, Name1, Name2, Position, ReviewOrAudit)
+        VALUES (pUserId, pUserType, pActForm, pNo, pName1, pName2, pPosition, pReviewOrAudit);
+END //
+DELIMITER ;

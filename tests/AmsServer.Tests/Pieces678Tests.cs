@@ -1,0 +1,195 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using Xunit;
+
+namespace AmsServer.Tests
+{
+    public class Pieces678Tests
+    {
+        const string Png = "iVBORw0KGgoAAAANSUhEUgAAAAMAAAACCAIAAAASFvFNAAAAEElEQVR4nGP4z8AAQQxwFgBB0gX7h/C5SAAAAABJRU5ErkJggg==";
+        const string Image = "\"SaveFolder\":\"t7\",\"Database\":\"AMS\",\"ImageTable\":\"t7_img\",\"FileName\":\"a.png\",\"ImageId\":";
+        static readonly HttpClient http = new HttpClient { BaseAddress = new Uri(Environment.GetEnvironmentVariable("AMS_URL") ?? "http://127.0.0.1:8080/") };
+
+        static void Items()
+        {
+            Pieces.Table("t7_item", "Code VARCHAR(20), Name VARCHAR(50)");
+            Site.Sql("INSERT INTO t7_item (Code, Name) VALUES ('A0007', 'Apple')");
+        }
+
+        /// <summary>Uploads the PNG through UploadFile6 (proc 0, A.EJ.ag's image taker) under log row logCode.</summary>
+        static string Upload(object logCode)
+        {
+            Site.Sql("CREATE TABLE IF NOT EXISTS t7_img (Id INT UNSIGNED AUTO_INCREMENT PRIMARY KEY, FileName VARCHAR(100))");
+            var form = new MultipartFormDataContent();
+            foreach (var (name, value) in new[] { ("LogCode", logCode.ToString()), ("ProcCode", "0"), ("ImageTable", "t7_img"), ("SaveFolder", "t7"), ("Database", "AMS"), ("FileName", "a.png") })
+                form.Add(new StringContent(value), name);
+            form.Add(new ByteArrayContent(Convert.FromBase64String(Png)), "file", "a.png");
+            return http.PostAsync("api/table/UploadFile6", form).Result.Content.ReadAsStringAsync().Result;
+        }
+
+        static object NewLog(string info) => Site.Sql("INSERT INTO oplog (Info) VALUES (@i); SELECT LAST_INSERT_ID()", ("i", info));
+
+        static string Uploaded()
+        {
+            var log = NewLog("t7");
+            Upload(log);
+            return Site.Sql("SELECT Result FROM oplog WHERE Id=@i", ("i", log)).ToString();
+        }
+
+        [Fact]
+        public void FieldFromIdAnswersTheFieldOrEmpty()
+        {
+            Items();
+            Assert.Equal("\"Apple\"", Pieces.Api("FieldFromId6", "{\"TableName\":\"t7_item\",\"Field\":\"Name\",\"Id\":1}"));
+            Assert.Equal("\"\"", Pieces.Api("FieldFromId6", "{\"TableName\":\"t7_item\",\"Field\":\"Name\",\"Id\":9}"));
+        }
+
+        [Fact]
+        public void FieldsFromIdAnswersTheFieldsOrNone()
+        {
+            Items();
+            Assert.Equal("[\"A0007\",\"Apple\"]", Pieces.Api("FieldsFromId6", "{\"TableName\":\"t7_item\",\"Fields\":\"Code,Name\",\"Id\":1}"));
+            Assert.Equal("[]", Pieces.Api("FieldsFromId6", "{\"TableName\":\"t7_item\",\"Fields\":\"Code,Name\",\"Id\":9}"));
+        }
+
+        [Fact]
+        public void IdCheckExistAnswersOneOrZero()
+        {
+            Items();
+            Assert.Equal("1", Pieces.Api("IdCheckExist", "{\"Table\":\"t7_item\",\"Cond\":\"Name='Apple'\"}"));
+            Assert.Equal("0", Pieces.Api("IdCheckExist", "{\"Table\":\"t7_item\",\"Cond\":\"Name='Pear'\"}"));
+        }
+
+        [Fact]
+        public void IdFromNameAnswersTheIdOrANewRowsWithOrWithoutCode()
+        {
+            Items();
+            string Id(string name, bool autoCode = false) => Pieces.Api("IdFromName", $"{{\"TableName\":\"t7_item\",\"Name\":\"{name}\",\"AutoCode\":{autoCode.ToString().ToLower()}}}");
+            Assert.Equal("\"1\"", Id("Apple"));
+            Assert.Equal("\"2\"", Id("avocado", true));
+            Assert.Equal("\"3\"", Id("Banana"));
+            Assert.Equal("A0008,", Site.Sql("SELECT CONCAT(Code, ',', IFNULL((SELECT Code FROM t7_item WHERE Id=3), '')) FROM t7_item WHERE Id=2"));
+        }
+
+        [Fact]
+        public void NonQueryFillsRunsEachStatementLogsAndRunsExecAfter()
+        {
+            Site.Sql("DROP TABLE IF EXISTS t7_nq");
+            Assert.Equal("\"[0,0]\"", Pieces.Api("NonQuery6", "{\"Sql\":\"create table t7_nq (Id int auto_increment primary key, d datetime, v text) (TType)\"}"));
+            string pars = string.Join(",", Enumerable.Range(0, 11).Select(i => Pieces.Par("@p" + i, i == 0 ? "0|1|2|3|4|5|6|7|8|9|10|11|12" : "")));
+            Assert.Equal("\"[2,1]\"", Pieces.Api("NonQuery6", "{\"Sql\":\"insert into t7_nq (d, v) values (^NOW^, @p0);insert into t7_nq (d, v) values (^NOW^, @p0)\"," +
+                $"\"Multiple\":1,\"ExecAfter\":1,\"Pars\":[{pars}],\"UserId\":71,\"UserType\":1,\"ActForm\":\"F7\",\"ActInfo\":\" t7\"}}"));
+            Assert.Equal(2L, Site.Sql("SELECT COUNT(*) FROM t7_nq WHERE d > NOW() - INTERVAL 1 MINUTE AND v LIKE '0|%'"));
+            Assert.Equal("보고번호 2 t7", Site.Sql("SELECT Info FROM oplog WHERE UserId='71' AND ActForm='F7' ORDER BY Id DESC LIMIT 1"));
+        }
+
+        [Fact]
+        public void UploadFileStoresTheFileAndWritesItsResultInTheLogRow()
+        {
+            var log = NewLog("t7");
+            Assert.Equal("null", Upload(log));
+            var id = Site.Sql("SELECT Result FROM oplog WHERE Id=@i", ("i", log)).ToString();
+            Assert.Equal("a.png", Site.Sql("SELECT FileName FROM t7_img WHERE Id=" + id));
+        }
+
+        [Fact]
+        public void UploadFilePreAnswersTheLogRowsInfo()
+        {
+            var log = NewLog("t7 pre");
+            Assert.Equal("\"\\\"t7 pre\\\"\"", Pieces.Api("UploadFilePre", log.ToString()));
+            Assert.Equal("\"\\\"\\\"\"", Pieces.Api("UploadFilePre", "0"));
+        }
+
+        [Fact]
+        public void RetrieveFileWithFolderDatabaseIdAndTableAnswersTheFile()
+        {
+            string id = Uploaded();
+            Assert.Equal(Png, Convert.ToBase64String(http.PostAsync($"api/table/RetrieveFile?_1=t7&_2=AMS&_3=-&_4={id}&_5=t7_img",
+                new StringContent("{\"FileName\":\"b.png\"}")).Result.Content.ReadAsByteArrayAsync().Result));
+            Assert.StartsWith("404", Site.Post("api/table/RetrieveFile?_1=t7&_2=AMS&_3=-&_4=0&_5=t7_img", "{\"FileName\":\"b.png\"}"));
+        }
+
+        [Fact]
+        public void RetrieveFileAnswersThePathOfTheStoredFile()
+        {
+            string id = Uploaded();
+            Assert.EndsWith($"/App_Data/Files/t7/AMS/t7_img/{id}.png\\\"\"", Pieces.Api("RetrieveFile", $"{{{Image}{id}}}"));
+            Assert.Equal("\"\\\"\\\"\"", Pieces.Api("RetrieveFile", $"{{{Image}0}}"));
+        }
+
+        [Fact]
+        public void GetFileAnswersWidthHeightAndBase64()
+        {
+            string id = Uploaded();
+            Assert.Equal($"[\"3\",\"2\",\"{Png}\"]", Pieces.Api("GetFile", $"{{{Image}{id}}}", HttpMethod.Get));
+            Assert.Equal("null", Pieces.Api("GetFile", $"{{{Image}0}}", HttpMethod.Get));
+        }
+
+        static void Accounts()
+        {
+            Pieces.Table("t7_acct", "ParentAcct INT, mark INT, tm INT, usr VARCHAR(20)");
+            Site.Sql("INSERT INTO t7_acct (ParentAcct) VALUES (0), (1), (1), (2)");
+        }
+
+        [Fact]
+        public void MarkValueSetsTheValueAndUserOfEachId()
+        {
+            Accounts();
+            Assert.Equal("null", Pieces.Api("MarkValue7", "{\"TableName\":\"t7_acct\",\"Field\":\"mark\",\"Value\":4,\"UserField\":\"usr\",\"User\":\"bob\",\"IdArr\":[1,3]}"));
+            Assert.Equal("1:4bob,3:4bob", Site.Sql("SELECT GROUP_CONCAT(Id, ':', mark, usr ORDER BY Id) FROM t7_acct WHERE mark IS NOT NULL"));
+        }
+
+        [Fact]
+        public void MarkTimesSetsTheTimeOfCheckedItemsAndZeroOfOthers()
+        {
+            Accounts();
+            Assert.Equal("\"\\\"2 Rows Updated\\\"\"", Pieces.Api("MarkTimes",
+                "{\"TableName\":\"t7_acct\",\"Field\":\"tm\",\"UserField\":\"usr\",\"User\":\"ann\",\"Items\":[{\"Id\":2,\"Checked\":1},{\"Id\":4,\"Checked\":0}]}"));
+            Assert.Equal("2ann,4ann", Site.Sql("SELECT GROUP_CONCAT(Id, usr ORDER BY Id) FROM t7_acct WHERE (Id=2 AND ABS(tm - TIMESTAMPDIFF(SECOND, '1970-01-01', NOW())) < 5) OR (Id=4 AND tm=0)"));
+        }
+
+        [Fact]
+        public void CountSubAcctsCountsTheChildrenOfAParent()
+        {
+            Accounts();
+            Assert.Equal("\"2\"", Pieces.Api("CountSubAccts7", "{\"TableName\":\"t7_acct\",\"Parent\":1}"));
+            Assert.Equal("\"0\"", Pieces.Api("CountSubAccts7", "{\"TableName\":\"t7_acct\",\"Parent\":0}"));
+        }
+
+        static void Save(int user) => Assert.Equal("null", Pieces.Api("SaveSignatories7",
+            $"{{\"UserId\":\"{user}\",\"UserType\":\"1\",\"ActForm\":\"2\",\"Data\":[[\"\",\"Ann\",\"Lee\",\"Clerk\",\"0\"],[\"\",\"Bob\",\"\",\"Manager\",\"1\"]]}}"));
+
+        [Fact]
+        public void SaveSignatoriesReplacesTheFormsSignatories()
+        {
+            Site.Sql("INSERT IGNORE INTO signatories (UserId, UserType, ActForm, No) VALUES (72, 1, 2, 5)");
+            Save(72);
+            Assert.Equal("0AnnLeeClerk0,1BobManager1", Site.Sql("SELECT GROUP_CONCAT(No, Name1, Name2, Position, ReviewOrAudit ORDER BY No) FROM signatories WHERE UserId=72"));
+        }
+
+        [Fact]
+        public void GetSignatoriesAnswersTheFormsSignatories()
+        {
+            Save(73);
+            Assert.Equal("\"[{\\\"No\\\":0,\\\"Name1\\\":\\\"Ann\\\",\\\"Name2\\\":\\\"Lee\\\",\\\"Position\\\":\\\"Clerk\\\"},{\\\"No\\\":1,\\\"Name1\\\":\\\"Bob\\\",\\\"Name2\\\":\\\"\\\",\\\"Position\\\":\\\"Manager\\\"}]\"",
+                Pieces.Api("GetSignatories7", "{\"UserId\":\"73\",\"UserType\":\"1\",\"ActForm\":\"2\"}", HttpMethod.Get));
+        }
+
+        [Fact]
+        public void GetSignatories8AnswersTheirPrintedLines()
+        {
+            Save(74);
+            Assert.Equal("\"[{\\\"No\\\":0,\\\"Name\\\":\\\"Ann Lee\\\",\\\"Position\\\":\\\"Clerk\\\",\\\"Heading\\\":\\\"Reviewed by\\\",\\\"Width\\\":7}," +
+                "{\\\"No\\\":1,\\\"Name\\\":\\\"Bob\\\",\\\"Position\\\":\\\"Manager\\\",\\\"Heading\\\":\\\"Audited by\\\",\\\"Width\\\":7}]\"",
+                Pieces.Api("GetSignatories8", "{\"UserId\":74,\"UserType\":1,\"ActForm\":2}", HttpMethod.Get));
+        }
+
+        [Fact]
+        public void GetCodeAnswersTheFirstFreeCodeOfThePrefix()
+        {
+            Items();
+            Assert.Equal("\"\\\"B0001\\\"\"", Pieces.Api("GetCode", "{\"TableName\":\"t7_item\",\"Prefix\":\"B\",\"Digits\":4,\"Cond\":\"Code='Q'\"}", HttpMethod.Get));
+        }
+    }
+}
