@@ -19,6 +19,8 @@ mysql < "$root/src/App_Data/schema.sql"
 "$root/scripts/stop.sh" >/dev/null 2>&1 || true
 sed -e "s#@RUN@#$run#g" -e "s#@PORT@#$port#g" -e "s#@FCGI@#$fcgi#g" -e "s#@SRC@#$root/src#g" \
     "$root/scripts/nginx.conf" > "$run/nginx.conf"
+# The site runs in its own folder: uploads go to src/upload/temp (the current folder) and src/upload/file.
+cd "$root/src"
 MONO_IOMAP=all nohup fastcgi-mono-server4 /applications=/:"$root/src" /socket=tcp:127.0.0.1:$fcgi \
     > "$run/fastcgi.log" 2>&1 &
 echo $! > "$run/fastcgi.pid"

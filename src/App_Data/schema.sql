@@ -42,3 +42,76 @@ CREATE TABLE IF NOT EXISTS tbstaff_lock (
     prslen INT NOT NULL,
     keyid INT NOT NULL
 );
+
+-- issue 4: the routes of TableController.cs
+-- Settings by section and name (TAppRegistry; the name '' is a section's default value).
+CREATE TABLE IF NOT EXISTS appregistry (
+    section VARCHAR(50) NOT NULL,
+    name VARCHAR(50) NOT NULL,
+    value TEXT,
+    PRIMARY KEY (section, name)
+);
+-- Logins and log-outs (company), TableReference "log".
+CREATE TABLE IF NOT EXISTS tbl_log (
+    id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    wn VARCHAR(50),
+    wsdate INT,
+    wstime VARCHAR(12),
+    wsqlfile VARCHAR(100),
+    wremarks TEXT,
+    wcompany VARCHAR(50),
+    wproduct VARCHAR(50)
+);
+-- Transaction numbers (newtranno, tranexist): the row with date 0 holds the counters.
+CREATE TABLE IF NOT EXISTS params (
+    id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    date INT NOT NULL DEFAULT 0,
+    wncanceled TINYINT NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS dbref (
+    wn VARCHAR(50),
+    updatelog TEXT,
+    updatelog2 TEXT,
+    updatetime VARCHAR(12),
+    updatedate INT
+);
+CREATE TABLE IF NOT EXISTS sys_params (
+    id INT NOT NULL PRIMARY KEY,
+    mn_admin BIGINT
+);
+-- TableReference "subac" and "signatories"; a, b, c are the checker, approver and preparer.
+CREATE TABLE IF NOT EXISTS tbl_subac (
+    id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    wn BIGINT,
+    signdate INT
+);
+CREATE TABLE IF NOT EXISTS tbl_signatories (
+    signid INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    wn INT,
+    signtyp VARCHAR(30),
+    wname VARCHAR(100),
+    signdoc VARCHAR(100),
+    signrole VARCHAR(50),
+    signdate INT,
+    a INT NOT NULL DEFAULT 0,
+    b INT NOT NULL DEFAULT 0,
+    c INT NOT NULL DEFAULT 0
+);
+-- Entry codes (newcode): ids 0 to 8 per code, kept as text (a found code's id becomes "[branch]branch").
+CREATE TABLE IF NOT EXISTS is_code (
+    id VARCHAR(30) NOT NULL DEFAULT '0',
+    wcode VARCHAR(30),
+    wdesc VARCHAR(100),
+    pp0 VARCHAR(20),
+    pp2 DATE,
+    pp3 VARCHAR(100),
+    pp4 INT NOT NULL DEFAULT 0,
+    tranlink INT NOT NULL DEFAULT 0
+);
+-- The progress of uploads (uploadfile), by table and user id.
+CREATE TABLE IF NOT EXISTS upload_progress (
+    tablename VARCHAR(64) NOT NULL,
+    userid VARCHAR(20) NOT NULL,
+    progress TEXT,
+    PRIMARY KEY (tablename, userid)
+);

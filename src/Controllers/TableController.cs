@@ -27,7 +27,7 @@ namespace AmsServer.Controllers {
             public string TableName, Code, OtherFields, Cond; public byte[] Sql; public RequestParam[] Pars;
         }
 
-        public class RequestSearchNext {
+        public partial class RequestSearchNext {
             public string TableName, Code, OtherFields, Cond, Operator;
             public byte[] Sql; public RequestParam[] Pars;
         }
@@ -485,7 +485,7 @@ namespace AmsServer.Controllers {
                     (myConn.SqlParam("update params set " + year2 + "=null where date= 0"));
 
                 string result = myConn.FieldsFromId(year2 + " ^ " + year, "where date = 0");
-                string[] flds = result.Split(Ascii.RS);
+                string[] flds = result.Split(Ascii.US);
                 myConn.Close();
                 return Ok(flds[1] + int.Parse(flds[0]).ToString("000000"));
             }
@@ -532,7 +532,7 @@ namespace AmsServer.Controllers {
                         ds = myConn.QuerySql(myConn.SqlParam
                             ("analyze no write " + requestparam.Sql, requestparam.Pars));
 
-                        counts[myConn.Count] = timeBegin.ToString(Ascii.US);  
+                        counts[myConn.Count] = timeBegin.ToString() + Ascii.US;  
                         return Ok("ok");
                     }
                     ds = myConn.QuerySql(requestparam.Sql.FromBase64String(), requestparam.Memtable, requestparam.Pars);
