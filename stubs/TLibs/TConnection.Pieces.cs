@@ -10,7 +10,7 @@ namespace TLibs
 {
     public partial class TConnection
     {
-        static readonly TConnection link = new TConnection();
+        static readonly TConnection shared = new TConnection();
 
         public static MySqlParameter Par(string name, MySqlDbType type, object value) => DbUtil.CreateParam(name, type, value);
 
@@ -22,9 +22,9 @@ namespace TLibs
             TWebUtil.SetInsertUpdatePars(pairs.Skip(start).ToArray(), '1', count, first, ref pars, ref updates);
         }
 
-        public static MySqlDataReader SqlReader(string sql, params MySqlParameter[] pars) => link.ExecuteReader(sql, pars);
+        public static MySqlDataReader SqlReader(string sql, params MySqlParameter[] pars) => shared.ExecuteReader(sql, pars);
 
-        public static object SqlScalar(string sql, params MySqlParameter[] pars) => link.ExecScalar(sql, pars);
+        public static object SqlScalar(string sql, params MySqlParameter[] pars) => shared.ExecScalar(sql, pars);
 
         public static explicit operator MySqlConnection(TConnection connection) => connection.Open();
 
