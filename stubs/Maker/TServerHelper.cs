@@ -10,11 +10,8 @@ namespace TServerHelper
         public static MySqlParameter CreateParameter(string name, MySqlDbType type, object value) => DbUtil.CreateParam(name, type, value);
 
         /// <summary>Runs a statement; true when it touched a row.</summary>
-        public static bool Execute(TConnection connection, string sql, params MySqlParameter[] pars)
-        {
-            connection.ExecSql(sql, out _, out int rows, pars);
-            return rows > 0;
-        }
+        public static bool Execute(TConnection connection, string sql, params MySqlParameter[] pars) =>
+            connection.NonQuery(sql, out _, out _, pars);
 
         public static object ExecuteScalar(TConnection connection, string sql, params MySqlParameter[] pars) => connection.ExecScalar(sql, pars);
 

@@ -33,11 +33,8 @@ namespace TLibs
         public object ExecuteSclarMySqlPar(string sql, params MySqlParameter[] pars) => ExecScalar(sql, pars);
 
         /// <summary>Runs a statement; true when it touched a row.</summary>
-        public bool ExecuteNonQuery(string sql, ref long lastId, ref int rows, params MySqlParameter[] pars)
-        {
-            ExecSql(sql, out lastId, out rows, pars);
-            return rows > 0;
-        }
+        public bool ExecuteNonQuery(string sql, ref long lastId, ref int rows, params MySqlParameter[] pars) =>
+            NonQuery(sql, out lastId, out rows, pars);
 
         public void CloseReader(MySqlDataReader reader) => reader.Close();
 
