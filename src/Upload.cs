@@ -104,10 +104,7 @@ namespace AmsServer
         }
     }
 
-    /// <summary>
-    /// The stored upload (the latest file of its length in ~/upload/file, the folder that UploadFile names;
-    /// Mono maps no path outside a request, so there it is the root folder) and the answer about it.
-    /// </summary>
+    /// <summary>The stored upload (the latest file of its length in ~/upload/file, where UploadFile stores it) and the answer about it.</summary>
     public class UploadResult
     {
         public string UpdatedFilePath;
@@ -117,7 +114,7 @@ namespace AmsServer
         public static UploadResult Load(DataSchema schema, long length) => new UploadResult
         {
             Schema = schema, Size = length,
-            UpdatedFilePath = new DirectoryInfo(HostingEnvironment.MapPath("~/upload/file") + "/").GetFiles()
+            UpdatedFilePath = new DirectoryInfo(Path.Combine(HostingEnvironment.ApplicationPhysicalPath, "upload/file")).GetFiles()
                 .Where(f => f.Length == length).OrderByDescending(f => f.LastWriteTime).First().FullName
         };
 

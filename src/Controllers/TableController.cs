@@ -791,6 +791,7 @@ namespace AmsServer.Controllers {
                 }
                 var provider = new MultipartFormDataStreamProvider
                     (Directory.GetCurrentDirectory() + "/upload/temp"); NameValueCollection nvc;
+                string folder = HostingEnvironment.MapPath("~/upload/file");
                 IHttpActionResult uploaded = await Request.Content.ReadAsMultipartAsync(provider).ContinueWith(task => {
                     if (task.IsFaulted || task.IsCanceled)
                         throw task.Exception;
@@ -798,14 +799,14 @@ namespace AmsServer.Controllers {
                     return Request.Content.ReadAsStreamAsync().ContinueWith<IHttpActionResult>(readTask => {
                         if (readTask.IsFaulted || readTask.IsCanceled)
                             throw readTask.Exception;
-                        Stream input = readTask.Result;
+                        Stream input = new FileStream(provider.FileData[0].LocalFileName, FileMode.Open);
                         uint id = uint.Parse(nvc[0]);
                         string newFileName = nvc[1];
                         string table = nvc[2];
                         UploadProgress pr = CurrentProgress;
                         pr.FileName = newFileName; pr.ServerFound = Utils.Date();
                         using (Stream outputStream = new FileStream
-                            (HostingEnvironment.MapPath("~/upload/file") + @"/" + newFileName, FileMode.Create)) {
+                            (folder + @"/" + newFileName, FileMode.Create)) {
                             int i = 0, j = 0, k = 4096, ii = 0, kk = (int)input.Length, readLen = 0, sum = 0;
                             byte[] buffer = new byte[k]; string sql;
                             while ((readLen = input.Read(buffer, 0, k)) > 0) {
@@ -828,7 +829,7 @@ namespace AmsServer.Controllers {
                         DynamicSchema dicObjSchema = table.ToTableSchema();
                         DataSchema schema = DataSchema.Load(dicObjSchema, id);
                         Chart chart = Chart.Load(schema);
-                        FileInfo fInfo = new FileInfo(HostingEnvironment.MapPath("~/upload/file") + @"/" + newFileName);
+                        FileInfo fInfo = new FileInfo(folder + @"/" + newFileName);
                         UploadResult objResult = UploadResult.Load(chart.TableSchema, fInfo.Length);
 
                         DataSet objDataSet;

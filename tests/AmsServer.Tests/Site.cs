@@ -45,6 +45,19 @@ namespace AmsServer.Tests
 
         public static string Post(string path, string body = "", bool auth = false) => Send(HttpMethod.Post, path, body, auth);
 
+        /// <summary>Posts a multipart form: the fields in their order, then the file.</summary>
+        public static string PostForm(string path, byte[] file, string fileName, bool auth, params (string, string)[] fields)
+        {
+            var form = new MultipartFormDataContent();
+            foreach (var (name, value) in fields)
+                form.Add(new StringContent(value), name);
+            form.Add(new ByteArrayContent(file), "file", fileName);
+            var req = new HttpRequestMessage(HttpMethod.Post, path) { Content = form };
+            if (auth)
+                req.Headers.Authorization = new AuthenticationHeaderValue("Basic", B64(User + ":" + Password));
+            return http.SendAsync(req).Result.Content.ReadAsStringAsync().Result;
+        }
+
         public static string B64(string s) => Convert.ToBase64String(Encoding.UTF8.GetBytes(s));
     }
 }

@@ -152,45 +152,63 @@ namespace AmsServer.Tests
             Assert.Equal("1", Post("idname", new { OtherFields = "id", Condition = "from t4_items where wdesc = 'apple'" }, true));
         }
 
-        static string Upload(string table, string name)
+        static readonly string UploadFolder = Path.Combine(AppContext.BaseDirectory.Substring(0, AppContext.BaseDirectory.LastIndexOf("/tests/")), "src/upload/file");
+
+        static string Upload(string table, string name, string content) =>
+            Txt(Site.PostForm("uploadfile", System.Text.Encoding.UTF8.GetBytes(content), "data.txt", true, ("id", "1"), ("name", name), ("table", table)));
+
+        /// <summary>A new table for uploads with the given reading.</summary>
+        static void UploadTable(string table, string reading, string first = "c1")
         {
-            var form = new MultipartFormDataContent { { new StringContent("1"), "id" }, { new StringContent(name), "name" }, { new StringContent(table), "table" },
-                { new ByteArrayContent(new byte[] { 65, 9, 66, 10 }), "file", "data.txt" } };
-            var req = new HttpRequestMessage(HttpMethod.Post, "uploadfile") { Content = form };
-            req.Headers.Authorization = new AuthenticationHeaderValue("Basic", Site.B64(Site.User + ":" + Site.Password));
-            return Txt(http.SendAsync(req).Result.Content.ReadAsStringAsync().Result);
+            Site.Sql($"DROP TABLE IF EXISTS {table}; CREATE TABLE {table} ({first} VARCHAR(20), c2 VARCHAR(20), c3 VARCHAR(20), UNIQUE ({first}, c2))");
+            Set("Upload", table, reading);
+        }
+
+        static object Stored(string table) => Site.Sql("SELECT IFNULL(GROUP_CONCAT(r ORDER BY r SEPARATOR '|'), '') FROM " +
+            $"(SELECT CONCAT_WS(',', {(table == "up_film" ? "filename" : "c1")}, c2, c3) r FROM {table}) x");
+
+        [Theory]
+        [InlineData("", "a\tb\n", " ^ 0", "")]
+        [InlineData("BIO", "a\tb\nc\td\n", " ^ 2", "a,b|c,d")]
+        [InlineData("BIO_FILM", "a\tb\nc\td\n", " ^ 2", "1,a,b|1,c,d")]
+        [InlineData("CES", "a,b\r\nc,d\r\ne,f,g\r\n", " ^ 3", "a,b|c,d|e,f,g")]
+        [InlineData("FILM", "xyz", "", "up_film.txt,xyz")]
+        public void UploadFileStoresTheFileAndItsRows(string reading, string content, string rows, string stored)
+        {
+            string table = "up_" + (reading == "" ? "none" : reading.ToLower()), name = table + ".txt";
+            // A table with a filename column keeps files: its answer leaves the rows out.
+            UploadTable(table, reading, reading == "FILM" ? "filename" : "c1");
+            Assert.Equal($"{name} ^ {content.Length}{rows}", Upload(table, name, content));
+            Assert.Equal(content, File.ReadAllText(Path.Combine(UploadFolder, name)));
+            Assert.Equal(stored, Stored(table));
         }
 
         [Fact]
-        public void UploadFile()
+        public void UploadFileWithAScheduleReadingStoresTheTableOrTheMonth()
         {
             Assert.Equal("err ^ invalid post", Post("uploadfile", "{}", true));
-            Site.Sql("DELETE FROM t4_bio");
-            // This host hands UploadFile the request's stream already read, so the stored file is empty:
-            // the file readings find no lines, FILM stores the file's name, the schedules the table and the month.
+            UploadTable("up_order_schedule", "ORDER_SCHEDULE");
+            Site.Sql("INSERT INTO up_order_schedule VALUES ('b', 'y', NULL), ('a', 'x', NULL)");
+            Assert.Equal("up_order.txt ^ 1 ^ 2", Upload("up_order_schedule", "up_order.txt", "-"));
+            Assert.Equal("a,x|b,y", Stored("up_order_schedule"));
+            UploadTable("up_schedule", "SCHEDULE_CONSTRUCTION");
             int days = DateTime.DaysInMonth(DateTime.Now.Year, DateTime.Now.Month);
-            foreach (var (kind, rows) in new[] { ("", 0), ("BIO", 0), ("CES", 0), ("BIO_FILM", 0), ("FILM", 1), ("ORDER_SCHEDULE", 1), ("SCHEDULE_CONSTRUCTION", days) })
-            {
-                Set("Upload", "t4_bio", kind);
-                Assert.Equal("t4up.txt ^ 0 ^ " + rows, Upload("t4_bio", "t4up.txt"));
-            }
-            Assert.Equal(days + 1L, Site.Sql("SELECT COUNT(*) FROM t4_bio"));
-            Assert.Equal("", Site.Sql("SELECT c2 FROM t4_bio WHERE c1 = 't4up.txt'"));
+            Assert.Equal("up_schedule.txt ^ 1 ^ " + days, Upload("up_schedule", "up_schedule.txt", "-"));
+            Assert.Equal(DateTime.Now.ToString("yyyy-MM-01") + " 00:00:00", Site.Sql("SELECT MIN(c1) FROM up_schedule"));
+            Assert.Equal((long)days, Site.Sql("SELECT COUNT(*) FROM up_schedule"));
         }
 
         [Fact]
-        public void UploadResult()
+        public void UploadResultAnswersTheDoneUploadOrShelvesAnEmptyOne()
         {
-            Upload("t4_bio", "t4res.txt");
-            string folder = AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(folder, "src/upload/file")))
-                folder = Path.GetDirectoryName(folder);
-            File.WriteAllText(Path.Combine(folder, "src/upload/file/t4res.txt"), "part");
-            // Nothing was read, so the upload is to be redone: its file is shelved.
-            string[] answer = Post("uploadresult", new { }, true).Split('^');
-            Assert.StartsWith("t4res.txt.", answer[0]);
-            Assert.Equal(" 0 |  |  |  | 0", string.Join("|", answer, 1, 5));
-            File.Delete(Path.Combine(folder, "src/upload/file", answer[0].Trim()));
+            UploadTable("up_result", "BIO");
+            Upload("up_result", "up_result.txt", "a\tb\n");
+            Assert.Matches($@"^ \^ 4 \^  \^ {Today} \^ \d\d:\d\d:\d\d \^ 4$", Post("uploadresult?size=4", new { }, true));
+            // Nothing was read from an empty file: the upload is to be redone, its file shelved.
+            Upload("up_result", "up_empty.txt", "");
+            string redo = Post("uploadresult", new { }, true);
+            Assert.Matches(@"^up_empty\.txt\.\d{14} \^ 0 \^  \^  \^  \^ 0$", redo);
+            File.Delete(Path.Combine(UploadFolder, redo.Split(' ')[0]));
         }
 
         [Fact]
