@@ -7,13 +7,19 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Web;
 using Jil;
+using Newtonsoft.Json;
 using TLibs;
 
 namespace AmsServer
 {
     public static class TableExtensions
     {
-        public static async Task<T> BodyToJson<T>(this HttpContent content) => JSON.Deserialize<T>(await content.ReadAsStringAsync());
+        /// <summary>The JSON body as T; default(T) for a body that is not JSON.</summary>
+        public static async Task<T> BodyToJson<T>(this HttpContent content)
+        {
+            try { return JSON.Deserialize<T>(await content.ReadAsStringAsync()); }
+            catch (JsonReaderException) { return default(T); }
+        }
 
         public static string DB2s(this object value) => TConnection.Text(value);
 

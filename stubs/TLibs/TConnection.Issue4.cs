@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 using MySql.Data.MySqlClient;
 using TWebApi;
@@ -17,7 +18,8 @@ namespace TLibs
     public partial class TConnection
     {
         private MySqlConnection link;
-        private string lastTable = "";
+        /// <summary>The table that the request's last statement named, kept per request (its async flow).</summary>
+        private static readonly AsyncLocal<string> lastTable = new AsyncLocal<string>();
 
         /// <summary>Opens the held link (unpooled, so each link has its own server thread) unless open.</summary>
         public void Connect()
@@ -86,7 +88,7 @@ namespace TLibs
         {
             var m = Regex.Match(sql, @"\b(?:from|into|update|join)\s+`?(\w+)", RegexOptions.IgnoreCase);
             if (m.Success)
-                lastTable = m.Groups[1].Value;
+                lastTable.Value = m.Groups[1].Value;
             if (DynamicAppCache.DynamicLog)
                 lock (DynamicAppCache.DynamicLog2)
                 {
@@ -146,13 +148,13 @@ namespace TLibs
 
         /// <summary>
         /// The fields (" ^ " separated) of the rows that cond selects: from the table that cond names
-        /// ("from t where ..."), else from the table of the connection's last statement.
+        /// ("from t where ..."), else from the table of the request's last statement, params before any.
         /// </summary>
         public string FieldsFromId(string fields, string cond, params object[] pars)
         {
             cond = (cond ?? "").Trim();
             if (!Regex.IsMatch(cond, @"^from\b", RegexOptions.IgnoreCase))
-                cond = "from " + lastTable + (cond == "" || Regex.IsMatch(cond, @"^where\b", RegexOptions.IgnoreCase) ? " " : " where ") + cond;
+                cond = "from " + (lastTable.Value ?? "params") + (cond == "" || Regex.IsMatch(cond, @"^where\b", RegexOptions.IgnoreCase) ? " " : " where ") + cond;
             var ds = QuerySql("select " + fields.Replace(" ^ ", ", ") + " " + cond, pars);
             return DsToStr(ref ds);
         }

@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Xunit;
 
@@ -92,15 +94,20 @@ namespace AmsServer.Tests
         }
 
         [Fact]
-        public void TranNumbers()
+        public void TranNumbersReadParamsWhateverTheOtherRequestsRead()
         {
-            string year = DateTime.Now.Year.ToString();
+            string year = DateTime.Now.Year.ToString(), exist = "\x01" + year + "\x01", tranNo = year + (int.Parse(year) - 1).ToString("000000");
+            string search = "{\"TableName\":\"t4_items\",\"OtherFields\":\"\",\"Cond\":\"\",\"Id\":2}";
             Site.Sql("DELETE FROM params; INSERT INTO params (date, wncanceled) VALUES (0, 0)");
-            Assert.StartsWith("401", Post("newtranid", new { Module = "id", Condition = "from params" }));
+            Assert.Equal(exist, Post("tranexist", new { }));
+            Site.Post("searchid", search);
+            Assert.Equal(exist, Post("tranexist", new { }));
             Assert.Equal(Site.Sql("SELECT id FROM params") + ",0", Post("newtranid", new { Module = "id ^ date", Condition = "from params where date = 0" }, true));
+            Assert.Equal(exist, Post("tranexist", new { }));
             // The year's columns are numbers, so their values are the years themselves.
-            Assert.Equal(year + (int.Parse(year) - 1).ToString("000000"), Post("newtranno", new { }, true));
-            Assert.Equal("\x01" + year + "\x01", Post("tranexist", new { }));
+            var calls = Enumerable.Range(0, 20).Select(i => Task.Run(() => i % 2 == 0 ? Post("newtranno", new { }, true) : Site.Post("searchid", search))).ToArray();
+            Assert.All(calls.Where((_, i) => i % 2 == 0), c => Assert.Equal(tranNo, c.Result));
+            Assert.All(calls.Where((_, i) => i % 2 == 1), c => Assert.StartsWith("{\"RecCount\":1,", c.Result));
         }
 
         static object Sql(string sql, string memtable = null, params object[] pars) => new { Sql = sql, Memtable = memtable, Pars = pars };
@@ -222,10 +229,12 @@ namespace AmsServer.Tests
         }
 
         [Fact]
-        public void MarkValue()
+        public void MarkValueMarksTheRowsOfTheTableItNamesRead()
         {
-            Assert.StartsWith("401", Post("markvalue", new { }));
-            Assert.Equal("accept", Post("markvalue", new { }, true));
+            Site.Sql("DROP TABLE IF EXISTS meters; CREATE TABLE meters (meter_status VARCHAR(10), readdate VARCHAR(8), readtime VARCHAR(8))");
+            Site.Sql("INSERT INTO meters (meter_status) VALUES ('NEW'), ('NEW')");
+            Assert.Equal("accept", Post("markvalue", "meters", true));
+            Assert.Equal(2L, Site.Sql("SELECT COUNT(*) FROM meters WHERE meter_status = 'READ' AND readdate = @d AND ABS(TIMESTAMPDIFF(SECOND, CONCAT(CURDATE(), ' ', readtime), NOW())) < 60", ("d", Today)));
         }
 
         [Fact]
