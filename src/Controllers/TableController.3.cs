@@ -81,9 +81,7 @@ namespace AmsServer.Controllers
                 }
                 else
                 {
-                    pars = new MySqlParameter[Request.Pars.Length + 1];
-                    Array.Copy(Request.Pars, pars, Request.Pars.Length);
-                    pars[Request.Pars.Length] = new MySqlParameter("@code", Request.Code);
+                    pars = Request.Pars.ToSqlPars().Append(new MySqlParameter("@code", Request.Code)).ToArray();
                 }
 
                 using (var dr = TDbHelper.SearchDataReader(ApCon, sql, pars))
@@ -175,9 +173,7 @@ namespace AmsServer.Controllers
                 }
                 else
                 {
-                    pars = new MySqlParameter[Request.Pars.Length + 1];
-                    Array.Copy(Request.Pars, pars, Request.Pars.Length);
-                    pars[Request.Pars.Length] = new MySqlParameter("@where", value);
+                    pars = Request.Pars.ToSqlPars().Append(new MySqlParameter("@where", value)).ToArray();
                 }
 
                 List<string[]> msg = new List<string[]> { };

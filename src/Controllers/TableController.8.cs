@@ -76,13 +76,13 @@ namespace AmsServer.Controllers
 
                 var pId = new MySqlParameter("?_pId", MySqlDbType.VarChar) { Value = $"{prefix}_id" };
 
-                var id = Rdb.ExecuteScalar($"SELECT ?_pId FROM {rqst.TableName} WHERE {rqst.Cond} AND LENGTH(?_pId) = {prefix.Length + rqst.Digits}", pId);
+                var paramCodeCheck = new MySqlParameter("?_codeCheck", MySqlDbType.VarChar) { Value = string.Empty };
+
+                var id = Rdb.ExecuteScalar($"SELECT ?_pId FROM {rqst.TableName} WHERE {rqst.Cond} AND LENGTH(?_pId) = {prefix.Length + rqst.Digits}", pId, paramCodeCheck);
 
                 uint idNum = (id == null) ? 00 : Convert.ToUInt32(id.ToString().Substring(prefix.Length));
 
                 string codeCheck = string.Empty;
-
-                var paramCodeCheck = new MySqlParameter("?_codeCheck", MySqlDbType.VarChar) { Value = string.Empty };
 
                 object existS;
 

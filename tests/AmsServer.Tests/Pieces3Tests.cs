@@ -22,12 +22,13 @@ namespace AmsServer.Tests
         {
             Pieces.Table("t5_next", "code VARCHAR(20), name VARCHAR(50)");
             Site.Sql("INSERT INTO t5_next (code, name) VALUES ('A1', 'Alice'), ('B2', 'Bob'), ('B3', 'Bert')");
-            string Next(string sql, string op, string cond, string code = "") => Pieces.Api("SearchNext3",
-                $"{{\"Sql\":\"{sql}\",\"OtherFields\":\"name\",\"TableName\":\"t5_next\",\"Operator\":\"{op}\",\"Cond\":\"{cond}\",\"Code\":\"{code}\"}}");
+            string Next(string sql, string op, string cond, string code = "", string pars = "null") => Pieces.Api("SearchNext3",
+                $"{{\"Sql\":\"{sql}\",\"OtherFields\":\"name\",\"TableName\":\"t5_next\",\"Operator\":\"{op}\",\"Cond\":\"{cond}\",\"Code\":\"{code}\",\"Pars\":{pars}}}");
             Assert.Equal("\"[\\\"Alice\\\"]\"", Next("", "", "code='A1'"));
             Assert.Equal("\"[\\\"2\\\"]\"", Next("c", "", "code like 'B%'"));
             Assert.Equal("\"[\\\"Bert\\\"]\"", Next("select name from (select name, code from t5_next where name like 'Be*') x", "=", "code", "B3"));
-            Assert.Equal("", Next("", "", "code='Z'"));
+            Assert.Equal("", Next("", "", "code='Z'", pars: "[]"));
+            Assert.Equal("\"[\\\"Bob\\\"]\"", Next("", "", "code = @c", pars: "[\"@c\",\"B2\"]"));
         }
 
         [Fact]
@@ -35,11 +36,12 @@ namespace AmsServer.Tests
         {
             Pieces.Table("t5_like", "code VARCHAR(20), name VARCHAR(50)");
             Site.Sql("INSERT INTO t5_like (code, name) VALUES ('A1', 'Alice'), ('A2', 'Alan'), ('B1', 'Bob')");
-            string Like(string value, int isWhere, string cond) => Pieces.Api("SearchLike3",
-                $"{{\"Sql\":\"\",\"OtherFields\":\"code,name\",\"TableName\":\"t5_like\",\"Field\":\"name\",\"Value\":\"{value}\",\"IsWhere\":{isWhere},\"Cond\":\"{cond}\"}}");
+            string Like(string value, int isWhere, string cond, string pars = "null") => Pieces.Api("SearchLike3",
+                $"{{\"Sql\":\"\",\"OtherFields\":\"code,name\",\"TableName\":\"t5_like\",\"Field\":\"name\",\"Value\":\"{value}\",\"IsWhere\":{isWhere},\"Cond\":\"{cond}\",\"Pars\":{pars}}}");
             Assert.Equal("[[\"A2\",\"Alan\"],[\"A1\",\"Alice\"]]", Like("A", 0, ""));
             Assert.Equal("[[\"A1\",\"Alice\"]]", Like("A;i", 0, "and code<>'B1'"));
-            Assert.Equal("[[\"B1\",\"Bob\"]]", Like("B", 1, " where Id>0"));
+            Assert.Equal("[[\"B1\",\"Bob\"]]", Like("B", 1, " where Id>0", "[]"));
+            Assert.Equal("[[\"A2\",\"Alan\"]]", Like("A", 0, "and code <> @c", "[\"@c\",\"A1\"]"));
         }
 
         [Fact]

@@ -188,8 +188,10 @@ namespace AmsServer.Tests
         [Fact]
         public void GetCodeAnswersTheFirstFreeCodeOfThePrefix()
         {
-            Items();
-            Assert.Equal("\"\\\"B0001\\\"\"", Pieces.Api("GetCode", "{\"TableName\":\"t7_item\",\"Prefix\":\"B\",\"Digits\":4,\"Cond\":\"Code='Q'\"}", HttpMethod.Get));
+            Site.Sql("DROP TABLE IF EXISTS codes; CREATE TABLE codes (Code VARCHAR(20)); INSERT INTO codes VALUES ('HE001'), ('HE002'), ('HE004')");
+            string Code(string prefix, int digits) => Pieces.Api("GetCode", $"{{\"TableName\":\"codes\",\"Prefix\":\"{prefix}\",\"Digits\":{digits},\"Cond\":\"Code = ?_codeCheck\"}}", HttpMethod.Get);
+            Assert.Equal("\"\\\"HE003\\\"\"", Code("HE", 3));
+            Assert.Equal("\"\\\"HQ0001\\\"\"", Code("HQ", 4));
         }
     }
 }
