@@ -1,5 +1,5 @@
 using System;
-using System.Text;
+using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using System.Web;
 using MySql.Data.MySqlClient;
@@ -22,11 +22,11 @@ namespace AmsServer
         /// </summary>
         public static Task CheckToken()
         {
-            string header = HttpContext.Current?.Request.Headers["Authorization"];
-            if (header == null || !header.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase))
+            AuthenticationHeaderValue.TryParse(HttpContext.Current?.Request.Headers["Authorization"], out var header);
+            var creds = new Creds(header);
+            if (creds.Name == null)
                 throw new UnauthorizedAccessException("No credentials");
-            string[] userPass = Encoding.UTF8.GetString(Convert.FromBase64String(header.Substring(6).Trim())).Split(new[] { ':' }, 2);
-            if (userPass.Length != 2 || !ValidCredentials(userPass[0], userPass[1]))
+            if (creds.Pass == null || !ValidCredentials(creds.Name, creds.Pass))
                 throw new UnauthorizedAccessException("Invalid credentials");
             return Task.FromResult(0);
         }

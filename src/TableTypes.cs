@@ -1,5 +1,5 @@
-// Small types of the TableController pieces: the progress of PUTPROGRESS, the answers' JSON options, the log's act
-// types, and the namespaces that the pieces import and take nothing from.
+// Small types of TableController.2.cs to .8.cs: the progress of PUTPROGRESS, the answers' JSON options, the log's act
+// types, and the namespaces that they import and take nothing from.
 using Jil;
 using TWebApi;
 
@@ -32,5 +32,3 @@ namespace AmsServer
 
 namespace AmsServer.Libs { }
 namespace PrivaVan.AmsServer.Libs { }
-namespace TableName { }
-namespace SimpleTableRepo { }

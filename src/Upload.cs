@@ -7,6 +7,7 @@ using System.Linq;
 using System.Web;
 using System.Web.Hosting;
 using Jil;
+using MySql.Data.MySqlClient;
 using TLibs;
 
 namespace AmsServer
@@ -29,11 +30,10 @@ namespace AmsServer
         }
     }
 
-    /// <summary>The table an upload goes to, the record it is for, its reading, and the rows stored.</summary>
+    /// <summary>The table an upload goes to, its reading, and the rows stored.</summary>
     public class DataSchema
     {
         public DynamicSchema Columns;
-        public uint Id;
         public Reading FilterType;
         /// <summary>The table keeps files (it has a filename column).</summary>
         public bool IsUploadSchema;
@@ -42,7 +42,7 @@ namespace AmsServer
         public static DataSchema Load(DynamicSchema columns, uint id)
         {
             Enum.TryParse(TAppRegistry.Read("Upload", columns.Table), out Reading reading);
-            return new DataSchema { Columns = columns, Id = id, FilterType = reading, IsUploadSchema = columns.ContainsKey("filename") };
+            return new DataSchema { Columns = columns, FilterType = reading, IsUploadSchema = columns.ContainsKey("filename") };
         }
     }
 
@@ -99,7 +99,8 @@ namespace AmsServer
             var conn = Utils.NewConn();
             foreach (DataRow row in ds.Tables[0].Rows)
                 conn.ExecSql("replace into " + TableSchema.Columns.Table + " (" + string.Join(", ", TableSchema.Columns.Keys.Take(row.ItemArray.Length)) +
-                    ") values (" + conn.SqlParamParse(row.ItemArray) + ")");
+                    ") values (" + string.Join(", ", row.ItemArray.Select((_, i) => "@p" + i)) + ")",
+                    row.ItemArray.Select((value, i) => new MySqlParameter("@p" + i, value)).ToArray());
             TableSchema.Rows = ds.Tables[0].Rows.Count;
         }
     }

@@ -43,7 +43,7 @@ CREATE TABLE IF NOT EXISTS tbstaff_lock (
     keyid INT NOT NULL
 );
 
--- issue 3: the SignalR hub (WebAmsServerHub)
+-- The SignalR hub (WebAmsServerHub)
 CREATE TABLE IF NOT EXISTS tbstaff (
     Id INT UNSIGNED NOT NULL PRIMARY KEY,
     Code VARCHAR(30) NOT NULL DEFAULT '',
@@ -98,7 +98,7 @@ BEGIN
 END//
 DELIMITER ;
 
--- issue 5: TableController.2.cs and .3.cs
+-- TableController.2.cs and .3.cs
 -- The operations log that TWebUtil.UploadOplog/Log/LogErrUpdate/GetParentLogInfo and TConnection.Log/WriteLogin keep
 CREATE TABLE IF NOT EXISTS oplog (
     Id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
@@ -111,7 +111,7 @@ CREATE TABLE IF NOT EXISTS oplog (
     LogTime DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
 );
 
--- issue 6: TableController.4.cs and .5.cs
+-- TableController.4.cs and .5.cs
 -- The last transaction number per type and station (ApplyTranNoAsync)
 CREATE TABLE IF NOT EXISTS TranIdMan (
     TranType SMALLINT NOT NULL,
@@ -121,7 +121,7 @@ CREATE TABLE IF NOT EXISTS TranIdMan (
     PRIMARY KEY (TranType, StationId)
 );
 
--- issue 7: TableController.6.cs, .7.cs and .8.cs
+-- TableController.6.cs, .7.cs and .8.cs
 -- The signatories of a user's form (SaveSignatories7/GetSignatories7), and the lines that GetSignatories8 prints
 CREATE TABLE IF NOT EXISTS signatories (
     UserId INT UNSIGNED NOT NULL,
@@ -155,7 +155,7 @@ BEGIN
 END //
 DELIMITER ;
 
--- issue 4: the routes of TableController.cs
+-- The routes of TableController.cs
 -- Settings by section and name (TAppRegistry; the name '' is a section's default value).
 CREATE TABLE IF NOT EXISTS appregistry (
     section VARCHAR(50) NOT NULL,

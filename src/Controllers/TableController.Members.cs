@@ -1,4 +1,4 @@
-// The members that the TableController pieces .2 to .8 share: one database link under each piece's name, the named
+// The members that TableController.2.cs to .8.cs share: one database link under each file's name for it, the named
 // lock, the error answers and the file answer.
 using System;
 using System.Net;

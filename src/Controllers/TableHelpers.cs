@@ -81,8 +81,8 @@ namespace AmsServer.Controllers
         void AddRecWithZero(string assignments) => myConn.ExecNonQuery("insert into is_code set id = 0, " + assignments);
 
         /// <summary>After a wrong password: counts a try (tranlink) on each code whose day (pp2) at this time is more than pp4 minutes away.</summary>
-        void DateDiff(DataRow row) => myConn.ExecNonQuery("update is_code set tranlink = tranlink + 1 where timestampdiff(minute, " +
-            CurrentTime + ", concat(pp2, ' ', curtime())) > pp4");
+        void DateDiff(DataRow row) => myConn.ExecNonQuery("update is_code set tranlink = tranlink + 1 where timestampdiff(minute, param(:t)," +
+            " concat(pp2, ' ', curtime())) > pp4", "t", DateTime.Now);
 
         /// <summary>Moves the user's partly uploaded file aside; answers its new name ("" when there is none).</summary>
         string ShelveFile(string fileName)

@@ -73,8 +73,8 @@ namespace Microsoft.AspNet.SignalR.Configuration
 
     public class DefaultConfigurationManager : IConfigurationManager
     {
-        public TimeSpan ConnectionTimeout { get; set; } = TimeSpan.FromSeconds(110);
-        public TimeSpan? KeepAlive { get; set; } = TimeSpan.FromSeconds(10);
-        public TimeSpan HeartbeatInterval { get; set; } = TimeSpan.FromSeconds(10);
+        public TimeSpan ConnectionTimeout { get; set; }
+        public TimeSpan? KeepAlive { get; set; }
+        public TimeSpan HeartbeatInterval { get; set; }
     }
 }

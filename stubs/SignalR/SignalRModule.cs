@@ -105,7 +105,7 @@ namespace Microsoft.AspNet.SignalR
             context.Response.Write(answer.ToString(Formatting.None));
         }
 
-        /// <summary>The hub of that name (as SignalR, any case), made by the resolver or else by its constructor.</summary>
+        /// <summary>The hub of that name (as SignalR, any case), made by the resolver.</summary>
         private Hub CreateHub(string name, JArray messages)
         {
             string stubs = typeof(Hub).Assembly.GetName().Name;
@@ -114,7 +114,7 @@ namespace Microsoft.AspNet.SignalR
                 .SelectMany(a => a.GetTypes())
                 .FirstOrDefault(t => t.IsSubclassOf(typeof(Hub)) && !t.IsAbstract && string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase))
                 ?? throw new InvalidOperationException("'" + name + "' Hub could not be resolved.");
-            Hub hub = (Hub)(resolver.GetService(type) ?? Activator.CreateInstance(type));
+            Hub hub = (Hub)resolver.GetService(type);
             hub.Clients = new HubConnectionContext(type.Name, messages);
             return hub;
         }

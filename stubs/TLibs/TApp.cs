@@ -1,8 +1,8 @@
 // Stand-in for TApp of the maker's TLibs library (not to be had): the application's details, its
-// database link and its named locks.
+// database link and its named locks, whether logins pass through the manual login page, and the debug switch.
 namespace TLibs
 {
-    public static partial class TApp
+    public static class TApp
     {
         public static string Title { get; set; }
         public static string Version { get; set; }
@@ -10,5 +10,11 @@ namespace TLibs
         public static string Database { get; set; }
         public static string ConnectionString { get; set; }
         public static TLock Locks { get; } = new TLock();
+        public static bool IsManual { get; set; }
+
+        /// <summary>Whether the site runs with compilation debug on (Web.config).</summary>
+        public static bool IsDebug => System.Web.HttpContext.Current?.IsDebuggingEnabled == true;
+
+        public static TConnection AddConnection() => new TConnection(ConnectionString);
     }
 }

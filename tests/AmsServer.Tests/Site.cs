@@ -10,7 +10,7 @@ namespace AmsServer.Tests
     public static class Site
     {
         public const string User = "tester", Password = "secret";
-        static readonly HttpClient http = new HttpClient { BaseAddress = new Uri(Environment.GetEnvironmentVariable("AMS_URL") ?? "http://127.0.0.1:8080/"), Timeout = TimeSpan.FromMinutes(2) };
+        public static readonly HttpClient Http = new HttpClient { BaseAddress = new Uri(Environment.GetEnvironmentVariable("AMS_URL") ?? "http://127.0.0.1:8080/"), Timeout = TimeSpan.FromMinutes(2) };
 
         static Site()
         {
@@ -32,18 +32,26 @@ namespace AmsServer.Tests
             }
         }
 
-        public static string Send(HttpMethod method, string path, string body = null, bool auth = false, string contentType = "application/json")
+        /// <summary>The Basic credentials of user and password, the test user's by default.</summary>
+        public static AuthenticationHeaderValue Basic(string user = User, string password = Password) => new AuthenticationHeaderValue("Basic", B64(user + ":" + password));
+
+        /// <summary>The answer's text, after its status code where that is 400 or more.</summary>
+        static string Answer(HttpRequestMessage req)
         {
-            var req = new HttpRequestMessage(method, path);
-            if (body != null)
-                req.Content = new StringContent(body, Encoding.UTF8, contentType);
-            if (auth)
-                req.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(User + ":" + Password)));
-            var resp = http.SendAsync(req).Result;
+            var resp = Http.SendAsync(req).Result;
             return ((int)resp.StatusCode >= 400 ? (int)resp.StatusCode + " " : "") + resp.Content.ReadAsStringAsync().Result;
         }
 
-        public static string Post(string path, string body = "", bool auth = false) => Send(HttpMethod.Post, path, body, auth);
+        public static string Send(HttpMethod method, string path, string body = null, AuthenticationHeaderValue auth = null)
+        {
+            var req = new HttpRequestMessage(method, path);
+            if (body != null)
+                req.Content = new StringContent(body, Encoding.UTF8, "application/json");
+            req.Headers.Authorization = auth;
+            return Answer(req);
+        }
+
+        public static string Post(string path, string body = "", bool auth = false) => Send(HttpMethod.Post, path, body, auth ? Basic() : null);
 
         /// <summary>Posts a multipart form: the fields in their order, then the file.</summary>
         public static string PostForm(string path, byte[] file, string fileName, bool auth, params (string, string)[] fields)
@@ -53,10 +61,18 @@ namespace AmsServer.Tests
                 form.Add(new StringContent(value), name);
             form.Add(new ByteArrayContent(file), "file", fileName);
             var req = new HttpRequestMessage(HttpMethod.Post, path) { Content = form };
-            if (auth)
-                req.Headers.Authorization = new AuthenticationHeaderValue("Basic", B64(User + ":" + Password));
-            return http.SendAsync(req).Result.Content.ReadAsStringAsync().Result;
+            req.Headers.Authorization = auth ? Basic() : null;
+            return Answer(req);
         }
+
+        /// <summary>An action of the TableController files that has no route of its own, at /api/table/&lt;action&gt;.</summary>
+        public static string Api(string action, string body, HttpMethod method = null) => Send(method ?? HttpMethod.Post, "api/table/" + action, body);
+
+        /// <summary>A new table (dropped first) with the given columns after an auto id.</summary>
+        public static void Table(string name, string columns) =>
+            Sql($"DROP TABLE IF EXISTS {name}; CREATE TABLE {name} (Id INT UNSIGNED AUTO_INCREMENT PRIMARY KEY, {columns})");
+
+        public static string Par(string name, object value, int type = 0) => $"{{\"Name\":\"{name}\",\"Type\":{type},\"Value\":\"{value}\"}}";
 
         public static string B64(string s) => Convert.ToBase64String(Encoding.UTF8.GetBytes(s));
     }

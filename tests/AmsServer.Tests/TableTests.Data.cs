@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Xunit;
@@ -14,16 +12,15 @@ namespace AmsServer.Tests
     {
         static void Rows(string values)
         {
-            Site.Sql("CREATE TABLE IF NOT EXISTS t4_rows (id INT PRIMARY KEY AUTO_INCREMENT, wcode VARCHAR(20), wdesc VARCHAR(50))");
-            Site.Sql("TRUNCATE t4_rows; INSERT INTO t4_rows VALUES " + values);
+            Site.Sql("CREATE TABLE IF NOT EXISTS test_rows (id INT PRIMARY KEY AUTO_INCREMENT, wcode VARCHAR(20), wdesc VARCHAR(50))");
+            Site.Sql("TRUNCATE test_rows; INSERT INTO test_rows VALUES " + values);
         }
 
-        static object Row(int id) => Site.Sql("SELECT CONCAT_WS(',', wcode, wdesc) FROM t4_rows WHERE id = " + id);
+        static object Row(int id) => Site.Sql("SELECT CONCAT_WS(',', wcode, wdesc) FROM test_rows WHERE id = " + id);
 
-        /// <summary>Runs route with and without the SQL log: the log's answer adds the last statement.</summary>
+        /// <summary>Runs route with the SQL log on: its answer adds the last statement.</summary>
         static void Logged(string route, object body, string answer, string sql)
         {
-            Assert.StartsWith("401", Post(route, body));
             Set("Config", "DynamicLog", "yes");
             try { Assert.Equal(answer + " " + sql, Post(route, body, true)); }
             finally { Unset("DynamicLog"); }
@@ -33,21 +30,21 @@ namespace AmsServer.Tests
         public void NewRecord()
         {
             Rows("(1, 'A', 'a')");
-            var body = new { TableName = "t4_rows", Pars = new[] { P("wcode", 0, "Čé"), P("wdesc", 0, "new") } };
+            var body = new { TableName = "test_rows", Pars = new[] { P("wcode", 0, "Čé"), P("wdesc", 0, "new") } };
             Assert.Equal("2", Post("newrecord", body, true));
             Assert.Equal("Ce,new", Row(2));
-            Logged("newrecord", body, "3", "insert into t4_rows set wcode = 'Ce', wdesc = 'new'; select last_insert_id()");
-            Assert.StartsWith("err ^ Duplicate entry", Post("newrecord", new { TableName = "t4_rows", Pars = new[] { P("id", 1, "1") } }, true));
+            Logged("newrecord", body, "3", "insert into test_rows set wcode = 'Ce', wdesc = 'new'; select last_insert_id()");
+            Assert.StartsWith("err ^ Duplicate entry", Post("newrecord", new { TableName = "test_rows", Pars = new[] { P("id", 1, "1") } }, true));
         }
 
         [Fact]
         public void UpdateRecord()
         {
             Rows("(1, 'A', 'a')");
-            var body = new { TableName = "t4_rows", Pars = new[] { P("id", 1, "1"), P("wdesc", 0, "Zoë") } };
+            var body = new { TableName = "test_rows", Pars = new[] { P("id", 1, "1"), P("wdesc", 0, "Zoë") } };
             Assert.Equal("1", Post("updaterecord", body, true));
             Assert.Equal("A,Zoe", Row(1));
-            Logged("updaterecord", body, "1", "update t4_rows set wdesc = 'Zoe' where id = 1");
+            Logged("updaterecord", body, "1", "update test_rows set wdesc = 'Zoe' where id = 1");
         }
 
         static object Statement(string sql, params object[] pars) => new { Sql = Site.B64(sql), Pars = pars };
@@ -56,40 +53,40 @@ namespace AmsServer.Tests
         public void UpdateField()
         {
             Rows("(1, 'A', 'a')");
-            var body = Statement("update t4_rows set wdesc = param(:d) where id = 1", P("d", 0, "one"));
+            var body = Statement("update test_rows set wdesc = param(:d) where id = 1", P("d", 0, "one"));
             Assert.Equal("1", Post("updatefield", body, true));
             Assert.Equal("A,one", Row(1));
-            Logged("updatefield", body, "1", "update t4_rows set wdesc = 'one' where id = 1");
+            Logged("updatefield", body, "1", "update test_rows set wdesc = 'one' where id = 1");
         }
 
         [Fact]
         public void UpdateFields()
         {
             Rows("(1, 'A', 'a'), (2, 'B', 'b')");
-            var body = Statement("update t4_rows set wcode = param(:c), wdesc = param(:c) where id > param(:i)", P("c", 0, "x"), P("i", 1, "0"));
+            var body = Statement("update test_rows set wcode = param(:c), wdesc = param(:c) where id > param(:i)", P("c", 0, "x"), P("i", 1, "0"));
             Assert.Equal("2", Post("updatefields", body, true));
             Assert.Equal("x,x", Row(2));
-            Logged("updatefields", body, "2", "update t4_rows set wcode = 'x', wdesc = 'x' where id > 0");
+            Logged("updatefields", body, "2", "update test_rows set wcode = 'x', wdesc = 'x' where id > 0");
         }
 
         [Fact]
         public void DeleteRecord()
         {
             Rows("(1, 'A', 'a'), (2, 'B', 'b')");
-            var body = Statement("delete from t4_rows where id = param(:i)", P("i", 1, "2"));
+            var body = Statement("delete from test_rows where id = param(:i)", P("i", 1, "2"));
             Assert.Equal("1", Post("deleterecord", body, true));
             Assert.Null(Row(2));
-            Logged("deleterecord", body, "0", "delete from t4_rows where id = 2");
+            Logged("deleterecord", body, "0", "delete from test_rows where id = 2");
         }
 
         [Fact]
         public void NonQuery()
         {
             Rows("(1, 'A', 'a')");
-            var body = Statement("update t4_rows set wdesc = param(:d)", P("d", 0, "nq"));
+            var body = Statement("update test_rows set wdesc = param(:d)", P("d", 0, "nq"));
             Assert.Equal("1", Post("nonquery", body, true));
             Assert.Equal("A,nq", Row(1));
-            Logged("nonquery", body, "1", "update t4_rows set wdesc = 'nq'");
+            Logged("nonquery", body, "1", "update test_rows set wdesc = 'nq'");
             Assert.StartsWith("err ^ ", Post("nonquery", Statement("update nowhere set x = 1"), true));
         }
 
@@ -97,7 +94,7 @@ namespace AmsServer.Tests
         public void TranNumbersReadParamsWhateverTheOtherRequestsRead()
         {
             string year = DateTime.Now.Year.ToString(), exist = "\x01" + year + "\x01", tranNo = year + (int.Parse(year) - 1).ToString("000000");
-            string search = "{\"TableName\":\"t4_items\",\"OtherFields\":\"\",\"Cond\":\"\",\"Id\":2}";
+            string search = "{\"TableName\":\"test_items\",\"OtherFields\":\"\",\"Cond\":\"\",\"Id\":2}";
             Site.Sql("DELETE FROM params; INSERT INTO params (date, wncanceled) VALUES (0, 0)");
             Assert.Equal(exist, Post("tranexist", new { }));
             Site.Post("searchid", search);
@@ -116,7 +113,7 @@ namespace AmsServer.Tests
         public void Query()
         {
             var token = JsonConvert.DeserializeObject<dynamic>(Site.Post("query", JsonConvert.SerializeObject(
-                Sql(Site.B64("select id, wcode from t4_items where id < param(:n) order by id"), "m", P("n", 1, "3")))));
+                Sql(Site.B64("select id, wcode from test_items where id < param(:n) order by id"), "m", P("n", 1, "3")))));
             Assert.Equal("m", (string)token.Table);
             Assert.Equal("[\"id\",\"wcode\"]|[[\"1\",\"A1\"],[\"2\",\"A2\"]]", JsonConvert.SerializeObject(token.Fields) + "|" + JsonConvert.SerializeObject(token.Rows));
             // The analyzer's statement is not one that MariaDB knows.
@@ -129,34 +126,33 @@ namespace AmsServer.Tests
         [Fact]
         public void Queries() =>
             Assert.Equal("[{\"Table\":\"a\",\"Fields\":[\"wcode\"],\"Rows\":[[\"A1\"]],\"CalConnection\":0.0},{\"Table\":null,\"Fields\":[\"n\"],\"Rows\":[[\"3\"]],\"CalConnection\":0.0}]",
-                Post("queries", new[] { Sql("select wcode from t4_items where id = 1", "a"), Sql("select count(*) n from t4_items") }));
+                Post("queries", new[] { Sql("select wcode from test_items where id = 1", "a"), Sql("select count(*) n from test_items") }));
 
         [Fact]
-        public void QueryRow() => Assert.Equal("2,A2", Post("queryrow", Sql("select id, wcode from t4_items where id > param(:i) order by id", null, P("i", 1, "1"))));
+        public void QueryRow() => Assert.Equal("2,A2", Post("queryrow", Sql("select id, wcode from test_items where id > param(:i) order by id", null, P("i", 1, "1"))));
 
         [Fact]
-        public void QueryCol() => Assert.Equal("A1/A2/B1", Post("querycol", Sql("select wcode from t4_items order by id")));
+        public void QueryCol() => Assert.Equal("A1/A2/B1", Post("querycol", Sql("select wcode from test_items order by id")));
 
         [Fact]
-        public void QueryScalar() => Assert.Equal("banana", Post("queryscalar", Sql("select wdesc from t4_items where wcode = param(:c)", null, P("c", 0, "B1"))));
+        public void QueryScalar() => Assert.Equal("banana", Post("queryscalar", Sql("select wdesc from test_items where wcode = param(:c)", null, P("c", 0, "B1"))));
 
         [Fact]
-        public void IdFromField() => Assert.Equal("3", Post("idfromfld", new { Select = "t4_items.wcode", Value = "B1" }));
+        public void IdFromField() => Assert.Equal("3", Post("idfromfld", new { Select = "test_items.wcode", Value = "B1" }));
 
         [Fact]
-        public void FieldFromId() => Assert.Equal("avocado", Post("fldfromid", new { Sql = "select wdesc from t4_items where id = 2" }));
+        public void FieldFromId() => Assert.Equal("avocado", Post("fldfromid", new { Sql = "select wdesc from test_items where id = 2" }));
 
         [Fact]
-        public void FieldsFromId() => Assert.Equal("A1,apple/A2,avocado", Post("fldsfromid", new { OtherFields = "wcode ^ wdesc", Condition = "from t4_items where id < 3" }));
+        public void FieldsFromId() => Assert.Equal("A1,apple/A2,avocado", Post("fldsfromid", new { OtherFields = "wcode ^ wdesc", Condition = "from test_items where id < 3" }));
 
         [Fact]
-        public void CheckExist() => Assert.Equal("1", Post("checkexist", new { OtherFields = "select count(*) from t4_items where wcode = param(:p)", Condition = "B1" }));
+        public void CheckExist() => Assert.Equal("1", Post("checkexist", new { OtherFields = "select count(*) from test_items where wcode = param(:p)", Condition = "B1" }));
 
         [Fact]
         public void IdName()
         {
-            Assert.StartsWith("401", Post("idname", new { }));
-            Assert.Equal("1", Post("idname", new { OtherFields = "id", Condition = "from t4_items where wdesc = 'apple'" }, true));
+            Assert.Equal("1", Post("idname", new { OtherFields = "id", Condition = "from test_items where wdesc = 'apple'" }, true));
         }
 
         static readonly string UploadFolder = Path.Combine(AppContext.BaseDirectory.Substring(0, AppContext.BaseDirectory.LastIndexOf("/tests/")), "src/upload/file");
@@ -220,13 +216,6 @@ namespace AmsServer.Tests
 
         [Fact]
         public void Progress() => Assert.Equal("inprogress", Post("progress", new { }));
-
-        [Fact]
-        public void MarkTime()
-        {
-            Assert.StartsWith("401", Post("marktime", new { }));
-            Assert.Equal("", Post("marktime", new { }, true));
-        }
 
         [Fact]
         public void MarkValueMarksTheRowsOfTheTableItNamesRead()

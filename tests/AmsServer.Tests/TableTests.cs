@@ -1,7 +1,5 @@
 using System;
-using System.IO;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using Xunit;
@@ -11,20 +9,18 @@ namespace AmsServer.Tests
     /// <summary>The routes of TableController.cs. Text results show rows split by "/" (RS) and fields by "," (US).</summary>
     public partial class TableTests
     {
-        static readonly HttpClient http = new HttpClient { BaseAddress = new Uri(Environment.GetEnvironmentVariable("AMS_URL") ?? "http://127.0.0.1:8080/") };
         static readonly string Today = DateTime.Now.ToString("yyyyMMdd");
 
         static TableTests()
         {
             Site.Sql("SELECT 1");
-            Site.Sql("CREATE TABLE IF NOT EXISTS t4_items (id INT PRIMARY KEY, wcode VARCHAR(20), wdesc VARCHAR(50), pw VARCHAR(64))");
-            Site.Sql("CREATE TABLE IF NOT EXISTS t4_users (id INT PRIMARY KEY, ucode VARCHAR(20), ualt VARCHAR(20), upass VARCHAR(64), uexp INT, rol VARCHAR(20))");
+            Site.Sql("CREATE TABLE IF NOT EXISTS test_items (id INT PRIMARY KEY, wcode VARCHAR(20), wdesc VARCHAR(50), pw VARCHAR(64))");
+            Site.Sql("CREATE TABLE IF NOT EXISTS test_users (id INT PRIMARY KEY, ucode VARCHAR(20), ualt VARCHAR(20), upass VARCHAR(64), uexp INT, rol VARCHAR(20))");
             Site.Sql("CREATE TABLE IF NOT EXISTS __catalog__ (wcode VARCHAR(20))");
-            Site.Sql("CREATE TABLE IF NOT EXISTS t4_bio (c1 VARCHAR(200) PRIMARY KEY, c2 VARCHAR(200))");
-            Site.Sql("DELETE FROM appregistry; DELETE FROM t4_items; DELETE FROM __catalog__; DELETE FROM t4_users");
-            Site.Sql("INSERT INTO t4_items VALUES (1, 'A1', 'apple', MD5('pw')), (2, 'A2', 'avocado', ''), (3, 'B1', 'banana', '')");
+            Site.Sql("DELETE FROM appregistry; DELETE FROM test_items; DELETE FROM __catalog__; DELETE FROM test_users");
+            Site.Sql("INSERT INTO test_items VALUES (1, 'A1', 'apple', MD5('pw')), (2, 'A2', 'avocado', ''), (3, 'B1', 'banana', '')");
             Site.Sql("INSERT INTO __catalog__ VALUES ('ABC'), ('ABD'), ('XYZ')");
-            Site.Sql("INSERT INTO t4_users VALUES (3, '3', 'x3', MD5('pw3'), @d, 'clerk'), (20001, '20001', '', MD5('pw'), 11111111, 'admin')", ("d", Today));
+            Site.Sql("INSERT INTO test_users VALUES (3, '3', 'x3', MD5('pw3'), @d, 'clerk'), (20001, '20001', '', MD5('pw'), 11111111, 'admin')", ("d", Today));
         }
 
         static void Set(string section, string name, string value) =>
@@ -45,13 +41,8 @@ namespace AmsServer.Tests
         static string Post(string path, object body, bool auth = false) =>
             Txt(Site.Post(path, body as string ?? JsonConvert.SerializeObject(body), auth));
 
-        static string Get(string path, string user = null, string pass = null)
-        {
-            var req = new HttpRequestMessage(HttpMethod.Get, path);
-            if (user != null)
-                req.Headers.Authorization = new AuthenticationHeaderValue("Basic", Site.B64(user + ":" + pass));
-            return Txt(http.SendAsync(req).Result.Content.ReadAsStringAsync().Result);
-        }
+        static string Get(string path, string user = null, string pass = null) =>
+            Txt(Site.Send(HttpMethod.Get, path, null, user == null ? null : Site.Basic(user, pass)));
 
         static object P(string name, int type, string value) => new { Name = name, Type = type, Value = value };
 
@@ -72,7 +63,7 @@ namespace AmsServer.Tests
             Set("Config", "Company", "Acme MND");
             Assert.Equal("Acme MND/8 ^ ??? ^ " + ip, Get("company", "3", "pw3"));
 
-            string snd = "^Acme^upass^t4_users^uexp^ucode^ualt^5^";
+            string snd = "^Acme^upass^test_users^uexp^ucode^ualt^5^";
             Set("Config", "Company", snd);
             Set("Config", "Admin", "root^NO LOGO^9");
             Assert.Equal(snd + "/1 ^ NO LOGO ^ root ^ " + ip + " ^ 9", Get("company", "3", "*"));
@@ -82,7 +73,7 @@ namespace AmsServer.Tests
             Assert.Equal(logs + 1, Convert.ToInt64(Site.Sql("SELECT COUNT(*) FROM tbl_log WHERE wsqlfile = 'switchlist.exe'")));
             Assert.Equal(snd + "/1 ^ NO ROLE^admin ^ 20001 ^ " + ip + " ^ -2", Get("company", "20001", "pw"));
             Assert.Equal(snd + "/2 ^ invalid login ^ 3' ang password ay mali (o walang laman)", Get("company", "3", "bad"));
-            Site.Sql("UPDATE t4_users SET uexp = 20200101 WHERE id = 3");
+            Site.Sql("UPDATE test_users SET uexp = 20200101 WHERE id = 3");
             Assert.Equal(snd + "/1 ^ --- Exp: 2020-01-01 --- ^ clerk ^ 3 ^ " + ip + " ^ 5", Get("company", "3", "pw3"));
 
             Set("Config", "SmartCardMode", "yes");
@@ -109,18 +100,27 @@ namespace AmsServer.Tests
         [Fact]
         public void Login()
         {
-            var login = new { TableName = "t4_items", PpField = "pw", Cc = "A1", Pp = "pw" };
+            var login = new { TableName = "test_items", PpField = "pw", Cc = "A1", Pp = "pw" };
             Assert.Equal("{\"RecCount\":1,\"DataStringResult\":\"1\\u001fA1\\u001fapple\\u001f" + Site.Sql("SELECT MD5('pw')") + "\"}",
                 Site.Post("login", JsonConvert.SerializeObject(login)));
             Assert.StartsWith("{\"RecCount\":0,", Site.Post("login", JsonConvert.SerializeObject(new { login.TableName, login.PpField, login.Cc, Pp = "no" })));
         }
 
         [Fact]
-        public void ChangePassword()
+        public void CredentialsFilterRefusesNoneOrWrongOnes()
         {
-            Assert.StartsWith("401", Post("changepassword", Site.Password));
-            Assert.Equal("1", Post("changepassword", Site.Password, true));
-            Assert.Equal(Site.Password, Site.Sql("SELECT mssPasswd FROM mssuser WHERE mssUser = @u", ("u", Site.User)));
+            Assert.StartsWith("401", Post("idname", new { }));
+            Assert.StartsWith("401", Site.Send(HttpMethod.Post, "idname", "{}", Site.Basic(Site.User, "wrong")));
+        }
+
+        [Fact]
+        public void ChangePasswordMakesTheNewPasswordTheOneThatWorks()
+        {
+            Site.Sql("DELETE FROM mssuser WHERE mssUser = 'pwuser'; INSERT INTO mssuser (mssUser, mssPasswd) VALUES ('pwuser', 'old')");
+            string Change(string password, string body) => Site.Send(HttpMethod.Post, "changepassword", body, Site.Basic("pwuser", password));
+            Assert.Equal("\"1\"", Change("old", "new"));
+            Assert.StartsWith("401", Change("old", "new"));
+            Assert.Equal("\"1\"", Change("new", "new"));
         }
 
         static string Found(string answer)
@@ -132,31 +132,31 @@ namespace AmsServer.Tests
         [Fact]
         public void SearchId()
         {
-            Assert.Equal("1:2,A2,avocado,", Found(Site.Post("searchid", "{\"TableName\":\"t4_items\",\"OtherFields\":\"\",\"Cond\":\"\",\"Id\":2}")));
-            Assert.Equal("1:2,A2,avocado,,avocado", Found(Site.Post("searchid", "{\"TableName\":\"t4_items\",\"OtherFields\":\"wdesc d\",\"Cond\":\"wcode = 'A2'\",\"Id\":2}")));
-            Assert.Equal("0:", Found(Site.Post("searchid", "{\"TableName\":\"t4_items\",\"OtherFields\":\"\",\"Cond\":\"wcode = 'B1'\",\"Id\":2}")));
+            Assert.Equal("1:2,A2,avocado,", Found(Site.Post("searchid", "{\"TableName\":\"test_items\",\"OtherFields\":\"\",\"Cond\":\"\",\"Id\":2}")));
+            Assert.Equal("1:2,A2,avocado,,avocado", Found(Site.Post("searchid", "{\"TableName\":\"test_items\",\"OtherFields\":\"wdesc d\",\"Cond\":\"wcode = 'A2'\",\"Id\":2}")));
+            Assert.Equal("0:", Found(Site.Post("searchid", "{\"TableName\":\"test_items\",\"OtherFields\":\"\",\"Cond\":\"wcode = 'B1'\",\"Id\":2}")));
         }
 
         [Fact]
         public void SearchCode()
         {
-            Assert.Equal("1:3,B1,banana,", Found(Site.Post("searchcode", "{\"TableName\":\"t4_items\",\"OtherFields\":\"\",\"Cond\":\"\",\"Code\":\"B1\"}")));
-            Assert.Equal("0:", Found(Site.Post("searchcode", "{\"TableName\":\"t4_items\",\"OtherFields\":\"\",\"Cond\":\"id > 3\",\"Code\":\"B1\"}")));
+            Assert.Equal("1:3,B1,banana,", Found(Site.Post("searchcode", "{\"TableName\":\"test_items\",\"OtherFields\":\"\",\"Cond\":\"\",\"Code\":\"B1\"}")));
+            Assert.Equal("0:", Found(Site.Post("searchcode", "{\"TableName\":\"test_items\",\"OtherFields\":\"\",\"Cond\":\"id > 3\",\"Code\":\"B1\"}")));
         }
 
         [Fact]
         public void SearchNext()
         {
-            Assert.Equal("2:2,A2,avocado,/3,B1,banana,", Found(Site.Post("searchnext", "{\"TableName\":\"t4_items\",\"OtherFields\":\"\",\"Cond\":\"\",\"Code\":\"A2\",\"Operator\":\">=\"}")));
-            Assert.Equal("1:2,A2,avocado,", Found(Site.Post("searchnext", "{\"TableName\":\"t4_items\",\"OtherFields\":\"\",\"Cond\":\"id < 3\",\"Code\":\"A2\",\"Operator\":\">=\"}")));
+            Assert.Equal("2:2,A2,avocado,/3,B1,banana,", Found(Site.Post("searchnext", "{\"TableName\":\"test_items\",\"OtherFields\":\"\",\"Cond\":\"\",\"Code\":\"A2\",\"Operator\":\">=\"}")));
+            Assert.Equal("1:2,A2,avocado,", Found(Site.Post("searchnext", "{\"TableName\":\"test_items\",\"OtherFields\":\"\",\"Cond\":\"id < 3\",\"Code\":\"A2\",\"Operator\":\">=\"}")));
         }
 
         [Fact]
         public void SearchLike()
         {
             Assert.Equal("2:1,A1,apple," + Site.Sql("SELECT MD5('pw')") + "/2,A2,avocado,",
-                Found(Site.Post("searchlike", "{\"TableName\":\"t4_items\",\"OtherFields\":\"\",\"Cond\":\"\",\"Code\":\"A%\",\"Operator\":\" like \"}")));
-            Assert.Equal("1:2,A2,avocado,", Found(Site.Post("searchlike", "{\"TableName\":\"t4_items\",\"OtherFields\":\"\",\"Cond\":\"id > 1\",\"Code\":\"A%\",\"Operator\":\" like \"}")));
+                Found(Site.Post("searchlike", "{\"TableName\":\"test_items\",\"OtherFields\":\"\",\"Cond\":\"\",\"Code\":\"A%\",\"Operator\":\" like \"}")));
+            Assert.Equal("1:2,A2,avocado,", Found(Site.Post("searchlike", "{\"TableName\":\"test_items\",\"OtherFields\":\"\",\"Cond\":\"id > 1\",\"Code\":\"A%\",\"Operator\":\" like \"}")));
             // The catalog matches the codes that are the code's first three letters.
             Assert.Equal("0:", Found(Site.Post("searchlike", "{\"TableName\":\"__catalog__\",\"OtherFields\":\"\",\"Cond\":\"\",\"Code\":\"ABD7\",\"Operator\":\" <= \"}")));
             Assert.Equal("1:ABD", Found(Site.Post("searchlike", "{\"TableName\":\"__catalog__\",\"OtherFields\":\"\",\"Cond\":\"\",\"Code\":\"ABD\",\"Operator\":\" <= \"}")));
