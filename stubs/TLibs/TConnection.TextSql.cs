@@ -18,6 +18,7 @@ namespace TLibs
     public partial class TConnection
     {
         private MySqlConnection link;
+
         /// <summary>The table that the request's last statement named, kept per request (its async flow).</summary>
         private static readonly AsyncLocal<string> lastTable = new AsyncLocal<string>();
 

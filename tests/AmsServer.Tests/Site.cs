@@ -4,6 +4,9 @@ using System.Net.Http.Headers;
 using System.Text;
 using MySql.Data.MySqlClient;
 
+// The tests share one site, its settings and its thread pool: they run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace AmsServer.Tests
 {
     /// <summary>The started site (AMS_URL) and its database, shared by every test.</summary>

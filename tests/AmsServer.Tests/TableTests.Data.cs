@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading.Tasks;
+using System.Net.Http;
 using Newtonsoft.Json;
 using Xunit;
 
@@ -101,10 +101,12 @@ namespace AmsServer.Tests
             Assert.Equal(exist, Post("tranexist", new { }));
             Assert.Equal(Site.Sql("SELECT id FROM params") + ",0", Post("newtranid", new { Module = "id ^ date", Condition = "from params where date = 0" }, true));
             Assert.Equal(exist, Post("tranexist", new { }));
-            // The year's columns are numbers, so their values are the years themselves.
-            var calls = Enumerable.Range(0, 20).Select(i => Task.Run(() => i % 2 == 0 ? Post("newtranno", new { }, true) : Site.Post("searchid", search))).ToArray();
-            Assert.All(calls.Where((_, i) => i % 2 == 0), c => Assert.Equal(tranNo, c.Result));
-            Assert.All(calls.Where((_, i) => i % 2 == 1), c => Assert.StartsWith("{\"RecCount\":1,", c.Result));
+            // Ten newtranno beside ten searchid at once. The year's columns are numbers, so their values are the years themselves.
+            var calls = Enumerable.Range(0, 20).Select(i => Site.Http.SendAsync(new HttpRequestMessage(HttpMethod.Post, i % 2 == 0 ? "newtranno" : "searchid")
+                { Content = new StringContent(i % 2 == 0 ? "{}" : search), Headers = { Authorization = Site.Basic() } })).ToArray();
+            Assert.All(calls, c => Assert.Equal(200, (int)c.Result.StatusCode));
+            Assert.All(calls.Where((_, i) => i % 2 == 0), c => Assert.Equal(tranNo, Txt(c.Result.Content.ReadAsStringAsync().Result)));
+            Assert.All(calls.Where((_, i) => i % 2 == 1), c => Assert.StartsWith("{\"RecCount\":1,", c.Result.Content.ReadAsStringAsync().Result));
         }
 
         static object Sql(string sql, string memtable = null, params object[] pars) => new { Sql = sql, Memtable = memtable, Pars = pars };
