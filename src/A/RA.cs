@@ -60,9 +60,8 @@ namespace A
                                     {
                                         Stream foResourceStream = XD.G(foCurrentAssembly, fsResourceName);
                                         byte[] foData = GA.G((long)IA.G(6744), foResourceStream);
-                                        // The finally block closes the file even when the write
-                                        // throws. The resource stream below is closed only after a
-                                        // successful write.
+                                        // The finally block closes the file and the resource stream
+                                        // even when the write throws.
                                         FileStream foFileStream = CD.G(fsFile, (FileMode)IA.G(6748), (FileAccess)IA.G(6752));
                                         try
                                         {
@@ -72,8 +71,8 @@ namespace A
                                         {
                                             if (foFileStream != null)
                                                 UP.G(foFileStream);
+                                            ED.G(foResourceStream);
                                         }
-                                        ED.G(foResourceStream);
                                     }
                                 }
                             }
@@ -100,8 +99,14 @@ namespace A
             {
                 PL.G(bsDirectoryName);
                 FileStream fooftf = CD.G(fsFile, (FileMode)IA.G(6772), (FileAccess)IA.G(6776));
-                EQ.G(fooftf, foData, IA.G(6780), foData.Length);
-                ED.G(fooftf);
+                try
+                {
+                    EQ.G(fooftf, foData, IA.G(6780), foData.Length);
+                }
+                finally
+                {
+                    ED.G(fooftf);
+                }
             }
             return fsFile;
         }
@@ -170,7 +175,7 @@ namespace A
                         {
                             // A library already loaded for this name is returned as is, so the
                             // same bytes are never loaded twice.
-                            foAssembly = ML.G(loadedAssemblies, fsAssemblyName) as Assembly;
+                            foAssembly = ML.G(loadedAssemblies, fsSimpleAssemblyName) as Assembly;
                             if (foAssembly != null)
                                 return foAssembly;
                             fsResourceName = ML.G(resourceNames, fsAssemblyName) as string;
@@ -197,6 +202,7 @@ namespace A
                     {
                         Stream foCompressedDataStream = XD.G(foCurrentAssembly, fsResourceName_);
                         byte[] foCompressedData = GA.G((long)IA.G(6868), foCompressedDataStream);
+                        ED.G(foCompressedDataStream);
                         byte[] foSymbols = SC.G;
                         // A missing or unreadable symbols resource is not an error. The symbols
                         // stay as they were and loading goes on.
@@ -214,6 +220,7 @@ namespace A
                                 {
                                     Stream foCompressedSymbolStream = XD.G(foCurrentAssembly, fsResourceName__);
                                     foSymbols = GA.G((long)IA.G(6876), foCompressedSymbolStream);
+                                    ED.G(foCompressedSymbolStream);
                                 }
                             }
                         }
@@ -260,7 +267,7 @@ namespace A
                             string fsAssemblyPath = WriteTemporaryFile(foCompressedData, fsResourceName, fsFileName, JA.G(8766));
                             if (foSymbols != null)
                             {
-                                string fsSymbolsPath = WriteTemporaryFile(foCompressedData, fsResourceName, fsFileName, JA.G(8775));
+                                string fsSymbolsPath = WriteTemporaryFile(foSymbols, fsResourceName, fsFileName, JA.G(8775));
                             }
                             foAssembly = WL.G(fsAssemblyPath);
                         }
