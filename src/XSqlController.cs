@@ -126,6 +126,7 @@ namespace AmsServer
         {
             try
             {
+                await MainApi.CheckToken();
                 var postContent = await Request.Content.ReadAsStringAsync();
                 RequestXQuery requestXQuery = JSON.Deserialize<RequestXQuery>(postContent);
                 string psql = requestXQuery.Sql.FromBase64();
@@ -263,6 +264,7 @@ namespace AmsServer
         {
             try
             {
+                await MainApi.CheckToken();
                 var postContent = await Request.Content.ReadAsStringAsync();
                 RequestXQuery requestXQuery = JSON.Deserialize<RequestXQuery>(postContent);
                 string psql = requestXQuery.Sql.FromBase64();

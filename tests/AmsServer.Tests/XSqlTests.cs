@@ -6,8 +6,8 @@ namespace AmsServer.Tests
 {
     public class XSqlTests
     {
-        static string Query(string sql, string pars = "", string values = "", string path = "xquery") =>
-            Post(path, "{\"Sql\":\"" + B64(sql) + "\",\"Pars\":\"" + pars + "\",\"Values\":\"" + values + "\"}");
+        static string Query(string sql, string pars = "", string values = "", string path = "xquery", bool auth = true) =>
+            Post(path, "{\"Sql\":\"" + B64(sql) + "\",\"Pars\":\"" + pars + "\",\"Values\":\"" + values + "\"}", auth);
 
         static string Command(params object[] fields) => Post("xcommand", B64(string.Join("\n", fields)));
 
@@ -42,6 +42,7 @@ namespace AmsServer.Tests
             Assert.Contains("\"Decimals\":\"\\u0000\\u0000\\u0002", r);
             Assert.Contains("[\"abc\",\"12\",\"1.25\",\"5\",\"hi\",", r);
             Assert.Equal("\"Error: double, server specs could not interpret this native type\"", Query("SELECT CAST(1 AS DOUBLE) f"));
+            Assert.Equal("\"Error: No credentials\"", Query("SELECT 1", auth: false));
         }
 
         [Fact]
@@ -58,6 +59,7 @@ namespace AmsServer.Tests
             string user = "x" + Guid.NewGuid().ToString("N").Substring(0, 12);
             string r = Query("INSERT INTO mssuser (mssUser) VALUES (@u)", "@u", B64(user), "xnonquery");
             Assert.Equal("\"" + Sql("SELECT mssId FROM mssuser WHERE mssUser = @u", ("u", user)) + "\"", r);
+            Assert.Equal("\"Error: No credentials\"", Query("DELETE FROM mssuser WHERE mssUser = @u", "@u", B64(user), "xnonquery", false));
         }
     }
 }
