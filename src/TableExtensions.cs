@@ -32,15 +32,12 @@ namespace AmsServer
 
         public static string IfZero(this string value, string other) => value == "" || value == "0" ? other : value;
 
-        public static DateTime RoundToSecond(this DateTime time) =>
-            new DateTime((time.Ticks + TimeSpan.TicksPerSecond / 2) / TimeSpan.TicksPerSecond * TimeSpan.TicksPerSecond, time.Kind);
-
         /// <summary>A where clause of the query string's pairs (field = value), "" without one.</summary>
         public static string PathFilter(this HttpRequest request)
         {
             var query = request.QueryString;
             var conn = Utils.NewConn();
-            return query.Count == 0 ? "" : "where " + string.Join(" and ", query.AllKeys.Select(k => k + " = " + conn.SqlParamParse(query[k])));
+            return query.Count == 0 ? "" : "where " + string.Join(" and ", query.AllKeys.Select(k => Controllers.TableController.SqlName(k) + " = " + conn.SqlParamParse(query[k])));
         }
 
         public static DataSet QuerySql(this TConnection conn, SqlBuilder sql, params object[] pars) => conn.QuerySql(sql.ToString(), pars);

@@ -28,8 +28,8 @@ namespace AmsServer
         /// <summary>The user's row of data.TableName whose wcode is Cc and password field Pp, within Cond.</summary>
         public Result Login(TableController.RequestLoginData data)
         {
-            DataSet ds = repository.QuerySql(new SqlBuilder().Select(null).From(data.TableName)
-                .Where("wcode = param(:cc) and " + data.PpField + " = param(:pp)").Where(data.Cond).ToString(),
+            DataSet ds = repository.QuerySql(new SqlBuilder().Select(null).From(TableController.SqlName(data.TableName))
+                .Where("wcode = param(:cc) and " + TableController.SqlName(data.PpField) + " = param(:pp)").Where(TableController.LoginCond(data.Cond)).ToString(),
                 "cc", data.Cc, "pp", Utils.Md2(data.Pp));
             return new Result { RecCount = ds.Tables[0].Rows.Count, DataStringResult = repository.DsToStr(ref ds) };
         }

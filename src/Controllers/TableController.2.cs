@@ -342,9 +342,9 @@ namespace AmsServer.Controllers
                 string sql = C.Select1[r1.Select];
                 if (r1.Select == 1)
                 {
-                    sql = sql._(r1.TableName);
+                    sql = sql._(SqlName(r1.TableName));
                 }
-                sql = sql.H(F._v4606, TLibs.TApp.Database).H(F._v4613, F._v4620) + F._v4677 + r1.PpField + F._v4730 + r1.Cond;
+                sql = sql.H(F._v4606, TLibs.TApp.Database).H(F._v4613, F._v4620) + F._v4677 + SqlName(r1.PpField) + F._v4730 + LoginCond(r1.Cond);
 
                 db = TableController.Db;
                 r = db.ExecuteReader(sql,
@@ -421,10 +421,10 @@ namespace AmsServer.Controllers
                 switch (sql.Length)
                 {
                     case 0:
-                        sql = F._v4771 + r1.OtherFields + F._v4810 + r1.TableName + F._v4823 + r1.Cond;
+                        sql = F._v4771 + SqlNames(r1.OtherFields) + F._v4810 + SqlName(r1.TableName) + F._v4823 + r1.Cond;
                         break;
                     case 1:
-                        sql = F._v4850 + r1.TableName + F._v4823 + r1.Cond;
+                        sql = F._v4850 + SqlName(r1.TableName) + F._v4823 + r1.Cond;
                         break;
                     default:
                         string w = string.Empty;
@@ -479,6 +479,7 @@ namespace AmsServer.Controllers
             }
         }
 
+        [BasicAuthenticationFilter]
         public async Task<IHttpActionResult> SearchId2()
         {
             return await SearchId_(null);
@@ -497,10 +498,10 @@ namespace AmsServer.Controllers
                 switch (sql.Length)
                 {
                     case 0:
-                        sql = F._v4771 + r1.OtherFields + F._v4810 + r1.TableName + F._v4907 + r1.Cond;
+                        sql = F._v4771 + SqlNames(r1.OtherFields) + F._v4810 + SqlName(r1.TableName) + F._v4907 + r1.Cond;
                         break;
                     case 1:
-                        sql = F._v4850 + r1.TableName + F._v4907 + r1.Cond;
+                        sql = F._v4850 + SqlName(r1.TableName) + F._v4907 + r1.Cond;
                         break;
                     default:
                         string w = string.Empty;

@@ -23,6 +23,7 @@ namespace AmsServer.Controllers
         /// 功能涵盖: 模糊查询、下一页查询 和 WildCards查询
         /// </summary>
         /// <returns></returns>
+        [BasicAuthenticationFilter]
         public async Task<IHttpActionResult> SearchNext3()
         {
             try
@@ -35,16 +36,16 @@ namespace AmsServer.Controllers
                 switch (sql.Length)
                 {
                     case 0:
-                        sql = "select " + Request.OtherFields +
-                              " from " + Request.TableName +
-                              " where " + Request.Operator +
+                        sql = "select " + SqlNames(Request.OtherFields) +
+                              " from " + SqlName(Request.TableName) +
+                              " where " + SqlOperator(Request.Operator) +
                               " (" + Request.Cond +
                               ") " + cond +
                               " @limit";
                         break;
                     case 1:
-                        sql = "select count(1) from " + Request.TableName +
-                              " where " + Request.Operator +
+                        sql = "select count(1) from " + SqlName(Request.TableName) +
+                              " where " + SqlOperator(Request.Operator) +
                               " (" + Request.Cond +
                               ") " + cond +
                               " @limit";
@@ -64,7 +65,7 @@ namespace AmsServer.Controllers
                         var sqlName = sql;
                         sql = sqlName +
                               " where " + addition +
-                              "@code" + Request.Operator +
+                              "@code" + SqlOperator(Request.Operator) +
                               " (" + Request.Cond +
                               ") order by " + addition +
                               " " + cond +
@@ -131,6 +132,7 @@ namespace AmsServer.Controllers
         /// 模糊查询:根据编码或姓名进行模糊查询,返回每个匹配记录的其中的几个关键字段的内容
         /// </summary>
         /// <returns></returns>
+        [BasicAuthenticationFilter]
         public async Task<IHttpActionResult> SearchLike3()
         {
             try
@@ -143,10 +145,10 @@ namespace AmsServer.Controllers
                 switch (sql.Length)
                 {
                     case 0:
-                        sql = "select " + Request.OtherFields + " from " + Request.TableName;
+                        sql = "select " + SqlNames(Request.OtherFields) + " from " + SqlName(Request.TableName);
                         break;
                     case 1:
-                        sql = "select count(1) from " + Request.TableName;
+                        sql = "select count(1) from " + SqlName(Request.TableName);
                         break;
                 }
                 #endregion mode
@@ -180,9 +182,9 @@ namespace AmsServer.Controllers
                 using (var dr = TDbHelper.SearchDataReader(ApCon,
                                      sql +
                                      (Request.IsWhere == (sbyte)0
-                                         ? " where " + Request.Field + " like @where " + Request.Cond
-                                         : Request.Cond + " and " + Request.Field + " like @where ") +
-                                     " order by " + Request.Field +
+                                         ? " where " + SqlName(Request.Field) + " like @where " + Request.Cond
+                                         : Request.Cond + " and " + SqlName(Request.Field) + " like @where ") +
+                                     " order by " + SqlName(Request.Field) +
                                      " limit 20",
                                        pars))
                 {
@@ -231,9 +233,9 @@ namespace AmsServer.Controllers
                 RequestChangePassword Request = await TWebUtil.RequestJson<RequestChangePassword>(this.Request);
                 long insertId = 0;
                 int affectedrows = 0;
-                var sql = "update " + Request.TableName +
-                          " set " + Request.PpField +
-                          "=@new where id=@id and " + Request.PpField +
+                var sql = "update " + SqlName(Request.TableName) +
+                          " set " + SqlName(Request.PpField) +
+                          "=@new where id=@id and " + SqlName(Request.PpField) +
                           "=@old";
                 ApCon.ExecuteNonQuery(sql, ref insertId, ref affectedrows,
                   new MySqlParameter("id", MySqlDbType.Int32) { Value = Request.UserId },
@@ -248,6 +250,7 @@ namespace AmsServer.Controllers
         }
 
 
+        [BasicAuthenticationFilter]
         public async Task<IHttpActionResult> NewRecord3()
         {
             try
@@ -266,8 +269,8 @@ namespace AmsServer.Controllers
                         string pv = Request.Pars[i].Value; //参数值
                         if (!TWebUtil.ParamEmpty[index](pv))
                         {
-                            string uniqsql = "select 1 from " + Request.TableName +
-                                             " where " + Request.Pars[i].Name +
+                            string uniqsql = "select 1 from " + SqlName(Request.TableName) +
+                                             " where " + SqlName(Request.Pars[i].Name) +
                                              "=@value and " + Request.UniqCond;
                             var msg = ApCon.ExecuteSclarMySqlPar(uniqsql,
                                 new MySqlParameter("@value", TWebUtil.SqlDataTypes[index]) { Value = TWebUtil.ParamValue[index](pv) });
@@ -284,10 +287,11 @@ namespace AmsServer.Controllers
                 StringBuilder sql = null;
                 StringBuilder par_names = null;
 
+                Array.ForEach(Request.Pars, p => SqlName(p.Name));
                 TWebUtil.SetInsertUpdatePars(Request.Pars, 0x30, par, 0, ref pars, ref sql, ref par_names);
 
                 sql.Insert(0, " (");
-                sql.Insert(0, Request.TableName);
+                sql.Insert(0, SqlName(Request.TableName));
                 sql.Insert(0, "insert into ");
                 sql.Append(")values(");
                 sql.Append(par_names.ToString());
@@ -326,6 +330,7 @@ namespace AmsServer.Controllers
         ///        {"Pars":[{参数},{参数},{参数},……]}
         /// </summary>
         /// <returns></returns>
+        [BasicAuthenticationFilter]
         public async Task<IHttpActionResult> UpdateRecord3()
         {
             try
@@ -345,8 +350,8 @@ namespace AmsServer.Controllers
                         
                         if (!TWebUtil.ParamEmpty[index](pv))
                         {
-                            string uniqsql = "select 1 from " + Request.TableName +
-                                             " where " + Request.Pars[i].Name +
+                            string uniqsql = "select 1 from " + SqlName(Request.TableName) +
+                                             " where " + SqlName(Request.Pars[i].Name) +
                                              "=@value and id<>@id and " + Request.UniqCond;
                             var msg = ApCon.ExecuteSclarMySqlPar(uniqsql,
                                 new MySqlParameter("@value", TWebUtil.SqlDataTypes[index]) { Value = TWebUtil.ParamValue[index](pv) },
@@ -363,13 +368,14 @@ namespace AmsServer.Controllers
                 MySqlParameter[] pars = null;
                 StringBuilder sql = null;
 
+                Array.ForEach(Request.Pars, p => SqlName(p.Name));
                 TWebUtil.SetInsertUpdatePars(Request.Pars, 0x31, par, 0, ref pars, ref sql);
 
                 sql.Insert(0, " set ");
-                sql.Insert(0, Request.TableName);
+                sql.Insert(0, SqlName(Request.TableName));
                 sql.Insert(0, "update ");
                 sql.Append(" where ");
-                sql.Append(Request.Field == null ? "id" : Request.Field);
+                sql.Append(Request.Field == null ? "id" : SqlName(Request.Field));
                 sql.Append('=');
                 sql.Append(Request.Id);
 

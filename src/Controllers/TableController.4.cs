@@ -17,7 +17,7 @@ namespace AmsServer.Controllers
       {
         RequestUpdateField4 para = await TWebUtil.RequestJson<RequestUpdateField4>(Request);
         int field_type = para.Par.Type;
-        Conn.ExecSql($"UPDATE {para.TableName} SET {para.Par.Name}=?x WHERE Id={para.Id}",
+        Conn.ExecSql($"UPDATE {SqlName(para.TableName)} SET {SqlName(para.Par.Name)}=?x WHERE Id={para.Id}",
           TConnection.Par("?x", TWebUtil.SqlDataTypes[field_type], TWebUtil.ParamValue[field_type](para.Par.Value)));
         return Ok();
       }
@@ -39,8 +39,9 @@ namespace AmsServer.Controllers
       try
       {
         RequestUpdateFields4 para = await TWebUtil.RequestJson<RequestUpdateFields4>(Request);
+        Array.ForEach(para.Pars, p => SqlName(p.Name));
         TConnection.PickPars(para.Pars, 0, para.Pars.Length, 0, out MySqlParameter[] pars, out StringBuilder updates);
-        Conn.ExecSql($"UPDATE {para.TableName} SET {updates} WHERE Id={para.Id}", pars);
+        Conn.ExecSql($"UPDATE {SqlName(para.TableName)} SET {updates} WHERE Id={para.Id}", pars);
         return Ok();
       }
       catch (Exception e)
@@ -56,6 +57,7 @@ namespace AmsServer.Controllers
       public ParPairF[] Pars { get; set; }
     }
 
+    [BasicAuthenticationFilter]
     public async Task<IHttpActionResult> DeleteRecordAsync()
     {
       try
@@ -70,7 +72,7 @@ namespace AmsServer.Controllers
           {
             string[] tcond = trantb_cond.Split('^');
             string later_table_name = tcond.Length == 2 ? para.TableName : tcond[0];
-            if (Conn.ExecScalar($"SELECT * FROM {tcond[0]} WHERE {later_table_name}.Id AND {para.TranCond} LIMIT 1", p_id) != null)
+            if (Conn.ExecScalar($"SELECT * FROM {SqlName(tcond[0])} WHERE {SqlName(later_table_name)}.Id AND {para.TranCond} LIMIT 1", p_id) != null)
               return Ok(Jil.JSON.Serialize($"{tcond[0]} record exists", Op.SerializationOptions));
           }
         }
@@ -78,7 +80,7 @@ namespace AmsServer.Controllers
         if (para.BeforeDelete != TrafficLogic.TableOpHook.None)
           TrafficLogic.TableOpHooks.Dels[(int)para.BeforeDelete](Conn, para.Id);
 
-        Conn.ExecSql($"DELETE FROM {para.TableName} WHERE Id={para.Id}{para.Cond}", out long _, out int delete_num);
+        Conn.ExecSql($"DELETE FROM {SqlName(para.TableName)} WHERE Id={para.Id}{para.Cond}", out long _, out int delete_num);
 
         if (para.ExecAfter != TrafficLogic.DelExecAfter.None)
           TrafficLogic.DelExecAfters.Sqls[(int)para.ExecAfter](Conn, para.ExecPars, 300, SqlTranType.BeginCommit, para.Id);
@@ -118,15 +120,15 @@ namespace AmsServer.Controllers
 
         uint lock_id = LocalLock.UpgradeableReadLock("TranNo-" + para.TranType.ToString().PadLeft(3, '0') + para.StationId.ToString().PadLeft(5, '0'), lk =>
         {
-          string station_cond = para.StationField.Length == 0 ? string.Empty : " AND " + para.StationField + "=@StationId";
-          if (Conn.ExecScalar($"SELECT Id FROM {para.TranTable} WHERE {para.TranField}=@TranNo{station_cond}", station, trans) != null)
+          string station_cond = para.StationField.Length == 0 ? string.Empty : " AND " + SqlName(para.StationField) + "=@StationId";
+          if (Conn.ExecScalar($"SELECT Id FROM {SqlName(para.TranTable)} WHERE {SqlName(para.TranField)}=@TranNo{station_cond}", station, trans) != null)
             return 0u;
 
           using (lk.UpgradeToWriteLock())
           {
-            string filter_op = para.StationField.Length == 0 ? string.Empty : ", " + para.StationField;
+            string filter_op = para.StationField.Length == 0 ? string.Empty : ", " + SqlName(para.StationField);
             string filter_cond = para.StationField.Length == 0 ? string.Empty : "=@StationId";
-            Conn.ExecSql($"INSERT INTO {para.TranTable} SET TranNo=@TranNo, User=@User{filter_op}{filter_cond}", out long tran_id, out _, trans, station, user);
+            Conn.ExecSql($"INSERT INTO {SqlName(para.TranTable)} SET {SqlName(para.TranField)}=@TranNo, User=@User{filter_op}{filter_cond}", out long tran_id, out _, trans, station, user);
             return (uint)tran_id;
           }
         });
@@ -160,7 +162,7 @@ namespace AmsServer.Controllers
         MySqlParameter ttype = TConnection.Par("@TranType", MySqlDbType.Int16, para.TranType), station = TConnection.Par("@StationId", MySqlDbType.UInt32, para.StationId), user = TConnection.Par("@User", MySqlDbType.String, para.User), tran_no_par = TConnection.Par("@TranNo", MySqlDbType.UInt32, 1);
         uint lock_id = LocalLock.UpgradeableReadLock("TranNo-" + para.TranType.ToString().PadLeft(3, '0') + para.StationId.ToString().PadLeft(5, '0'), lk =>
         {
-          string station_cond = para.StationField.Length == 0 ? string.Empty : " AND " + para.StationField + "=@StationId";
+          string station_cond = para.StationField.Length == 0 ? string.Empty : " AND " + SqlName(para.StationField) + "=@StationId";
           object res = Conn.ExecScalar($"SELECT TranNo FROM TranIdMan WHERE TranType=@TranType{station_cond}", ttype, station, user);
 
           if (res != null)
@@ -168,7 +170,7 @@ namespace AmsServer.Controllers
             uint tran_no = Convert.ToUInt32(res);
             tran_no_par.Value = tran_no;
 
-            if (Conn.ExecScalar($"SELECT Id FROM {para.TranTable} WHERE TranNo=@TranNo{station_cond}", tran_no_par, station) == null)
+            if (Conn.ExecScalar($"SELECT Id FROM {SqlName(para.TranTable)} WHERE TranNo=@TranNo{station_cond}", tran_no_par, station) == null)
               return tran_no;
             // TranNo already taken, abandon it, therefore, the actual sequence will not be exactly consistant to the order which the document be created
           }
@@ -176,7 +178,7 @@ namespace AmsServer.Controllers
           using (lk.UpgradeToWriteLock())
           {
             uint use_no = Convert.ToUInt32(Conn.ExecScalar($"SELECT TranNo FROM TranIdMan WHERE TranType=@TranType{station_cond} FOR UPDATE", ttype, station)) + 1;
-            string filter_op = para.StationField.Length == 0 ? string.Empty : ", " + para.StationField;
+            string filter_op = para.StationField.Length == 0 ? string.Empty : ", " + SqlName(para.StationField);
             string filter_cond = para.StationField.Length == 0 ? string.Empty : "=@StationId";
             tran_no_par.Value = use_no;
             Conn.ExecSql($"REPLACE INTO TranIdMan SET TranType=@TranType, TranNo=@TranNo, User=@User{filter_op}{filter_cond}", ttype, station, user, tran_no_par);
@@ -209,9 +211,9 @@ namespace AmsServer.Controllers
       {
         RequestTranExist4 para = await TWebUtil.RequestJson<RequestTranExist4>(Request);
         MySqlParameter p_station = TConnection.Par("@StationId", MySqlDbType.UInt32, para.StationId), p_tran_no = TConnection.Par("@TranNo", MySqlDbType.UInt32, para.TranNo);
-        string station_cond = para.StationField.Length == 0 ? string.Empty : " AND " + para.StationField + "=@StationId";
+        string station_cond = para.StationField.Length == 0 ? string.Empty : " AND " + SqlName(para.StationField) + "=@StationId";
 
-        if (Conn.ExecScalar($"SELECT {para.TranField} FROM {para.TranTable} WHERE {para.TranField}=@TranNo{station_cond} LIMIT 1", p_station, p_tran_no) != null)
+        if (Conn.ExecScalar($"SELECT {SqlName(para.TranField)} FROM {SqlName(para.TranTable)} WHERE {SqlName(para.TranField)}=@TranNo{station_cond} LIMIT 1", p_station, p_tran_no) != null)
           return Ok("OK");
 
         return Ok();

@@ -13,6 +13,7 @@ using static A.F;
 namespace AmsServer.Controllers {
   public partial class TableController : ApiController {
     // POST api/<controller>
+    [BasicAuthenticationFilter]
     public async Task<IHttpActionResult> Post() {
       try {
         var req = await TWebApi.TWebUtil.RequestJson<RequestTranExist>(Request);
@@ -33,6 +34,7 @@ namespace AmsServer.Controllers {
     }
 
     // PUT api/<controller>/5
+    [BasicAuthenticationFilter]
     public async Task<IHttpActionResult> Put() {
       try {
         var req = await TWebApi.TWebUtil.RequestJson<RequestQuery>(Request);
@@ -57,6 +59,7 @@ namespace AmsServer.Controllers {
     }
 
     // PUT api/<controller>/5
+    [BasicAuthenticationFilter]
     public async Task<IHttpActionResult> Put2() {
       try {
         var req = await TWebApi.TWebUtil.RequestJson<RequestQuery>(Request);
@@ -82,6 +85,7 @@ namespace AmsServer.Controllers {
       public string Sql { get; set; }
     }
     [Route("PUTPROGRESS")]
+    [BasicAuthenticationFilter]
     // PUT api/<controller>/5
     public async Task<IHttpActionResult> PutProgress() {
       try {
@@ -120,6 +124,7 @@ namespace AmsServer.Controllers {
     }
 
     // PUT api/<controller>/5
+    [BasicAuthenticationFilter]
     public async Task<IHttpActionResult> PutArray2d() {
       try {
         var req = await TWebApi.TWebUtil.RequestJson<RequestQuery>(Request);
@@ -147,6 +152,7 @@ namespace AmsServer.Controllers {
     }
 
     // PUT api/<controller>/5
+    [BasicAuthenticationFilter]
     public async Task<IHttpActionResult> PutArray1d() {
       try {
         var req = await TWebApi.TWebUtil.RequestJson<RequestQuery>(Request);
@@ -173,6 +179,7 @@ namespace AmsServer.Controllers {
     }
 
     // PUT api/<controller>/5
+    [BasicAuthenticationFilter]
     public async Task<IHttpActionResult> PutScalar() {
       try {
         var req = await TWebApi.TWebUtil.RequestJson<RequestQuery>(Request);

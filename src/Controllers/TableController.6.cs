@@ -28,7 +28,7 @@ namespace AmsServer.Controllers
       try
       {
         RequestFieldFromId6 reqData = await TWebUtil.RequestJson<RequestFieldFromId6>(Request);
-        string sql = "SELECT " + reqData.Field + " FROM `" + reqData.TableName.Replace("`", "``") + "` WHERE `Id` = @Id";
+        string sql = "SELECT " + SqlName(reqData.Field) + " FROM `" + reqData.TableName.Replace("`", "``") + "` WHERE `Id` = @Id";
         object result = TWebUtil.DBSelect(Cn, sql, new MySqlParameter("@Id", MySqlDbType.Int64) { Value = reqData.Id });
         return TWebUtil.OkJson<string>(result == null ? string.Empty : result.ToString());
       }
@@ -51,12 +51,12 @@ namespace AmsServer.Controllers
       {
         RequestFieldsFromId6 reqData = await TWebUtil.RequestJson<RequestFieldsFromId6>(Request);
         MySqlParameter sqlPar = new MySqlParameter("@Id", MySqlDbType.Int64) { Value = reqData.Id };
-        string sql = "SELECT " + reqData.Fields + " FROM `" + reqData.TableName.Replace("`", "``") + "` WHERE `Id` = @Id";
+        string sql = "SELECT " + SqlNames(reqData.Fields) + " FROM `" + reqData.TableName.Replace("`", "``") + "` WHERE `Id` = @Id";
         string[] result;
         using (MySqlDataReader dr = TWebUtil.DBSelectReader(Cn, sql, sqlPar))
         {
           int fCount = dr.FieldCount;
-          if (dr.HasRows)
+          if (dr.Read())
           {
             result = new string[fCount];
             for (int n = 0; n < fCount; n += 1)
@@ -84,12 +84,13 @@ namespace AmsServer.Controllers
       public string Cond { get; set; }
     }
 
+    [BasicAuthenticationFilter]
     public async Task<IHttpActionResult> IdCheckExist()
     {
       try
       {
         RequestIdCheckExist6 reqData = await TWebUtil.RequestJson<RequestIdCheckExist6>(Request);
-        object result = TWebUtil.DBSelect(Cn, "SELECT Id FROM " + reqData.Table + " WHERE " + reqData.Cond + " LIMIT 1");
+        object result = TWebUtil.DBSelect(Cn, "SELECT Id FROM " + SqlName(reqData.Table) + " WHERE " + reqData.Cond + " LIMIT 1");
         return TWebUtil.OkJson<int>(result == null ? 0 : 1);
       }
       catch (Exception ex)
@@ -112,20 +113,20 @@ namespace AmsServer.Controllers
         RequestIdName6 reqData = await TWebUtil.RequestJson<RequestIdName6>(Request);
 
         MySqlParameter sqlPar = new MySqlParameter("@Name", MySqlDbType.VarChar) { Value = reqData.Name };
-        object ret = TWebUtil.DBSelect(Cn, "SELECT Id FROM " + reqData.TableName + " WHERE Name=@Name", sqlPar);
+        object ret = TWebUtil.DBSelect(Cn, "SELECT Id FROM " + SqlName(reqData.TableName) + " WHERE Name=@Name", sqlPar);
         if (ret != null) { return Ok(JSON.Serialize(Convert.ToUInt32(ret), Options.ISO8601)); }
 
         long id = 0;
         int cnt = 0;
         if (reqData.AutoCode)
         {
-          string code = Procs.File.Code(Cn, reqData.TableName, Procs.File.Branch(reqData.Name));
-          TWebUtil.ExecWithId(Cn, "INSERT INTO " + reqData.TableName + " (Code,Name) VALUES(@Code,@Name)", ref id, ref cnt,
+          string code = Procs.File.Code(Cn, SqlName(reqData.TableName), Procs.File.Branch(reqData.Name));
+          TWebUtil.ExecWithId(Cn, "INSERT INTO " + SqlName(reqData.TableName) + " (Code,Name) VALUES(@Code,@Name)", ref id, ref cnt,
             new MySqlParameter("@Code", MySqlDbType.VarChar) { Value = code }, sqlPar);
         }
         else
         {
-          TWebUtil.ExecWithId(Cn, "INSERT INTO " + reqData.TableName + " (Name) VALUES(@Name)", ref id, ref cnt, sqlPar);
+          TWebUtil.ExecWithId(Cn, "INSERT INTO " + SqlName(reqData.TableName) + " (Name) VALUES(@Name)", ref id, ref cnt, sqlPar);
         }
 
         return Ok(JSON.Serialize((uint)id, Options.ISO8601));
@@ -149,6 +150,7 @@ namespace AmsServer.Controllers
       public string ActInfo { get; set; } = null;
     }
 
+    [BasicAuthenticationFilter]
     public async Task<IHttpActionResult> NonQuery6()
     {
       try

@@ -214,6 +214,7 @@ namespace AmsServer.Controllers
 		}
 		public async Task<IHttpActionResult> SaveSignatories7()
 		{
+			MySqlConnection Con = null;
 			try
 			{
 				RequestSaveSignatories7 Req = await TWebApi.TWebUtil.RequestJson<RequestSaveSignatories7>(Request);
@@ -226,7 +227,9 @@ namespace AmsServer.Controllers
 				MySqlParameter ParamPos = MySqlHelper.CreateParameter("Position", MySqlDbType.String, string.Empty);
 				MySqlParameter ParamReviewOrAudit = MySqlHelper.CreateParameter("ReviewOrAudit", MySqlDbType.Int32, 0);
 
-				MySqlHelper.Execute(Connection, "CALL Sp_Business_SignatoryDel(@UserId, @UserType, @ActForm)",
+				Con = (MySqlConnection)Connection;
+				MySqlTransaction Tran = Con.BeginTransaction();
+				MySqlHelper.Execute(Con, "CALL Sp_Business_SignatoryDel(@UserId, @UserType, @ActForm)",
 					ParamUserId, ParamUserType, ParamActForm);
 				string[][] Data = Req.Data;
 				for (int i = 0; i < Data.Length; i++)
@@ -236,14 +239,19 @@ namespace AmsServer.Controllers
 					ParamName2.Value = Data[i][2];
 					ParamPos.Value = Data[i][3];
 					ParamReviewOrAudit.Value = ConversionUtil.StringToInt(Data[i][4]);
-					MySqlHelper.Execute(Connection, "CALL Sp_Business_SignatoryUpd(@UserId, @UserType, @ActForm, @No, @Name1, @Name2, @Position, @ReviewOrAudit)",
+					MySqlHelper.Execute(Con, "CALL Sp_Business_SignatoryUpd(@UserId, @UserType, @ActForm, @No, @Name1, @Name2, @Position, @ReviewOrAudit)",
 						ParamUserId, ParamUserType, ParamActForm, ParamNo, ParamName1, ParamName2, ParamPos, ParamReviewOrAudit);
 				}
+				Tran.Commit();
 				return Ok((object)null);
 			}
 			catch (System.Exception e)
 			{
 				return GetStdResp(e);
+			}
+			finally
+			{
+				Con?.Close();
 			}
 		}
 		public async Task<IHttpActionResult> GetSignatories7()

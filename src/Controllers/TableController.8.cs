@@ -66,6 +66,7 @@ namespace AmsServer.Controllers
             catch (Exception ex) { return ExceptionError(ex); }
         }
 
+        [BasicAuthenticationFilter]
         public async Task<IHttpActionResult> GetCode()
         {
             try
@@ -74,11 +75,11 @@ namespace AmsServer.Controllers
                 
                 var prefix = rqst.Prefix;
 
-                var pId = new MySqlParameter("?_pId", MySqlDbType.VarChar) { Value = $"{prefix}_id" };
+                var pId = SqlName($"{prefix}_id");
 
                 var paramCodeCheck = new MySqlParameter("?_codeCheck", MySqlDbType.VarChar) { Value = string.Empty };
 
-                var id = Rdb.ExecuteScalar($"SELECT ?_pId FROM {rqst.TableName} WHERE {rqst.Cond} AND LENGTH(?_pId) = {prefix.Length + rqst.Digits}", pId, paramCodeCheck);
+                var id = Rdb.ExecuteScalar($"SELECT {pId} FROM {SqlName(rqst.TableName)} WHERE {rqst.Cond} AND LENGTH({pId}) = {prefix.Length + rqst.Digits}", paramCodeCheck);
 
                 uint idNum = (id == null) ? 00 : Convert.ToUInt32(id.ToString().Substring(prefix.Length));
 
@@ -92,7 +93,7 @@ namespace AmsServer.Controllers
 
                     paramCodeCheck.Value = codeCheck;
 
-                    existS = Rdb.ExecuteScalar($"SELECT * FROM {rqst.TableName} WHERE {rqst.Cond}", paramCodeCheck);
+                    existS = Rdb.ExecuteScalar($"SELECT * FROM {SqlName(rqst.TableName)} WHERE {rqst.Cond} AND {pId} = ?_codeCheck", paramCodeCheck);
 
                 } while (existS != null);
 

@@ -32,7 +32,7 @@ namespace AmsServer.Controllers {
             public byte[] Sql; public RequestParam[] Pars;
         }
 
-        static readonly TConnection myConn = Utils.NewConn();
+        readonly TConnection myConn = Utils.NewConn();
         static ConcurrentDictionary<int, string> counts = new ConcurrentDictionary<int, string>();
 
         [HttpGet]
@@ -128,9 +128,11 @@ namespace AmsServer.Controllers {
                             sql += " cols('wn', 'wsdate', 'wstime', 'wremarks', 'wsqlfile', 'wcompany', 'wproduct')";
                             sql += " values(@wn, @currdate, @currtime, @remarks, @filename, @compnay, @family)";
                             string userAgent = Request.Headers.UserAgent.ToString();
+                            myConn.Connect();
                             myConn.ExecNonQuery(myConn.SqlParam(sql, "wn", Utils.WindowId(),
                                     "currdate", Utils.Date(), "currtime", Utils.Time2(),"remarks", userAgent, 
                                     "filename", "logout", "compnay", acct, "family", user));
+                            myConn.Close();
                         }
                     }
                     return Ok(result + Ascii.RS + status);
@@ -161,13 +163,14 @@ namespace AmsServer.Controllers {
 
         [Route("searchid")]
         [HttpPost]
+        [BasicAuthenticationFilter]
         public async Task<IHttpActionResult> SearchId() {     // expected http call, body of only 1 row only param condition field = ?
             // note: *never* call using http get, because parameters are exposed in the url
             try {
                 RequestSearchId requestparam = await Request.Content.BodyToJson<RequestSearchId>();
                 myConn.Connect();
-                string tbl = requestparam.TableName,
-                   others = requestparam.OtherFields,
+                string tbl = SqlName(requestparam.TableName),
+                   others = SqlNames(requestparam.OtherFields),
                    conds = requestparam.Cond;
                 uint id = requestparam.Id;
                 SqlBuilder sqlb = new SqlBuilder(); Result result = new Result(); TLog log = NewLogFile();
@@ -199,14 +202,15 @@ namespace AmsServer.Controllers {
         /// </summary>
         [Route("searchcode")]
         [HttpPost]
+        [BasicAuthenticationFilter]
         public async Task<IHttpActionResult> SearchCode() {     
             // expected http call, body of only 1 row only param condition field = ?
             // note: *never* call using http get, because because parameters are exposed in the url
             try {
                 RequestSearchCode requestparam = await Request.Content.BodyToJson<RequestSearchCode>();
                 myConn.Connect();  
-                string tbl = requestparam.TableName,
-                   code = requestparam.Code, others = requestparam.OtherFields, conds= requestparam.Cond;
+                string tbl = SqlName(requestparam.TableName),
+                   code = requestparam.Code, others = SqlNames(requestparam.OtherFields), conds= requestparam.Cond;
                 SqlBuilder sqlb = new SqlBuilder(); Result result = new Result(); TLog log = NewLogFile();
                 sqlb.Select(others == "" ? tbl + ".*" : tbl + ".*" + ", " + others)
                     .From(tbl);
@@ -237,15 +241,16 @@ namespace AmsServer.Controllers {
         /// </summary>
         [Route("searchnext")]
         [HttpPost]
+        [BasicAuthenticationFilter]
         public async Task<IHttpActionResult> SearchNext() {     
             // expected http call, body of only 1 row only param condition field = ?
             // note: *never* call using http get, because because parameters are exposed in the url
             try {
                 RequestSearchNext requestparam = await Request.Content.BodyToJson<RequestSearchNext>();
                 myConn.Connect();  
-                string tbl = requestparam.TableName,
-                   code = requestparam.Code, others = requestparam.OtherFields,
-                   conds = requestparam.Cond, oper = requestparam.Operator;
+                string tbl = SqlName(requestparam.TableName),
+                   code = requestparam.Code, others = SqlNames(requestparam.OtherFields),
+                   conds = requestparam.Cond, oper = SqlOperator(requestparam.Operator);
                 SqlBuilder sqlb = new SqlBuilder(); Result result = new Result();
                 sqlb.Select(others == "" ? tbl + ".*" : tbl + ".*" + ", " + others)
                     .From(tbl);
@@ -269,14 +274,15 @@ namespace AmsServer.Controllers {
 
         [Route("searchlike")]
         [HttpPost]
+        [BasicAuthenticationFilter]
         public async Task<IHttpActionResult> SearchLike() { 
             try {
                 RequestSearchNext requestparam = await Request.Content.BodyToJson<RequestSearchNext>();
                 myConn.Connect();  
                 string catalog = "__catalog__",
-                    tbl = requestparam.TableName,
-                   code = requestparam.Code, others = requestparam.OtherFields,
-                   conds = requestparam.Cond, oper = requestparam.Operator;
+                    tbl = SqlName(requestparam.TableName),
+                   code = requestparam.Code, others = SqlNames(requestparam.OtherFields),
+                   conds = requestparam.Cond, oper = SqlOperator(requestparam.Operator);
                 SqlBuilder sqlb = new SqlBuilder(); Result result = new Result();
                 string tblRef = TableReference(myConn, tbl); // note: avoid using old dbref table
                 sqlb.Select(others == "" ? tblRef + ".*" : tblRef + ".*" + ", " + others)
@@ -515,6 +521,7 @@ namespace AmsServer.Controllers {
 
         [Route("query")]
         [HttpPost]
+        [BasicAuthenticationFilter]
         public async Task<IHttpActionResult> Query() {
             try {
                 RequestSql requestparam = await Request.Content.BodyToJson<RequestSql>();
@@ -523,10 +530,12 @@ namespace AmsServer.Controllers {
                 DateTime ctime;
                 DateTime timeBegin = DateTime.Now;
 
-                lock (counts) {  // this is a set/get across a single connection, so lock is expected to have no contention
+                lock (counts) {  // this is a set/get of the request's own connection, so lock is expected to have no contention
                     counts.TryGetValue(myConn.Count, out string ss);
-                    if (ss != null)         // 1. some other query is in exec and made a prog entry
+                    if (ss != null) {       // 1. a query on this connection is in exec and made a prog entry
+                        myConn.Close();
                         return Ok<string>(null);    // 2. but client thread locks out due to updating of query cnt
+                    }
                                             //no one will do valid conversion to a null, hence this is a sign that server thread is executing and client cannot preempt
                     if (requestparam.Analyzer) {   // soon as 1st thread sees that the conn is busy it will invoke progress polling
                         ds = myConn.QuerySql(myConn.SqlParam
@@ -536,7 +545,7 @@ namespace AmsServer.Controllers {
                         return Ok("ok");
                     }
                     ds = myConn.QuerySql(requestparam.Sql.FromBase64String(), requestparam.Memtable, requestparam.Pars);
-                    ctime = timeBegin.RoundToSecond();
+                    ctime = DateTime.Now;
                     counts.TryRemove(myConn.Count, out ss);
                 }
                 if (DynamicAppCache.DynamicLog) {
@@ -583,6 +592,7 @@ namespace AmsServer.Controllers {
 
         [Route("queries")]
         [HttpPost]
+        [BasicAuthenticationFilter]
         public async Task<IHttpActionResult> Queries() {
             try {
                 List<RequestSql> requestparam = await Request.Content.BodyToJson<List<RequestSql>>();
@@ -603,6 +613,7 @@ namespace AmsServer.Controllers {
 
         [Route("queryrow")]
         [HttpPost]
+        [BasicAuthenticationFilter]
         public async Task<IHttpActionResult> QueryRow() {
             try {
                 RequestSql requestparam = await Request.Content.BodyToJson<RequestSql>();
@@ -618,6 +629,7 @@ namespace AmsServer.Controllers {
 
         [Route("querycol")]
         [HttpPost]
+        [BasicAuthenticationFilter]
         public async Task<IHttpActionResult> QueryCol() {
             try {
                 RequestSql requestparam = await Request.Content.BodyToJson<RequestSql>();
@@ -633,6 +645,7 @@ namespace AmsServer.Controllers {
 
         [Route("queryscalar")]
         [HttpPost]
+        [BasicAuthenticationFilter]
         public async Task<IHttpActionResult> QueryScalar() {
             try {
                 RequestSql requestparam = await Request.Content.BodyToJson<RequestSql>();
@@ -651,7 +664,7 @@ namespace AmsServer.Controllers {
         public async Task<IHttpActionResult> IdFromField() {
             try {
                 RequestSql requestparam = await Request.Content.BodyToJson<RequestSql>();
-                myConn.Connect();  string result = myConn.IdFromField(requestparam.Select, requestparam.Value);
+                myConn.Connect();  string result = myConn.IdFromField(SqlName(requestparam.Select), requestparam.Value);
                 myConn.Close();
                 return Ok(result);
             }
@@ -697,6 +710,7 @@ namespace AmsServer.Controllers {
 
         [Route("fldfromid")]
         [HttpPost]
+        [BasicAuthenticationFilter]
         public async Task<IHttpActionResult> FieldFromId() {
             try {
                 RequestSql requestparam = await Request.Content.BodyToJson<RequestSql>();
@@ -712,6 +726,7 @@ namespace AmsServer.Controllers {
 
         [Route("fldsfromid")]
         [HttpPost]
+        [BasicAuthenticationFilter]
         public async Task<IHttpActionResult> FieldsFromId() {
             try {
                 RequestSql requestparam = await Request.Content.BodyToJson<RequestSql>();
@@ -728,6 +743,7 @@ namespace AmsServer.Controllers {
 
         [Route("checkexist")]
         [HttpPost]
+        [BasicAuthenticationFilter]
         public async Task<IHttpActionResult> CheckExist() {
             try {
                 RequestSql requestparam = await Request.Content.BodyToJson<RequestSql>();
@@ -801,7 +817,7 @@ namespace AmsServer.Controllers {
                             throw readTask.Exception;
                         Stream input = new FileStream(provider.FileData[0].LocalFileName, FileMode.Open);
                         uint id = uint.Parse(nvc[0]);
-                        string newFileName = nvc[1];
+                        string newFileName = Path.GetFileName(nvc[1]);
                         string table = nvc[2];
                         UploadProgress pr = CurrentProgress;
                         pr.FileName = newFileName; pr.ServerFound = Utils.Date();
@@ -882,7 +898,7 @@ namespace AmsServer.Controllers {
                 int NumBytesRead = 0; string newFileName = "";
                 string schema = ""; string serverDate = ""; string serverTime = ""; long fileSize=0;
                 if (pr == null || pr.MarkProgress(Request.RequestUri) == "redo") 
-                    newFileName = ShelveFile(pr.FileName);
+                    newFileName = ShelveFile(pr?.FileName);
                 else if (pr.MarkProgress(Request.RequestUri) == "inprogress")   // additional cmdReadAllServer on client
                     newFileName = ShelveFile(pr.FileName);
                 else {                                                       
@@ -939,7 +955,7 @@ namespace AmsServer.Controllers {
             try {
                 myConn.Connect();
                 string METER_INFO = await Request.Content.ReadAsStringAsync();
-                string sql = "update " + METER_INFO + " set meter_status= \"READ\", readdate= param(:d), readtime= param(:t)";
+                string sql = "update " + SqlName(METER_INFO) + " set meter_status= \"READ\", readdate= param(:d), readtime= param(:t)";
                 myConn.ExecNonQuery(myConn.SqlParam(sql,"d", Utils.Date(),"t", Utils.Time()));
                 myConn.Close();
                 return Ok("accept");
@@ -1001,12 +1017,14 @@ namespace AmsServer.Controllers {
                         "a", c, "b", details3[1], "c", details3[2], "d", details3[3], "e", details3[4], "f", details3[5]));
                     }
                 }
-                myConn.Close();
                 return Ok((long.Parse(Utils.Date()) * 10000 + Utils.TimeSlice()).ToString() + 
                    Creds.Id + (Convert.ToInt32(myConn.FieldsFromId("count(*)", System.Web.HttpContext.Current.Request.PathFilter()))).ToString("00000000"));
             }
             catch (Exception ex) {
                 return ReturnError(ex);
+            }
+            finally {
+                myConn.Close();
             }
         }
 
@@ -1038,7 +1056,7 @@ namespace AmsServer.Controllers {
             // JSON body model of 2 tables[], we will only consider the creds id and signatories
             // uids not passed as indirect query parms are in the URI, because it goes again to the controller method                                                                       
             RequestSql requestparam = await Request.Content.BodyToJson<RequestSql>();
-            string code = requestparam.Pp; string branchCode = requestparam.Condition; string hashPass = requestparam.Pp3;
+            string code = requestparam.Pp; string branchCode = SqlName(requestparam.Condition); string hashPass = requestparam.Pp3;
             string defaul = requestparam.Sql;
             await System.Threading.Tasks.Task.Delay(5000);
             myConn.Connect(); 
@@ -1058,7 +1076,7 @@ namespace AmsServer.Controllers {
                 sql.Select(null).From("is_code")
                    .Where(branchCode + "=:bcode and wcode = :code and id<=8 and id>=0")
                    .AndIfNeeded("2"); ds = myConn.QuerySql(sql, "bcode", requestparam.Condition, "code", code);
-                result = DsToStr(ref ds); return Ok(result);   // NEW CODE
+                result = DsToStr(ref ds); myConn.Close(); return Ok(result);   // NEW CODE
             } else {
                 sql = new SqlBuilder();
                 sql.Select("count(1) as cnt").From("is_code")
@@ -1074,7 +1092,7 @@ namespace AmsServer.Controllers {
                        .Where(branchCode + "=:bcode and wcode = :code and pp3 =:pass");
                     ds = myConn.QuerySql(sql, "bcode", requestparam.Condition, "code", code,
                         "pass", hashPass);
-                    result = DsToStr(ref ds); return Ok(result);          // WRONG PASSWORD
+                    result = DsToStr(ref ds); myConn.Close(); return Ok(result);          // WRONG PASSWORD
                 } else {
                     sql.ReInit();
                     sql.Select("foundone.id,wcode,wdesc, if(timestampdiff(minute," + CurrentTime +
@@ -1112,6 +1130,7 @@ namespace AmsServer.Controllers {
                         myConn.ExecNonQuery(myConn.SqlParam(sql2.ToString(), "bcode", requestparam.Condition,
                         "k", selthis, "l", Creds.Id, "code", code, "pass", hashPass));
                     }
+                    myConn.Close();
                     return Ok(result);
                 }
             }

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Web.Hosting;
 using System.Web.Http;
 using TLibs;
@@ -15,6 +16,13 @@ namespace AmsServer.Controllers
     public partial class TableController
     {
         Creds Creds => new Creds(Request.Headers.Authorization);
+
+        /// <summary>The request's link is closed when the request ends, whichever way it ends.</summary>
+        protected override void Dispose(bool disposing)
+        {
+            myConn.Close();
+            base.Dispose(disposing);
+        }
 
         /// <summary>The administrator's account, role and filter ("Config/Admin", ^ separated) that the fast login gives.</summary>
         string[] Admin => TAppRegistry.Read("Config", "Admin").Split('^');
@@ -50,6 +58,27 @@ namespace AmsServer.Controllers
             conn.ExecScalar("select table_name from information_schema.tables where table_schema = database() and table_name = @t",
                 new MySql.Data.MySqlClient.MySqlParameter("t", "tbl_" + name)) != null ? "tbl_" + name : name;
 
+        /// <summary>The text as it is where the whole of it fits pattern; throws otherwise, before it reaches any SQL.</summary>
+        static string Checked(string text, string pattern) =>
+            text == null || Regex.IsMatch(text, pattern, RegexOptions.IgnoreCase) ? text : throw new ArgumentException("Not allowed in SQL: " + text);
+
+        /// <summary>A table or column name, a table with its database before a dot.</summary>
+        internal static string SqlName(string name) => Checked(name, @"^[\w$]*(\.[\w$]+)?$");
+
+        /// <summary>A list of field names, each maybe table.*, * or with an alias.</summary>
+        static string SqlNames(string names) => Checked(names, @"^(\s*(\*|[\w$]+(\.[\w$]+)?(\.\*)?)(\s+(as\s+)?[\w$]+)?\s*(,|$))*$");
+
+        /// <summary>A comparison operator, maybe after not, or none.</summary>
+        static string SqlOperator(string op) => Checked(op, @"^\s*(not\s*)?(=|<>|!=|<=>|<=|>=|<|>|like|in|regexp|exists)?\s*$");
+
+        const string Comparison = @"[\w$.]+\s*(=|<>|!=|<=|>=|<|>)\s*('[^'\\:@?]*'|-?\d+(\.\d+)?)";
+
+        /// <summary>
+        /// A login's own condition, the SQL text that a caller sends before signing in: comparisons of a column with a
+        /// literal joined by and, which narrow the users and reach no other SQL.
+        /// </summary>
+        internal static string LoginCond(string cond) => Checked(cond, $@"^\s*((and\s+)?{Comparison}(\s+and\s+{Comparison})*)?\s*$");
+
         /// <summary>Administrators see everything (0); others get the configured filter.</summary>
         static int filter2(int filter, string role) => role == "admin" ? 0 : filter;
 
@@ -66,7 +95,7 @@ namespace AmsServer.Controllers
         {
             try
             {
-                return myConn.QueryScalar("insert into " + table + " set " + string.Join(", ", pars.Select(p => p.Name + " = param(:" + p.Name + ")")) +
+                return myConn.QueryScalar("insert into " + SqlName(table) + " set " + string.Join(", ", pars.Select(p => SqlName(p.Name) + " = param(:" + p.Name + ")")) +
                     "; select last_insert_id()", pars);
             }
             catch (Exception ex) { return "err ^ " + ex.Message; }
@@ -74,8 +103,8 @@ namespace AmsServer.Controllers
 
         /// <summary>Sets the values after the first in the row that the first (the key) names; answers the rows changed.</summary>
         string UpdateRecord(string table, RequestParam[] pars) =>
-            myConn.ExecNonQuery("update " + table + " set " + string.Join(", ", pars.Skip(1).Select(p => p.Name + " = param(:" + p.Name + ")")) +
-                " where " + pars[0].Name + " = param(:" + pars[0].Name + ")", pars);
+            myConn.ExecNonQuery("update " + SqlName(table) + " set " + string.Join(", ", pars.Skip(1).Select(p => SqlName(p.Name) + " = param(:" + p.Name + ")")) +
+                " where " + SqlName(pars[0].Name) + " = param(:" + pars[0].Name + ")", pars);
 
         /// <summary>Adds the code's seed record (id 0) with the given assignments.</summary>
         void AddRecWithZero(string assignments) => myConn.ExecNonQuery("insert into is_code set id = 0, " + assignments);

@@ -130,13 +130,7 @@ namespace TWebApi
 
         public static object DBSelect(TConnection connection, string sql, params MySqlParameter[] pars) => connection.ExecScalar(sql, pars);
 
-        /// <summary>A reader on the first row, if there is one.</summary>
-        public static MySqlDataReader DBSelectReader(TConnection connection, string sql, params MySqlParameter[] pars)
-        {
-            var reader = connection.ExecuteReader(sql, pars);
-            reader.Read();
-            return reader;
-        }
+        public static MySqlDataReader DBSelectReader(TConnection connection, string sql, params MySqlParameter[] pars) => connection.ExecuteReader(sql, pars);
 
         public static void Exec(TConnection connection, string sql, params MySqlParameter[] pars) => connection.ExecSql(sql, pars);
 

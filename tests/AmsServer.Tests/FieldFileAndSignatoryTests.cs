@@ -163,6 +163,9 @@ namespace AmsServer.Tests
             Site.Sql("INSERT IGNORE INTO signatories (UserId, UserType, ActForm, No) VALUES (72, 1, 2, 5)");
             Save(72);
             Assert.Equal("0AnnLeeClerk0,1BobManager1", Site.Sql("SELECT GROUP_CONCAT(No, Name1, Name2, Position, ReviewOrAudit ORDER BY No) FROM signatories WHERE UserId=72"));
+            // A row short of its entries fails the save and leaves the saved list as it was.
+            Assert.StartsWith("500 ", Site.Api("SaveSignatories7", "{\"UserId\":\"72\",\"UserType\":\"1\",\"ActForm\":\"2\",\"Data\":[[\"\",\"Cy\"]]}"));
+            Assert.Equal("0AnnLeeClerk0,1BobManager1", Site.Sql("SELECT GROUP_CONCAT(No, Name1, Name2, Position, ReviewOrAudit ORDER BY No) FROM signatories WHERE UserId=72"));
         }
 
         [Fact]
@@ -185,8 +188,9 @@ namespace AmsServer.Tests
         [Fact]
         public void GetCodeAnswersTheFirstFreeCodeOfThePrefix()
         {
-            Site.Sql("DROP TABLE IF EXISTS codes; CREATE TABLE codes (Code VARCHAR(20)); INSERT INTO codes VALUES ('HE001'), ('HE002'), ('HE004')");
-            string Code(string prefix, int digits) => Site.Api("GetCode", $"{{\"TableName\":\"codes\",\"Prefix\":\"{prefix}\",\"Digits\":{digits},\"Cond\":\"Code = ?_codeCheck\"}}", HttpMethod.Get);
+            // The codes of a prefix are in its column <prefix>_id.
+            Site.Sql("DROP TABLE IF EXISTS codes; CREATE TABLE codes (HE_id VARCHAR(20), HQ_id VARCHAR(20)); INSERT INTO codes (HE_id) VALUES ('HE001'), ('HE002'), ('HE004')");
+            string Code(string prefix, int digits) => Site.Api("GetCode", $"{{\"TableName\":\"codes\",\"Prefix\":\"{prefix}\",\"Digits\":{digits},\"Cond\":\"1\"}}", HttpMethod.Get);
             Assert.Equal("\"\\\"HE003\\\"\"", Code("HE", 3));
             Assert.Equal("\"\\\"HQ0001\\\"\"", Code("HQ", 4));
         }

@@ -69,7 +69,7 @@ namespace AmsServer.Tests
         }
 
         /// <summary>An action of the TableController files that has no route of its own, at /api/table/&lt;action&gt;.</summary>
-        public static string Api(string action, string body, HttpMethod method = null) => Send(method ?? HttpMethod.Post, "api/table/" + action, body);
+        public static string Api(string action, string body, HttpMethod method = null) => Send(method ?? HttpMethod.Post, "api/table/" + action, body, Basic());
 
         /// <summary>A new table (dropped first) with the given columns after an auto id.</summary>
         public static void Table(string name, string columns) =>

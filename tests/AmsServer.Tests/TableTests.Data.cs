@@ -97,7 +97,7 @@ namespace AmsServer.Tests
             string search = "{\"TableName\":\"test_items\",\"OtherFields\":\"\",\"Cond\":\"\",\"Id\":2}";
             Site.Sql("DELETE FROM params; INSERT INTO params (date, wncanceled) VALUES (0, 0)");
             Assert.Equal(exist, Post("tranexist", new { }));
-            Site.Post("searchid", search);
+            Site.Post("searchid", search, true);
             Assert.Equal(exist, Post("tranexist", new { }));
             Assert.Equal(Site.Sql("SELECT id FROM params") + ",0", Post("newtranid", new { Module = "id ^ date", Condition = "from params where date = 0" }, true));
             Assert.Equal(exist, Post("tranexist", new { }));
@@ -115,11 +115,11 @@ namespace AmsServer.Tests
         public void Query()
         {
             var token = JsonConvert.DeserializeObject<dynamic>(Site.Post("query", JsonConvert.SerializeObject(
-                Sql(Site.B64("select id, wcode from test_items where id < param(:n) order by id"), "m", P("n", 1, "3")))));
+                Sql(Site.B64("select id, wcode from test_items where id < param(:n) order by id"), "m", P("n", 1, "3"))), true));
             Assert.Equal("m", (string)token.Table);
             Assert.Equal("[\"id\",\"wcode\"]|[[\"1\",\"A1\"],[\"2\",\"A2\"]]", JsonConvert.SerializeObject(token.Fields) + "|" + JsonConvert.SerializeObject(token.Rows));
             // The analyzer's statement is not one that MariaDB knows.
-            Assert.StartsWith("500 err ^ You have an error in your SQL syntax", Post("query", new { Sql = "select 1", Analyzer = true }));
+            Assert.StartsWith("500 err ^ You have an error in your SQL syntax", Post("query", new { Sql = "select 1", Analyzer = true }, true));
         }
 
         [Fact]
@@ -128,28 +128,28 @@ namespace AmsServer.Tests
         [Fact]
         public void Queries() =>
             Assert.Equal("[{\"Table\":\"a\",\"Fields\":[\"wcode\"],\"Rows\":[[\"A1\"]],\"CalConnection\":0.0},{\"Table\":null,\"Fields\":[\"n\"],\"Rows\":[[\"3\"]],\"CalConnection\":0.0}]",
-                Post("queries", new[] { Sql("select wcode from test_items where id = 1", "a"), Sql("select count(*) n from test_items") }));
+                Post("queries", new[] { Sql("select wcode from test_items where id = 1", "a"), Sql("select count(*) n from test_items") }, true));
 
         [Fact]
-        public void QueryRow() => Assert.Equal("2,A2", Post("queryrow", Sql("select id, wcode from test_items where id > param(:i) order by id", null, P("i", 1, "1"))));
+        public void QueryRow() => Assert.Equal("2,A2", Post("queryrow", Sql("select id, wcode from test_items where id > param(:i) order by id", null, P("i", 1, "1")), true));
 
         [Fact]
-        public void QueryCol() => Assert.Equal("A1/A2/B1", Post("querycol", Sql("select wcode from test_items order by id")));
+        public void QueryCol() => Assert.Equal("A1/A2/B1", Post("querycol", Sql("select wcode from test_items order by id"), true));
 
         [Fact]
-        public void QueryScalar() => Assert.Equal("banana", Post("queryscalar", Sql("select wdesc from test_items where wcode = param(:c)", null, P("c", 0, "B1"))));
+        public void QueryScalar() => Assert.Equal("banana", Post("queryscalar", Sql("select wdesc from test_items where wcode = param(:c)", null, P("c", 0, "B1")), true));
 
         [Fact]
         public void IdFromField() => Assert.Equal("3", Post("idfromfld", new { Select = "test_items.wcode", Value = "B1" }));
 
         [Fact]
-        public void FieldFromId() => Assert.Equal("avocado", Post("fldfromid", new { Sql = "select wdesc from test_items where id = 2" }));
+        public void FieldFromId() => Assert.Equal("avocado", Post("fldfromid", new { Sql = "select wdesc from test_items where id = 2" }, true));
 
         [Fact]
-        public void FieldsFromId() => Assert.Equal("A1,apple/A2,avocado", Post("fldsfromid", new { OtherFields = "wcode ^ wdesc", Condition = "from test_items where id < 3" }));
+        public void FieldsFromId() => Assert.Equal("A1,apple/A2,avocado", Post("fldsfromid", new { OtherFields = "wcode ^ wdesc", Condition = "from test_items where id < 3" }, true));
 
         [Fact]
-        public void CheckExist() => Assert.Equal("1", Post("checkexist", new { OtherFields = "select count(*) from test_items where wcode = param(:p)", Condition = "B1" }));
+        public void CheckExist() => Assert.Equal("1", Post("checkexist", new { OtherFields = "select count(*) from test_items where wcode = param(:p)", Condition = "B1" }, true));
 
         [Fact]
         public void IdName()
@@ -183,7 +183,8 @@ namespace AmsServer.Tests
             string table = "up_" + (reading == "" ? "none" : reading.ToLower()), name = table + ".txt";
             // A table with a filename column keeps files: its answer leaves the rows out.
             UploadTable(table, reading, reading == "FILM" ? "filename" : "c1");
-            Assert.Equal($"{name} ^ {content.Length}{rows}", Upload(table, name, content));
+            // A name given with a folder is stored under its own name in the upload folder.
+            Assert.Equal($"{name} ^ {content.Length}{rows}", Upload(table, "client/" + name, content));
             Assert.Equal(content, File.ReadAllText(Path.Combine(UploadFolder, name)));
             Assert.Equal(stored, Stored(table));
         }

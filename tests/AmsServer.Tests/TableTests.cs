@@ -104,6 +104,7 @@ namespace AmsServer.Tests
             Assert.Equal("{\"RecCount\":1,\"DataStringResult\":\"1\\u001fA1\\u001fapple\\u001f" + Site.Sql("SELECT MD5('pw')") + "\"}",
                 Site.Post("login", JsonConvert.SerializeObject(login)));
             Assert.StartsWith("{\"RecCount\":0,", Site.Post("login", JsonConvert.SerializeObject(new { login.TableName, login.PpField, login.Cc, Pp = "no" })));
+            Assert.StartsWith("{\"RecCount\":1,", Site.Post("login", JsonConvert.SerializeObject(new { login.TableName, login.PpField, login.Cc, login.Pp, Cond = "wdesc = 'apple'" })));
         }
 
         [Fact]
@@ -111,6 +112,14 @@ namespace AmsServer.Tests
         {
             Assert.StartsWith("401", Post("idname", new { }));
             Assert.StartsWith("401", Site.Send(HttpMethod.Post, "idname", "{}", Site.Basic(Site.User, "wrong")));
+            // The routes that run SQL text of the caller's.
+            foreach (var route in new[] { "query", "queries", "queryrow", "querycol", "queryscalar", "fldfromid", "fldsfromid", "checkexist", "searchid", "searchcode", "searchnext", "searchlike",
+                "api/table/SearchNext3", "api/table/SearchLike3", "api/table/NewRecord3", "api/table/UpdateRecord3", "api/table/Post", "api/table/IdCheckExist", "api/table/NonQuery6", "api/table/SearchId2" })
+                Assert.StartsWith("401", Post(route, "{}"));
+            foreach (var route in new[] { "PUTPROGRESS", "api/table/Put", "api/table/Put2", "api/table/PutArray2d", "api/table/PutArray1d", "api/table/PutScalar" })
+                Assert.StartsWith("401", Site.Send(HttpMethod.Put, route, "{}"));
+            Assert.StartsWith("401", Site.Send(HttpMethod.Delete, "api/table/DeleteRecordAsync", "{}"));
+            Assert.StartsWith("401", Site.Send(HttpMethod.Get, "api/table/GetCode", "{}"));
         }
 
         [Fact]
@@ -132,34 +141,34 @@ namespace AmsServer.Tests
         [Fact]
         public void SearchId()
         {
-            Assert.Equal("1:2,A2,avocado,", Found(Site.Post("searchid", "{\"TableName\":\"test_items\",\"OtherFields\":\"\",\"Cond\":\"\",\"Id\":2}")));
-            Assert.Equal("1:2,A2,avocado,,avocado", Found(Site.Post("searchid", "{\"TableName\":\"test_items\",\"OtherFields\":\"wdesc d\",\"Cond\":\"wcode = 'A2'\",\"Id\":2}")));
-            Assert.Equal("0:", Found(Site.Post("searchid", "{\"TableName\":\"test_items\",\"OtherFields\":\"\",\"Cond\":\"wcode = 'B1'\",\"Id\":2}")));
+            Assert.Equal("1:2,A2,avocado,", Found(Site.Post("searchid", "{\"TableName\":\"test_items\",\"OtherFields\":\"\",\"Cond\":\"\",\"Id\":2}", true)));
+            Assert.Equal("1:2,A2,avocado,,avocado", Found(Site.Post("searchid", "{\"TableName\":\"test_items\",\"OtherFields\":\"wdesc d\",\"Cond\":\"wcode = 'A2'\",\"Id\":2}", true)));
+            Assert.Equal("0:", Found(Site.Post("searchid", "{\"TableName\":\"test_items\",\"OtherFields\":\"\",\"Cond\":\"wcode = 'B1'\",\"Id\":2}", true)));
         }
 
         [Fact]
         public void SearchCode()
         {
-            Assert.Equal("1:3,B1,banana,", Found(Site.Post("searchcode", "{\"TableName\":\"test_items\",\"OtherFields\":\"\",\"Cond\":\"\",\"Code\":\"B1\"}")));
-            Assert.Equal("0:", Found(Site.Post("searchcode", "{\"TableName\":\"test_items\",\"OtherFields\":\"\",\"Cond\":\"id > 3\",\"Code\":\"B1\"}")));
+            Assert.Equal("1:3,B1,banana,", Found(Site.Post("searchcode", "{\"TableName\":\"test_items\",\"OtherFields\":\"\",\"Cond\":\"\",\"Code\":\"B1\"}", true)));
+            Assert.Equal("0:", Found(Site.Post("searchcode", "{\"TableName\":\"test_items\",\"OtherFields\":\"\",\"Cond\":\"id > 3\",\"Code\":\"B1\"}", true)));
         }
 
         [Fact]
         public void SearchNext()
         {
-            Assert.Equal("2:2,A2,avocado,/3,B1,banana,", Found(Site.Post("searchnext", "{\"TableName\":\"test_items\",\"OtherFields\":\"\",\"Cond\":\"\",\"Code\":\"A2\",\"Operator\":\">=\"}")));
-            Assert.Equal("1:2,A2,avocado,", Found(Site.Post("searchnext", "{\"TableName\":\"test_items\",\"OtherFields\":\"\",\"Cond\":\"id < 3\",\"Code\":\"A2\",\"Operator\":\">=\"}")));
+            Assert.Equal("2:2,A2,avocado,/3,B1,banana,", Found(Site.Post("searchnext", "{\"TableName\":\"test_items\",\"OtherFields\":\"\",\"Cond\":\"\",\"Code\":\"A2\",\"Operator\":\">=\"}", true)));
+            Assert.Equal("1:2,A2,avocado,", Found(Site.Post("searchnext", "{\"TableName\":\"test_items\",\"OtherFields\":\"\",\"Cond\":\"id < 3\",\"Code\":\"A2\",\"Operator\":\">=\"}", true)));
         }
 
         [Fact]
         public void SearchLike()
         {
             Assert.Equal("2:1,A1,apple," + Site.Sql("SELECT MD5('pw')") + "/2,A2,avocado,",
-                Found(Site.Post("searchlike", "{\"TableName\":\"test_items\",\"OtherFields\":\"\",\"Cond\":\"\",\"Code\":\"A%\",\"Operator\":\" like \"}")));
-            Assert.Equal("1:2,A2,avocado,", Found(Site.Post("searchlike", "{\"TableName\":\"test_items\",\"OtherFields\":\"\",\"Cond\":\"id > 1\",\"Code\":\"A%\",\"Operator\":\" like \"}")));
+                Found(Site.Post("searchlike", "{\"TableName\":\"test_items\",\"OtherFields\":\"\",\"Cond\":\"\",\"Code\":\"A%\",\"Operator\":\" like \"}", true)));
+            Assert.Equal("1:2,A2,avocado,", Found(Site.Post("searchlike", "{\"TableName\":\"test_items\",\"OtherFields\":\"\",\"Cond\":\"id > 1\",\"Code\":\"A%\",\"Operator\":\" like \"}", true)));
             // The catalog matches the codes that are the code's first three letters.
-            Assert.Equal("0:", Found(Site.Post("searchlike", "{\"TableName\":\"__catalog__\",\"OtherFields\":\"\",\"Cond\":\"\",\"Code\":\"ABD7\",\"Operator\":\" <= \"}")));
-            Assert.Equal("1:ABD", Found(Site.Post("searchlike", "{\"TableName\":\"__catalog__\",\"OtherFields\":\"\",\"Cond\":\"\",\"Code\":\"ABD\",\"Operator\":\" <= \"}")));
+            Assert.Equal("0:", Found(Site.Post("searchlike", "{\"TableName\":\"__catalog__\",\"OtherFields\":\"\",\"Cond\":\"\",\"Code\":\"ABD7\",\"Operator\":\" <= \"}", true)));
+            Assert.Equal("1:ABD", Found(Site.Post("searchlike", "{\"TableName\":\"__catalog__\",\"OtherFields\":\"\",\"Cond\":\"\",\"Code\":\"ABD\",\"Operator\":\" <= \"}", true)));
         }
     }
 }

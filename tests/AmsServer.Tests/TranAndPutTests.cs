@@ -49,10 +49,15 @@ namespace AmsServer.Tests
         public void ApplyTranIdInsertsAFreeNumberAndRefusesATakenOne()
         {
             Docs("test_tid");
-            string Apply(int no) => Site.Api("ApplyTranIdAsync", $"{{\"TranTable\":\"test_tid\",\"TranType\":61,\"TranField\":\"TranNo\",\"TranNo\":{no},\"StationField\":\"StationId\",\"StationId\":1,\"User\":\"u\"}}");
+            string Apply(int no, string field = "TranNo") => Site.Api("ApplyTranIdAsync", $"{{\"TranTable\":\"test_tid\",\"TranType\":61,\"TranField\":\"{field}\",\"TranNo\":{no},\"StationField\":\"StationId\",\"StationId\":1,\"User\":\"u\"}}");
             Assert.Equal("\"3\"", Apply(9));
             Assert.Equal("9u", Site.Sql("SELECT CONCAT(TranNo, User) FROM test_tid WHERE Id=3"));
             Assert.Equal("400 {\"Message\":\"TranNo 5 already exist, rebuild needed?\"}", Apply(5));
+            // Another number column: the number is checked and written there.
+            Site.Sql("ALTER TABLE test_tid ADD DocNo INT");
+            Assert.Equal("\"4\"", Apply(5, "DocNo"));
+            Assert.Equal("5", Site.Sql("SELECT DocNo FROM test_tid WHERE Id=4").ToString());
+            Assert.StartsWith("400 ", Apply(5, "DocNo"));
         }
 
         [Fact]
@@ -109,7 +114,7 @@ namespace AmsServer.Tests
         public void PutProgressAnswersRowsAndSetsTheProgressEvery100()
         {
             string sql = "with recursive s(n) as (select 1 union all select n+1 from s where n<@last) select n, sleep(0.01), repeat('x', 500) from s";
-            var put = Task.Run(() => Site.Send(HttpMethod.Put, "PUTPROGRESS", $"{{\"Sql\":\"{sql}\",\"Pars\":[\"@last\",\"250\"],\"ProgressId\":65}}"));
+            var put = Task.Run(() => Site.Send(HttpMethod.Put, "PUTPROGRESS", $"{{\"Sql\":\"{sql}\",\"Pars\":[\"@last\",\"250\"],\"ProgressId\":65}}", Site.Basic()));
             string seen = "";
             while (!put.IsCompleted && !seen.Contains("00%"))
                 seen = Site.Api("DonwloadMonitor", "\"65\"");
