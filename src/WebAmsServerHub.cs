@@ -322,7 +322,7 @@ namespace AmsServer {
             DateTime happen = new DateTime(dt);
             int time = happen.ToIntegerTime();
             if (dir == Direction.Auto) {
-                if (happen.Date.Day == lastIn.FromIntegerTime().Day) {
+                if (happen.Date == lastIn.FromIntegerTime().Date) {
                     dir = status == Direction.TimeIn ? Direction.TimeOut : Direction.TimeIn;
                 } else {
                     dir = Direction.TimeIn;
