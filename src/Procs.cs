@@ -1,4 +1,4 @@
-// The procedures of NonQuery and UploadFile (TableController.6.cs): their handler tables, looked up by position, and
+// The procedures of NonQuery and UploadFile (TableController.IdsAndUpload.cs): their handler tables, looked up by position, and
 // the code maker of IdFromName.
 using System;
 using System.Collections.Specialized;

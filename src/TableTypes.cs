@@ -1,4 +1,4 @@
-// Small types of TableController.2.cs to .8.cs: the progress of PUTPROGRESS, the answers' JSON options, the log's act
+// Small types of the TableController files: the progress of PUTPROGRESS, the answers' JSON options, the log's act
 // types, and the namespaces that they import and take nothing from.
 using Jil;
 using TWebApi;

@@ -1,4 +1,4 @@
-// The hidden string tables that TableController.2.cs reads: declared without their values, so the
+// The hidden string tables that TableController.Requests.cs reads: declared without their values, so the
 // jobs that read them stop there. C's own table, named C in the obfuscated build, is C_ here (C# forbids a member
 // named as its class).
 namespace A

@@ -98,7 +98,7 @@ BEGIN
 END//
 DELIMITER ;
 
--- TableController.2.cs and .3.cs
+-- TableController.Requests.cs and TableController.SearchAndRecord.cs
 -- The operations log that TWebUtil.UploadOplog/Log/LogErrUpdate/GetParentLogInfo and TConnection.Log/WriteLogin keep
 CREATE TABLE IF NOT EXISTS oplog (
     Id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
@@ -111,7 +111,7 @@ CREATE TABLE IF NOT EXISTS oplog (
     LogTime DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
 );
 
--- TableController.4.cs and .5.cs
+-- TableController.FieldsAndTranNumbers.cs and TableController.PutQueries.cs
 -- The last transaction number per type and station (ApplyTranNoAsync)
 CREATE TABLE IF NOT EXISTS TranIdMan (
     TranType SMALLINT NOT NULL,
@@ -121,7 +121,7 @@ CREATE TABLE IF NOT EXISTS TranIdMan (
     PRIMARY KEY (TranType, StationId)
 );
 
--- TableController.6.cs, .7.cs and .8.cs
+-- TableController.IdsAndUpload.cs, TableController.FilesMarksAndSignatories.cs and TableController.SignatoriesAndCode.cs
 -- The signatories of a user's form (SaveSignatories7/GetSignatories7), and the lines that GetSignatories8 prints
 CREATE TABLE IF NOT EXISTS signatories (
     UserId INT UNSIGNED NOT NULL,

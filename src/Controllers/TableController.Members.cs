@@ -1,4 +1,4 @@
-// The members that TableController.2.cs to .8.cs share: one database link under each file's name for it, the named
+// The members that the TableController files share: one database link under each file's name for it, the named
 // lock, the error answers and the file answer.
 using System;
 using System.Net;

@@ -1,4 +1,4 @@
-// Stand-in for small parts of the maker's TLibs library (not to be had) that TableController.2.cs to .8.cs call:
+// Stand-in for small parts of the maker's TLibs library (not to be had) that the TableController files call:
 // parameters, zlib text, search readers, the operations log's events and the delete hooks.
 using System;
 using System.Collections.Generic;

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace AmsServer.Tests
 {
-    /// <summary>The fields, files, marks, signatories and codes of TableController.6.cs, .7.cs and .8.cs.</summary>
+    /// <summary>The fields, files, marks, signatories and codes of TableController.IdsAndUpload.cs, TableController.FilesMarksAndSignatories.cs and TableController.SignatoriesAndCode.cs.</summary>
     public class FieldFileAndSignatoryTests
     {
         const string Png = "iVBORw0KGgoAAAANSUhEUgAAAAMAAAACCAIAAAASFvFNAAAAEElEQVR4nGP4z8AAQQxwFgBB0gX7h/C5SAAAAABJRU5ErkJggg==";

@@ -2,7 +2,7 @@ using Xunit;
 
 namespace AmsServer.Tests
 {
-    /// <summary>The searches, password change and record writes of TableController.3.cs.</summary>
+    /// <summary>The searches, password change and record writes of TableController.SearchAndRecord.cs.</summary>
     public class SearchAndRecordTests
     {
         [Fact]

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace AmsServer.Tests
 {
-    /// <summary>The field updates, deletes, tran ids and numbers and PUT queries of TableController.4.cs and .5.cs.</summary>
+    /// <summary>The field updates, deletes, tran ids and numbers and PUT queries of TableController.FieldsAndTranNumbers.cs and TableController.PutQueries.cs.</summary>
     public class TranAndPutTests
     {
         static string Put(string action, string sql, string more = "") => Site.Api(action, $"{{\"Sql\":\"{Site.B64(sql)}\"{more}}}", HttpMethod.Put);
