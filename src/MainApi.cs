@@ -34,13 +34,13 @@ namespace AmsServer
         internal static bool ValidCredentials(string user, string password)
         {
             var db = GetDb();
-            var found = db.ExecScalar(A.EJ.ad[1](),
+            var found = db.ExecScalar(HandlerTables.SqlTexts[1](),
                 new MySqlParameter("SQL_SYSUSER", user),
                 new MySqlParameter("SQL_SYSPASSWD", password),
                 new MySqlParameter("SQL_SYSACTIVE", "Y"));
             if (found == null)
                 return false;
-            db.ExecSql(A.EJ.ad[2]());
+            db.ExecSql(HandlerTables.SqlTexts[2]());
             return true;
         }
     }

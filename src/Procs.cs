@@ -15,12 +15,12 @@ namespace AmsServer.Procs
 
     public static class ProcTable
     {
-        /// <summary>The ExecAfter handlers of A.EJ.af, for NonQuery's parameters.</summary>
+        /// <summary>The ExecAfter handlers of HandlerTables.ExecAfters, for NonQuery's parameters.</summary>
         public static readonly Action<TConnection, RequestDBParameter[], int, SqlTranType, uint>[] ExecAfterFuncs =
-            Array.ConvertAll(A.EJ.af, f => new Action<TConnection, RequestDBParameter[], int, SqlTranType, uint>(
+            Array.ConvertAll(HandlerTables.ExecAfters, f => new Action<TConnection, RequestDBParameter[], int, SqlTranType, uint>(
                 (connection, pars, count, tranType, id) => f(connection, pars, (short)count, tranType, id)));
 
-        public static Func<TConnection, string, NameValueCollection, string>[] UploadFuncs => A.EJ.ag;
+        public static Func<TConnection, string, NameValueCollection, string>[] UploadFuncs => HandlerTables.UploadFuncs;
     }
 
     public static class File

@@ -1,6 +1,6 @@
-// The hidden string tables that TableController.Requests.cs reads: declared without their values, so the
-// jobs that read them stop there. C's own table, named C in the obfuscated build, is C_ here (C# forbids a member
-// named as its class).
+// The hidden string tables that TableController.Requests.cs reads, and the hidden constant tables IA and JA that
+// BundledAssemblyLoader reads: declared without their values, so the jobs that read them stop there. C's own table,
+// named C in the obfuscated build, is C_ here (C# forbids a member named as its class).
 namespace A
 {
     internal static class F
@@ -14,4 +14,7 @@ namespace A
         internal static string[] Select1;
         internal static char[] C_;
     }
+
+    internal static class IA { private static int[] table; internal static int G(int index) => table[index]; }
+    internal static class JA { private static string[] table; internal static string G(int index) => table[index]; }
 }

@@ -8,7 +8,7 @@ GRANT ALL PRIVILEGES ON AMS.* TO 'amsuser'@'127.0.0.1';
 FLUSH PRIVILEGES;
 USE AMS;
 
--- Logon and access count (A.EJ.ad)
+-- Logon and access count (HandlerTables.SqlTexts)
 CREATE TABLE IF NOT EXISTS mssuser (
     mssId INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY,
     mssUser VARCHAR(50) NOT NULL,

@@ -27,7 +27,7 @@ namespace AmsServer.Controllers
 
         static TableController()
         {
-            TWebUtil.SqlExecAfter = A.EJ.af;
+            TWebUtil.SqlExecAfter = HandlerTables.ExecAfters;
         }
 
         IHttpActionResult ExceptionResult(Exception e) => TWebUtil.InternalServerError(e);

@@ -1,5 +1,8 @@
 // Stand-in for TApp of the maker's TLibs library (not to be had): the application's details, its
 // database link and its named locks, whether logins pass through the manual login page, and the debug switch.
+using System.Web.Configuration;
+using MySql.Data.MySqlClient;
+
 namespace TLibs
 {
     public static class TApp
@@ -16,5 +19,20 @@ namespace TLibs
         public static bool IsDebug => System.Web.HttpContext.Current?.IsDebuggingEnabled == true;
 
         public static TConnection AddConnection() => new TConnection(ConnectionString);
+
+        /// <summary>The database link; an appSetting named as the server may point it at another host.</summary>
+        public static void SetDatabase(string server, string user, string password, string database)
+        {
+            Database = database;
+            ConnectionString = new MySqlConnectionStringBuilder
+            {
+                Server = WebConfigurationManager.AppSettings[server] ?? server,
+                UserID = user,
+                Password = password,
+                Database = database,
+                SslMode = MySqlSslMode.None,
+                CharacterSet = "utf8mb4"
+            }.ToString();
+        }
     }
 }

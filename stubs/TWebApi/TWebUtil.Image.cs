@@ -1,4 +1,4 @@
-// Stand-in for the image and membership parts of the maker's TWebApi library (not to be had), which A.EJ's image
+// Stand-in for the image and membership parts of the maker's TWebApi library (not to be had), which HandlerTables' image
 // handlers (ProcTable.UploadFuncs) call with an uploaded file.
 using System.Collections.Specialized;
 using System.IO;

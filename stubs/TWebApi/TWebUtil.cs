@@ -73,7 +73,7 @@ namespace TWebApi
         /// <summary>What " (TType)" and "^NOW^" stand for in a statement.</summary>
         public const string SqlTranType = " ENGINE=InnoDB", SqlNow = "NOW()";
 
-        /// <summary>The ExecAfter handlers by position; the application sets them (A.EJ.af).</summary>
+        /// <summary>The ExecAfter handlers by position; the application sets them (HandlerTables.ExecAfters).</summary>
         public static Action<TConnection, RequestParam[], short, TWebApi.SqlTranType, uint>[] SqlExecAfter;
 
         /// <summary>Whether a value of each parameter type (see SqlDataTypes) is empty: no text, or a zero number.</summary>

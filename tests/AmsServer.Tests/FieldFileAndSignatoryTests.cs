@@ -17,7 +17,7 @@ namespace AmsServer.Tests
             Site.Sql("INSERT INTO test_item (Code, Name) VALUES ('A0007', 'Apple')");
         }
 
-        /// <summary>Uploads the PNG through UploadFile6 (proc 0, A.EJ.ag's image taker) under log row logCode.</summary>
+        /// <summary>Uploads the PNG through UploadFile6 (proc 0, HandlerTables.UploadFuncs's image taker) under log row logCode.</summary>
         static string Upload(object logCode)
         {
             Site.Sql("CREATE TABLE IF NOT EXISTS test_img (Id INT UNSIGNED AUTO_INCREMENT PRIMARY KEY, FileName VARCHAR(100))");

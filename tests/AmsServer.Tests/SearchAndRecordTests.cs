@@ -53,7 +53,7 @@ namespace AmsServer.Tests
             Assert.Equal("C1", Site.Sql("SELECT code FROM test_new WHERE Id=" + id));
             Assert.Equal($"记录{id}(t5)", Site.Sql("SELECT Info FROM oplog WHERE UserId='9' AND ActForm='4' AND ActType=1 ORDER BY Id DESC LIMIT 1"));
             Assert.Equal("\"已存在该数据项: Code(C1)\"", New(Site.Par("note", "n") + "," + Site.Par("code", "C1")));
-            // ExecAfter 1 (A.EJ.af) reads field 12 of the eleventh parameter from the end as a byte.
+            // ExecAfter 1 (HandlerTables.ExecAfters) reads field 12 of the eleventh parameter from the end as a byte.
             string pars = Site.Par("note", "0|1|2|3|4|5|6|7|8|9|10|11|F12") + "," + Site.Par("code", "C2") + string.Concat(System.Linq.Enumerable.Repeat("," + Site.Par("x", ""), 9));
             Assert.Matches("^\"\\d+\"$", New(pars.Replace("F12", "12"), ",\"ExecPar\":2,\"ExecAfter\":1"));
             Assert.StartsWith("500 ", New(pars.Replace("C2", "C3"), ",\"ExecPar\":2,\"ExecAfter\":1"));

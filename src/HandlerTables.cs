@@ -1,19 +1,19 @@
 using System;
 
-namespace A;
+namespace AmsServer;
 
 /// <summary>
 /// Handler tables are looked up by position, so the order of entries in the static constructor
 /// fixes each handler's index.
 /// </summary>
-internal static class EJ
+internal static class HandlerTables
 {
-	public static byte z, aa;
-	public static int ab, ac;
-	public static readonly System.Func<string>[] ad;
-	public static readonly System.Action<TLibs.TConnection, uint>[] ae;
-	public static readonly System.Action<TLibs.TConnection, TWebApi.RequestParam[], short, TWebApi.SqlTranType, uint>[] af;
-	public static System.Func<TLibs.TConnection, string, System.Collections.Specialized.NameValueCollection, string>[] ag;
+	public static byte ConfigByte1, ConfigByte2;
+	public static int ConfigInt1, ConfigInt2;
+	public static readonly System.Func<string>[] SqlTexts;
+	public static readonly System.Action<TLibs.TConnection, uint>[] IdHandlers;
+	public static readonly System.Action<TLibs.TConnection, TWebApi.RequestParam[], short, TWebApi.SqlTranType, uint>[] ExecAfters;
+	public static System.Func<TLibs.TConnection, string, System.Collections.Specialized.NameValueCollection, string>[] UploadFuncs;
 
 	public static void G(TLibs.TConnection connection) { }
 
@@ -21,11 +21,11 @@ internal static class EJ
 	private static System.Action<TLibs.TConnection, TWebApi.RequestParam[], short, TWebApi.SqlTranType, uint> insertUiHandler, checkRightViewHandler;
 	private static System.Func<TLibs.TConnection, string, System.Collections.Specialized.NameValueCollection, string> getImageHandler, checkImageSourceHandler;
 
-	static EJ()
+	static HandlerTables()
 	{
 		// Index 0 is the empty query, 1 logon, 2 access count and 3 domain. Reordering these
 		// entries shifts the indexes callers depend on.
-		ad = new System.Func<string>[]
+		SqlTexts = new System.Func<string>[]
 		{
 			emptySqlHandler ??= EmptySql,
 			logonSqlHandler ??= LogonSql,
@@ -34,14 +34,14 @@ internal static class EJ
 		};
 
 		// This table is empty, so any index into it throws.
-		ae = new System.Action<TLibs.TConnection, uint>[] { };
-		af = new System.Action<TLibs.TConnection, TWebApi.RequestParam[], short, TWebApi.SqlTranType, uint>[]
+		IdHandlers = new System.Action<TLibs.TConnection, uint>[] { };
+		ExecAfters = new System.Action<TLibs.TConnection, TWebApi.RequestParam[], short, TWebApi.SqlTranType, uint>[]
 		{
 			insertUiHandler ??= InsertUi,
 			checkRightViewHandler ??= CheckRightView
 		};
 
-		ag = new System.Func<TLibs.TConnection, string, System.Collections.Specialized.NameValueCollection, string>[]
+		UploadFuncs = new System.Func<TLibs.TConnection, string, System.Collections.Specialized.NameValueCollection, string>[]
 		{
 			getImageHandler ??= GetImage,
 			checkImageSourceHandler ??= CheckImageSource,
