@@ -15,7 +15,7 @@ namespace AmsServer.Controllers
     {
       try
       {
-        RequestUpdateField4 para = await TWebUtil.RequestJson<RequestUpdateField4>(Request);
+        RequestUpdateFieldAsync para = await TWebUtil.RequestJson<RequestUpdateFieldAsync>(Request);
         int field_type = para.Par.Type;
         Conn.ExecSql($"UPDATE {SqlName(para.TableName)} SET {SqlName(para.Par.Name)}=?x WHERE Id={para.Id}",
           TConnection.Par("?x", TWebUtil.SqlDataTypes[field_type], TWebUtil.ParamValue[field_type](para.Par.Value)));
@@ -27,7 +27,7 @@ namespace AmsServer.Controllers
       }
     }
 
-    public class RequestUpdateField4
+    public class RequestUpdateFieldAsync
     {
       public string TableName { get; set; }
       public long Id { get; set; }
@@ -38,7 +38,7 @@ namespace AmsServer.Controllers
     {
       try
       {
-        RequestUpdateFields4 para = await TWebUtil.RequestJson<RequestUpdateFields4>(Request);
+        RequestUpdateFieldsAsync para = await TWebUtil.RequestJson<RequestUpdateFieldsAsync>(Request);
         Array.ForEach(para.Pars, p => SqlName(p.Name));
         TConnection.PickPars(para.Pars, 0, para.Pars.Length, 0, out MySqlParameter[] pars, out StringBuilder updates);
         Conn.ExecSql($"UPDATE {SqlName(para.TableName)} SET {updates} WHERE Id={para.Id}", pars);
@@ -50,7 +50,7 @@ namespace AmsServer.Controllers
       }
     }
 
-    public class RequestUpdateFields4
+    public class RequestUpdateFieldsAsync
     {
       public string TableName { get; set; }
       public long Id { get; set; }
@@ -62,7 +62,7 @@ namespace AmsServer.Controllers
     {
       try
       {
-        RequestDeleteRecord4 para = await TWebUtil.RequestJson<RequestDeleteRecord4>(Request);
+        RequestDeleteRecordAsync para = await TWebUtil.RequestJson<RequestDeleteRecordAsync>(Request);
 
         if (para.TranTables.Length > 0)
         {
@@ -95,7 +95,7 @@ namespace AmsServer.Controllers
       }
     }
 
-    public class RequestDeleteRecord4
+    public class RequestDeleteRecordAsync
     {
       public string TableName { get; set; }
       public long Id { get; set; }
@@ -115,7 +115,7 @@ namespace AmsServer.Controllers
     {
       try
       {
-        RequestNewTranId4 para = await TWebUtil.RequestJson<RequestNewTranId4>(Request);
+        RequestApplyTranId para = await TWebUtil.RequestJson<RequestApplyTranId>(Request);
         MySqlParameter station = TConnection.Par("@StationId", MySqlDbType.UInt32, para.StationId), user = TConnection.Par("@User", MySqlDbType.String, para.User), trans = TConnection.Par("@TranNo", MySqlDbType.UInt32, para.TranNo);
 
         uint lock_id = LocalLock.UpgradeableReadLock("TranNo-" + para.TranType.ToString().PadLeft(3, '0') + para.StationId.ToString().PadLeft(5, '0'), lk =>
@@ -143,7 +143,7 @@ namespace AmsServer.Controllers
       }
     }
 
-    public class RequestNewTranId4
+    public class RequestApplyTranId
     {
       public int StationId { get; set; }
       public short TranType { get; set; }
@@ -158,7 +158,7 @@ namespace AmsServer.Controllers
     {
       try
       {
-        RequestNewTranNo4 para = await TWebUtil.RequestJson<RequestNewTranNo4>(Request);
+        RequestApplyTranNo para = await TWebUtil.RequestJson<RequestApplyTranNo>(Request);
         MySqlParameter ttype = TConnection.Par("@TranType", MySqlDbType.Int16, para.TranType), station = TConnection.Par("@StationId", MySqlDbType.UInt32, para.StationId), user = TConnection.Par("@User", MySqlDbType.String, para.User), tran_no_par = TConnection.Par("@TranNo", MySqlDbType.UInt32, 1);
         uint lock_id = LocalLock.UpgradeableReadLock("TranNo-" + para.TranType.ToString().PadLeft(3, '0') + para.StationId.ToString().PadLeft(5, '0'), lk =>
         {
@@ -195,7 +195,7 @@ namespace AmsServer.Controllers
       }
     }
 
-    public class RequestNewTranNo4
+    public class RequestApplyTranNo
     {
       public int StationId { get; set; }
       public short TranType { get; set; }
@@ -209,7 +209,7 @@ namespace AmsServer.Controllers
     {
       try
       {
-        RequestTranExist4 para = await TWebUtil.RequestJson<RequestTranExist4>(Request);
+        RequestTranNoExist para = await TWebUtil.RequestJson<RequestTranNoExist>(Request);
         MySqlParameter p_station = TConnection.Par("@StationId", MySqlDbType.UInt32, para.StationId), p_tran_no = TConnection.Par("@TranNo", MySqlDbType.UInt32, para.TranNo);
         string station_cond = para.StationField.Length == 0 ? string.Empty : " AND " + SqlName(para.StationField) + "=@StationId";
 
@@ -224,7 +224,7 @@ namespace AmsServer.Controllers
       }
     }
 
-    public class RequestTranExist4
+    public class RequestTranNoExist
     {
       public int StationId { get; set; }
       public short TranType { get; set; }

@@ -21,12 +21,12 @@ namespace AmsServer.Controllers
 {
 	public partial class TableController : ApiController
 	{
-		class IdCheckedRec7
+		class IdCheckedItem
 		{
 			public uint Id { get; set; }
 			public int Checked { get; set; }
 		}
-		class RequestRetrieveFile7 : TWebApi.TWebUtil.RequestMsg
+		class RequestStoredFile : TWebApi.TWebUtil.RequestMsg
 		{
 			public string SaveFolder { get; set; }
 			public string Database { get; set; }
@@ -52,13 +52,13 @@ namespace AmsServer.Controllers
 			public int Value { get; set; }
 			public uint[] IdArr { get; set; }
 		}
-		class RequestMarkTime7: TWebApi.TWebUtil.RequestMsg
+		class RequestMarkTimes: TWebApi.TWebUtil.RequestMsg
 		{
 			public string TableName { get; set; }
 			public string Field { get; set; }
 			public string User { get; set; }
 			public string UserField { get; set; }
-			public IdCheckedRec7[] Items { get; set; }
+			public IdCheckedItem[] Items { get; set; }
 		}
 		class RequestCountSubAccts7: TWebApi.TWebUtil.RequestMsg
 		{
@@ -78,7 +78,7 @@ namespace AmsServer.Controllers
 			public string UserType { get; set; }
 			public string ActForm { get; set; }
 		}
-		class NoNamePosition7
+		class Signatory
 		{
 			public uint No { get; set; }
 			public string Name1 { get; set; }
@@ -93,7 +93,7 @@ namespace AmsServer.Controllers
 		{
 			try
 			{
-				RequestRetrieveFile7 Req = await TWebApi.TWebUtil.RequestJson<RequestRetrieveFile7>(Request);
+				RequestStoredFile Req = await TWebApi.TWebUtil.RequestJson<RequestStoredFile>(Request);
 				String FilePath = TFileManager.StorageFilePath(Connection, Req.SaveFolder, Req.Database, Req.ImageTable, Req.ImageId, Req.FileName);
 				return Ok(Jil.JSON.Serialize(FilePath, Options.ISO8601));
 			}
@@ -106,7 +106,7 @@ namespace AmsServer.Controllers
 		{
 			try
 			{
-				RequestRetrieveFile7 Req = await TWebApi.TWebUtil.RequestJson<RequestRetrieveFile7>(Request);
+				RequestStoredFile Req = await TWebApi.TWebUtil.RequestJson<RequestStoredFile>(Request);
 				String FilePath = TFileManager.StorageFilePath(Connection, Req.SaveFolder, Req.Database, Req.ImageTable, Req.ImageId, Req.FileName);
 				if (FilePath.Length == 0)
 				{
@@ -167,7 +167,7 @@ namespace AmsServer.Controllers
 		{
 			try
 			{
-				RequestMarkTime7 Req = await TWebApi.TWebUtil.RequestJson<RequestMarkTime7>(Request);
+				RequestMarkTimes Req = await TWebApi.TWebUtil.RequestJson<RequestMarkTimes>(Request);
 				int tm = (int)ClientAppUtil.DateTimeToUnixTime(ServerAppUtil.LocalDateTimeNow());
 				MySqlParameter[] Params = new MySqlParameter[] {
 					MySqlHelper.CreateParameter("Id", MySqlDbType.Int32, 0),
@@ -177,7 +177,7 @@ namespace AmsServer.Controllers
 				string Sql = StringUtil.Concat(
 					"Update `", QuoteName(Req.TableName), "` Set `", QuoteName(Req.Field), "` = @Value, `",
 					QuoteName(Req.UserField), "` = @User Where Id = @Id");
-				foreach (IdCheckedRec7 Rec in Req.Items)
+				foreach (IdCheckedItem Rec in Req.Items)
 				{
 					Params[0].Value = Rec.Id;
 					Params[1].Value = (Rec.Checked == 1 ? tm : 0);
@@ -258,7 +258,7 @@ namespace AmsServer.Controllers
 		{
 			try
 			{
-				List<NoNamePosition7> Outp = new List<NoNamePosition7>();
+				List<Signatory> Outp = new List<Signatory>();
 				RequestGetSignatories7 Req = await TWebApi.TWebUtil.RequestJson<RequestGetSignatories7>(Request);
 				MySqlParameter ParamUserId = MySqlHelper.CreateParameter("UserId", MySqlDbType.String, Req.UserId);
 				MySqlParameter ParamUserType = MySqlHelper.CreateParameter("UserType", MySqlDbType.String, Req.UserType);
@@ -268,7 +268,7 @@ namespace AmsServer.Controllers
 				MySqlDataReader MyReader = MySqlHelper.ExecuteReader((MySqlConnection)Conn, sSql, ParamUserId, ParamUserType, ParamActForm);
 				while (MyReader.Read())
 				{
-					Outp.Add(new NoNamePosition7 { No = Convert.ToUInt32(MyReader["No"]), Name1 = MyReader["Name1"].ToString(), Name2 = MyReader["Name2"].ToString(), Position = MyReader["Position"].ToString() });
+					Outp.Add(new Signatory { No = Convert.ToUInt32(MyReader["No"]), Name1 = MyReader["Name1"].ToString(), Name2 = MyReader["Name2"].ToString(), Position = MyReader["Position"].ToString() });
 				}
 				MyReader.Close();
 				return Ok(Jil.JSON.Serialize(Outp, Options.ISO8601));

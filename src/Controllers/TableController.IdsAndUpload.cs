@@ -78,7 +78,7 @@ namespace AmsServer.Controllers
       }
     }
 
-    public class RequestIdCheckExist6
+    public class RequestTableCond
     {
       public string Table { get; set; }
       public string Cond { get; set; }
@@ -89,7 +89,7 @@ namespace AmsServer.Controllers
     {
       try
       {
-        RequestIdCheckExist6 reqData = await TWebUtil.RequestJson<RequestIdCheckExist6>(Request);
+        RequestTableCond reqData = await TWebUtil.RequestJson<RequestTableCond>(Request);
         object result = TWebUtil.DBSelect(Cn, "SELECT Id FROM " + SqlName(reqData.Table) + " WHERE " + reqData.Cond + " LIMIT 1");
         return TWebUtil.OkJson<int>(result == null ? 0 : 1);
       }
@@ -99,7 +99,7 @@ namespace AmsServer.Controllers
       }
     }
 
-    public class RequestIdName6
+    public class RequestIdFromName
     {
       public string TableName { get; set; }
       public string Name { get; set; }
@@ -110,7 +110,7 @@ namespace AmsServer.Controllers
     {
       try
       {
-        RequestIdName6 reqData = await TWebUtil.RequestJson<RequestIdName6>(Request);
+        RequestIdFromName reqData = await TWebUtil.RequestJson<RequestIdFromName>(Request);
 
         MySqlParameter sqlPar = new MySqlParameter("@Name", MySqlDbType.VarChar) { Value = reqData.Name };
         object ret = TWebUtil.DBSelect(Cn, "SELECT Id FROM " + SqlName(reqData.TableName) + " WHERE Name=@Name", sqlPar);
@@ -243,7 +243,7 @@ namespace AmsServer.Controllers
       }
     }
 
-    public class RequestRetrieveFile6
+    public class RequestRetrieveFileName
     {
       public string FileName { get; set; }
     }
@@ -252,7 +252,7 @@ namespace AmsServer.Controllers
     {
       try
       {
-        RequestRetrieveFile6 reqData = await TWebUtil.RequestJson<RequestRetrieveFile6>(Request);
+        RequestRetrieveFileName reqData = await TWebUtil.RequestJson<RequestRetrieveFileName>(Request);
         return File(_1, _2, _5, reqData.FileName, _4.ToInt());
       }
       catch (Exception ex)

@@ -79,7 +79,7 @@ namespace AmsServer.Controllers {
       }
     }
 
-    public class RequestQueryProgress5 {
+    public class RequestPutProgress {
       public string[] Pars { get; set; }
       public ulong ProgressId { get; set; }
       public string Sql { get; set; }
@@ -89,7 +89,7 @@ namespace AmsServer.Controllers {
     // PUT api/<controller>/5
     public async Task<IHttpActionResult> PutProgress() {
       try {
-        var req = await TWebApi.TWebUtil.RequestJson<RequestQueryProgress5>(Request);
+        var req = await TWebApi.TWebUtil.RequestJson<RequestPutProgress>(Request);
         var sql = req.Sql.FillFormat();
         var pars = req.Pars.ToSqlPars();
         AmsServerPage.SetProgress(req.ProgressId, 0, 0);
@@ -194,7 +194,7 @@ namespace AmsServer.Controllers {
       }
     }
 
-    public class RequestIdFromField5 {
+    public class RequestPutIdFromField {
       public string Field { get; set; }
       public string TableName { get; set; }
       public string Value { get; set; }
@@ -203,7 +203,7 @@ namespace AmsServer.Controllers {
     // PUT api/<controller>/5
     public async Task<IHttpActionResult> PutIdFromField() {
       try {
-        var req = await TWebApi.TWebUtil.RequestJson<RequestIdFromField5>(Request);
+        var req = await TWebApi.TWebUtil.RequestJson<RequestPutIdFromField>(Request);
         var result = TConnection.SqlScalar($"SELECT `Id` FROM `{req.TableName?.Replace("`", "``")}` WHERE `{req.Field?.Replace("`", "``")}` = @Value LIMIT 1", new MySqlParameter("Value", MySqlDbType.String) { Value = req.Value });
         if (result != null) return TWebApi.TWebUtil.OkJson(Convert.ToUInt32(result));
         else return TWebApi.TWebUtil.OkJson(0u);
