@@ -42,7 +42,7 @@ namespace AmsServer
         }
         private static Assembly OnResourceResolve(object sender, ResolveEventArgs args)
         {
-            if (!(resourceAssembly != null)) return resourceAssembly;
+            if (resourceAssembly == null) return null;
             string[] manifestResourceNames = resourceAssembly.GetManifestResourceNames();
             foreach (string value in manifestResourceNames)
             {

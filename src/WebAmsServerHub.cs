@@ -38,7 +38,7 @@ namespace AmsServer {
         }
 
         public void ExecCmd(string data) {
-            string[] p = data.Split(Convert.ToChar(0x1));
+            string[] p = data.Split(Ascii.SOH);
 
             ExecCmd(p);
         }
@@ -478,7 +478,7 @@ namespace AmsServer {
 
         public string Command(string str) {
             try {
-                string[] p = str.HexToString().Split(Convert.ToChar(9));
+                string[] p = str.HexToString().Split('\t');
 
                 switch (p[0][0]) {
                 case 'U':
@@ -704,7 +704,7 @@ namespace AmsServer {
 
                 long lastInsertedId;
                 int rowsAffected;
-                bool ret = connection.NonQuery(sql, out lastInsertedId, out rowsAffected, par);
+                connection.NonQuery(sql, out lastInsertedId, out rowsAffected, par);
                 return lastInsertedId.ToString();
             } catch (Exception ex) {
                 return ExceptionString(ex);

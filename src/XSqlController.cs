@@ -143,9 +143,7 @@ namespace AmsServer
                     for (int j = 0; j < fieldCount; j++)
                     {
                         response.Append(string.Format("{0}¦", Header.Rows[j][0]));
-                        var v = sr.GetDataTypeName(j);
-                        string fnme = v.ToString();
-                        fnme = fnme.ToLower();
+                        string fnme = sr.GetDataTypeName(j).ToLower();
                         DirectValue[j] = true;
                         TextValue[j] = true;
                         switch (fnme)
@@ -229,7 +227,7 @@ namespace AmsServer
                                     if (size > 0)
                                     {
                                         byte[] buffer = new byte[(int)size];
-                                        var sz = sr.GetBytes(j, 0, buffer, 0, (int)size);
+                                        sr.GetBytes(j, 0, buffer, 0, (int)size);
                                         row[j] = buffer.GetString();
                                     }
                                     else
@@ -247,7 +245,7 @@ namespace AmsServer
                     {
                         Fields = response.ToString(),
                         Widths = Widths,
-                        Decimals = Decimals != null ? new string(Decimals) : null,
+                        Decimals = new string(Decimals),
                         FieldCount = fieldCount,
                         Rows = rows
                     });

@@ -115,8 +115,7 @@ namespace AmsServer.Controllers
 				else
 				{
 					byte[] TheFile = System.IO.File.ReadAllBytes(FilePath);
-					System.Drawing.Size Sz = new System.Drawing.Size();
-					Sz = BitmapSize.Get(TheFile);
+					System.Drawing.Size Sz = BitmapSize.Get(TheFile);
 					return Ok(new string[] { Sz.Width.ToString(), Sz.Height.ToString(), Base64.Encode(TheFile) });
 				}
 			}
@@ -154,7 +153,7 @@ namespace AmsServer.Controllers
 				foreach (uint Id in Req.IdArr)
 				{
 					Params[0].Value = Id;
-					bool Ret = MySqlHelper.Execute(Connection, Sql, Params);
+					MySqlHelper.Execute(Connection, Sql, Params);
 				}
 				return Ok((object)null);
 			}
@@ -181,7 +180,7 @@ namespace AmsServer.Controllers
 				{
 					Params[0].Value = Rec.Id;
 					Params[1].Value = (Rec.Checked == 1 ? tm : 0);
-					bool Ret = MySqlHelper.Execute(Connection, Sql, Params);
+					MySqlHelper.Execute(Connection, Sql, Params);
 				}
 				return Ok(Jil.JSON.Serialize(Req.Items.Length + " Rows Updated", Options.ISO8601));
 			}

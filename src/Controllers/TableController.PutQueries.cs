@@ -40,8 +40,7 @@ namespace AmsServer.Controllers {
         var req = await TWebApi.TWebUtil.RequestJson<RequestQuery>(Request);
         var sql = req.Sql.FillFormat();
         var pars = req.Pars.ToSqlPars();
-        var result = TConnection.SqlReader(sql, pars);
-        using (var reader = result) {
+        using (var reader = TConnection.SqlReader(sql, pars)) {
           var data = new List<string[]>();
           while (reader.Read()) {
             var values = new string[reader.FieldCount];
@@ -65,8 +64,7 @@ namespace AmsServer.Controllers {
         var req = await TWebApi.TWebUtil.RequestJson<RequestQuery>(Request);
         var sql = req.Sql.FillFormat();
         var pars = req.Pars.ToSqlPars();
-        var result = TConnection.SqlReader(sql, pars);
-        using (var reader = result) {
+        using (var reader = TConnection.SqlReader(sql, pars)) {
           var data = new List<string>();
           while (reader.Read()) {
             data.Add(reader.GetValue(0).ToString());
@@ -107,12 +105,12 @@ namespace AmsServer.Controllers {
               // 현재 처리된 행의 수를 진행 상황으로 설정
               AmsServerPage.SetProgress(req.ProgressId, n);
             }
-            var temp1s = new string[queryColumValCount];
+            var values = new string[queryColumValCount];
             for (var i = 0; i < queryColumValCount; i++) {
-              temp1s[i] = reader.GetValue(i).ToString();
+              values[i] = reader.GetValue(i).ToString();
             }
             // 각 행을 배열로 저장하고, 각 행의 각 열을 문자열로 변환하여 저장
-            data.Add(temp1s);
+            data.Add(values);
           }
           AmsServerPage.SetProgress(req.ProgressId);
           return TWebApi.TWebUtil.OkJson(data);
@@ -130,21 +128,21 @@ namespace AmsServer.Controllers {
         var req = await TWebApi.TWebUtil.RequestJson<RequestQuery>(Request);
         var queries = req.Sql.FillFormat().Split('|');
         var pars = req.Pars.ToSqlPars();
-        var temp2List = new List<List<string[]>>();
+        var tables = new List<List<string[]>>();
         foreach (var v in queries) {
-          using (var temp1MySqlDataReader = TConnection.SqlReader(v, pars)) {
-            var temp1List = new List<string[]>();
-            while (temp1MySqlDataReader.Read()) {
-              var temp1s = new string[temp1MySqlDataReader.FieldCount];
-              for (int i = 0; i < temp1MySqlDataReader.FieldCount; i++) {
-                temp1s[i] = temp1MySqlDataReader.GetValue(i).ToString();
+          using (var reader = TConnection.SqlReader(v, pars)) {
+            var rows = new List<string[]>();
+            while (reader.Read()) {
+              var values = new string[reader.FieldCount];
+              for (int i = 0; i < reader.FieldCount; i++) {
+                values[i] = reader.GetValue(i).ToString();
               }
-              temp1List.Add(temp1s);
+              rows.Add(values);
             }
-            temp2List.Add(temp1List);
+            tables.Add(rows);
           }
         }
-        return Ok(JSON.Serialize(temp2List, Options.Default));
+        return Ok(JSON.Serialize(tables, Options.Default));
       }
       catch (Exception ex) {
         return Exception(ex);

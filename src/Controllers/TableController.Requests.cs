@@ -255,9 +255,6 @@ namespace AmsServer.Controllers
             TLibs.TConnection db = null;
             MySql.Data.MySqlClient.MySqlDataReader r = null;
 
-            try { await Task.CompletedTask; }
-            catch { }
-
             try
             {
                 db = TableController.Db;
@@ -293,9 +290,6 @@ namespace AmsServer.Controllers
         {
             TLibs.TConnection db = null;
             MySql.Data.MySqlClient.MySqlDataReader r = null;
-
-            try { await Task.CompletedTask; }
-            catch { }
 
             try
             {

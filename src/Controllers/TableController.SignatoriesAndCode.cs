@@ -81,7 +81,7 @@ namespace AmsServer.Controllers
 
                 var id = Rdb.ExecuteScalar($"SELECT {pId} FROM {SqlName(rqst.TableName)} WHERE {rqst.Cond} AND LENGTH({pId}) = {prefix.Length + rqst.Digits}", paramCodeCheck);
 
-                uint idNum = (id == null) ? 00 : Convert.ToUInt32(id.ToString().Substring(prefix.Length));
+                uint idNum = (id == null) ? 0 : Convert.ToUInt32(id.ToString().Substring(prefix.Length));
 
                 string codeCheck = string.Empty;
 
