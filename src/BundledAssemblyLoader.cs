@@ -101,14 +101,14 @@ namespace AmsServer
             if (!File.Exists(fsFile) || foData.Length != new FileInfo(fsFile).Length)
             {
                 Directory.CreateDirectory(bsDirectoryName);
-                FileStream fooftf = new FileStream(fsFile, (FileMode)IA.G(6772), (FileAccess)IA.G(6776));
+                FileStream foFileStream = new FileStream(fsFile, (FileMode)IA.G(6772), (FileAccess)IA.G(6776));
                 try
                 {
-                    fooftf.Write(foData, IA.G(6780), foData.Length);
+                    foFileStream.Write(foData, IA.G(6780), foData.Length);
                 }
                 finally
                 {
-                    fooftf.Close();
+                    foFileStream.Close();
                 }
             }
             return fsFile;
@@ -156,7 +156,7 @@ namespace AmsServer
                 return IA.G(6860) != 0;
             }
         }
-        static Assembly OnAssemblyResolve(object foSender, ResolveEventArgs afeta)
+        static Assembly OnAssemblyResolve(object foSender, ResolveEventArgs foArgs)
         {
             // The loaded-assembly table also serves as the lock object. It is released in the
             // finally block, so one resolve runs at a time and a throwing load cannot leave it
@@ -166,7 +166,7 @@ namespace AmsServer
             try
             {
                 Assembly foAssembly = null;
-                string fsSimpleAssemblyName = afeta.Name;
+                string fsSimpleAssemblyName = foArgs.Name;
                 string fsResourceName = String.Empty;
                 IEnumerator foAssemblyNames = resourceNames.Keys.GetEnumerator();
                 try

@@ -143,10 +143,10 @@ namespace AmsServer
                     for (int j = 0; j < fieldCount; j++)
                     {
                         response.Append(string.Format("{0}¦", Header.Rows[j][0]));
-                        string fnme = sr.GetDataTypeName(j).ToLower();
+                        string typeName = sr.GetDataTypeName(j).ToLower();
                         DirectValue[j] = true;
                         TextValue[j] = true;
-                        switch (fnme)
+                        switch (typeName)
                         {
                             case "tinyint":
                                 response.Append("1,");
@@ -203,7 +203,7 @@ namespace AmsServer
                                 DirectValue[j] = false;
                                 continue;
                         }
-                        return Ok("Error: " + fnme + ", server specs could not interpret this native type");
+                        return Ok("Error: " + typeName + ", server specs could not interpret this native type");
                     }
                     response.Remove(response.Length - 1, 1);
                     List<string[]> rows = new List<string[]>();
